@@ -1,0 +1,6 @@
+namespace TreiberPilot.Core.Interfaces;
+
+public interface IDatabaseInitializer
+{
+    Task<DatabaseInitializationResult> InitializeAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,8 @@
+using TreiberPilot.Core.Models;
+
+namespace TreiberPilot.Core.Interfaces;
+
+public interface IDriverCatalogService
+{
+    Task RecordAsync(IReadOnlyList<DriverSourceResult> results, CancellationToken cancellationToken);
+}

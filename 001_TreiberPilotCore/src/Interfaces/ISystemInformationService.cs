@@ -1,0 +1,8 @@
+using TreiberPilot.Core.Models;
+
+namespace TreiberPilot.Core.Interfaces;
+
+public interface ISystemInformationService
+{
+    Task<SystemInformation> GetSystemInformationAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,4 @@
+namespace TreiberPilot.Core.Models;
+
+/// <summary>Ein angezeigter Backup-Ordner, zeitgleich aufgelöst zum Manifest.</summary>
+public sealed record DriverBackupEntry(string Folder, DriverBackupManifest Manifest);

@@ -1,0 +1,11 @@
+namespace TreiberPilot.Core.Models;
+
+using TreiberPilot.Core.Enums;
+
+/// <summary>Statusmeldung einer Quelle (Abschnitt 12.4) fuer Protokoll, Oberflaeche und Rapport.</summary>
+public sealed record DriverSourceStatus(
+    string SourceName,
+    DriverSourceState State,
+    string? Message,
+    int CandidateCount,
+    TimeSpan Duration);

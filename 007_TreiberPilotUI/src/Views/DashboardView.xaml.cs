@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace TreiberPilot.UI.Views;
+
+public partial class DashboardView : UserControl
+{
+    /// <summary>
+    /// InitializeComponent loads the XAML; named elements are null before it runs.
+    /// </summary>
+    public DashboardView()
+    {
+        InitializeComponent();
+    }
+}

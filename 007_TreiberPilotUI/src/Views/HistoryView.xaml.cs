@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace TreiberPilot.UI.Views;
+
+public partial class HistoryView : UserControl
+{
+    /// <summary>
+    /// InitializeComponent loads the XAML; named elements are null before it runs.
+    /// </summary>
+    public HistoryView()
+    {
+        InitializeComponent();
+    }
+}
