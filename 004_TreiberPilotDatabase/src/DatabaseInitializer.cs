@@ -101,8 +101,8 @@ public sealed class DatabaseInitializer : IDatabaseInitializer
 
         _logger.LogInformation("Datenbank bereit, Schemaversion {Version}.", currentVersion);
 
-        // WasCreated is also true when an empty file was already present.
-        return new DatabaseInitializationResult(path, WasCreated: !existed,
+        // CreatedNew is also true when an empty file was already present.
+        return new DatabaseInitializationResult(path, CreatedNew: !existed,
             previousVersion, currentVersion, backupPath);
     }
 }

@@ -39,8 +39,8 @@ public static class DriverCandidateRanker
     private static int CompatibilityOrder(CompatibilityStatus status) => status switch
     {
         CompatibilityStatus.Compatible => 0,
-        CompatibilityStatus.UnknownInsufficientData => 1,
-        CompatibilityStatus.Unknown => 2,
+        CompatibilityStatus.Unverified => 1,
+        CompatibilityStatus.NotAssessed => 2,
         _ => 3
     };
 

@@ -73,8 +73,8 @@ public static class DriverCompatibilityAnalyzer
 
         string matchReason = matchLevel switch
         {
-            IdMatchLevel.Compatible => "passt über eine Compatible-ID (allgemeinerer Treiber)",
-            IdMatchLevel.Exact => "Hardware-ID stimmt exakt überein",
+            IdMatchLevel.CompatibleId => "passt über eine Compatible-ID (allgemeinerer Treiber)",
+            IdMatchLevel.HardwareId => "Hardware-ID stimmt exakt überein",
             _ => "von Windows als passend für dieses Gerät gemeldet"
         };
 
@@ -94,7 +94,7 @@ public static class DriverCompatibilityAnalyzer
         {
             return assessed with
             {
-                Compatibility = CompatibilityStatus.UnknownInsufficientData,
+                Compatibility = CompatibilityStatus.Unverified,
                 CompatibilityReason = $"{Capitalize(matchReason)}, aber Angaben zu Betriebssystem oder Architektur fehlen."
             };
         }
@@ -120,11 +120,11 @@ public static class DriverCompatibilityAnalyzer
         string value = id.Trim();
         if (device.HardwareIds.Contains(value, StringComparer.OrdinalIgnoreCase))
         {
-            return IdMatchLevel.Exact;
+            return IdMatchLevel.HardwareId;
         }
 
         return device.CompatibleIds.Contains(value, StringComparer.OrdinalIgnoreCase)
-            ? IdMatchLevel.Compatible
+            ? IdMatchLevel.CompatibleId
             : IdMatchLevel.None;
     }
 

@@ -79,7 +79,7 @@ public sealed class DriverMatchingService : IDriverMatchingService
             return new MatchingPreparation(
                 localProblem,
                 _sources.Select(s => new DriverSourceStatus(
-                    s.SourceName, DriverSourceState.Skipped, DisabledMessage, 0, TimeSpan.Zero)).ToList(),
+                    s.SourceName, DriverSourceState.Disabled, DisabledMessage, 0, TimeSpan.Zero)).ToList(),
                 settings.AllowOnlineDriverSearch);
         }
 
@@ -169,7 +169,7 @@ public sealed class DriverMatchingService : IDriverMatchingService
             _logger.LogWarning(ex, "Quelle {Source} lieferte einen Fehler.", source.SourceName);
             return DriverSourceResult.Empty(
                 source.SourceName,
-                DriverSourceState.ConnectionError,
+                DriverSourceState.Failed,
                 $"{source.SourceName} konnte nicht abgefragt werden. Details stehen im Protokoll.",
                 default);
         }

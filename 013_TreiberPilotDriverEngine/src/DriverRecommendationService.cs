@@ -33,11 +33,11 @@ public static class DriverRecommendationService
             // Any other status yields no reason, and the finding is left off the list.
             var reason = finding.Status switch
             {
-                DriverStatus.NewerDriver
+                DriverStatus.UpdateAvailable
                     => $"Neuere Version desselben Treibers: {DriverStatusResolver.VersionText(candidate)} statt {finding.InstalledDriver?.Version} ({candidate.Source}).",
-                DriverStatus.MissingDriver
+                DriverStatus.Missing
                     => $"Für das Gerät ist kein Treiber installiert; ein passender Treiber ist verfügbar ({DriverStatusResolver.VersionText(candidate)}, {candidate.Source}).",
-                DriverStatus.ProblemDriver
+                DriverStatus.Error
                     => $"Windows meldet einen Fehler; eine neuere Version desselben Treibers ist verfügbar ({DriverStatusResolver.VersionText(candidate)}, {candidate.Source}).",
                 _ => null,
             };

@@ -83,7 +83,7 @@ public sealed class DriverScanService : IDriverScanService, IDisposable
             }
 
             problems.AddRange(preparation.Sources
-                .Where(static source => source.State is DriverSourceState.Failed or DriverSourceState.Blocked)
+                .Where(static source => source.State is DriverSourceState.Failed or DriverSourceState.Unavailable)
                 .Select(static source => $"{source.SourceName}: {source.Message}"));
 
             var context = new ScanContext(preparation.OnlineSearched, preparation.OnlineSearchEnabled);
@@ -143,11 +143,11 @@ public sealed class DriverScanService : IDriverScanService, IDisposable
                 "Treiberscan: {Devices} Geräte, {Updates} Empfehlungen, {Current} aktuell, {Missing} fehlend, {Error} fehlerhaft, {Unknown} unbekannt, {Verification} Prüfung erforderlich ({Duration} ms).",
                 findings.Count,
                 recommendations.Count,
-                result.Count(DriverStatus.CurrentCertified),
+                result.Count(DriverStatus.Current),
                 result.Count(DriverStatus.Missing),
                 result.Count(DriverStatus.Error),
                 result.Count(DriverStatus.Unknown),
-                result.Count(DriverStatus.RequiresVerification),
+                result.Count(DriverStatus.VerificationRequired),
                 (long)result.Duration.TotalMilliseconds);
 
             // Current is set only after history and logging, and subscribers are notified after

@@ -62,7 +62,7 @@ public static class DriverStatusResolver
         }
 
         // 2) Gerätefehler: der Treiber selbst ist kaputt, konfiguriert oder nicht ladbar.
-        if (device.Status == DeviceStatus.DriverError)
+        if (device.Status == DeviceStatus.Error)
         {
             var suggestion = sameFamily.FirstOrDefault(c => c.IsCompatible);
             var text = "Windows meldet einen Geräte- oder Treiberfehler" + Code(device) + ".";
@@ -72,17 +72,17 @@ public static class DriverStatusResolver
                     ? $" Auf diesem PC liegt eine neuere Version desselben Treibers vor: {Describe(suggestion)}."
                     : $" Bei {suggestion.Source} gibt es eine neuere Version desselben Treibers: {Describe(suggestion)}.";
             }
-            return new ScanFinding(device, installed, DriverStatus.IssueDetected, text, suggestion);
+            return new ScanFinding(device, installed, DriverStatus.Error, text, suggestion);
         }
 
         // 3) Kein Problemcode, aber auch kein Treiber: Bus, Empfänger oder Untergerät.
         if (installed is null)
         {
-            var funktioniert = device.Status == DeviceStatus.Ok;
+            var funktioniert = device.Status == DeviceStatus.Working;
             return new ScanFinding(
                 device,
                 null,
-                DriverStatus.Undetermined,
+                DriverStatus.Unknown,
                 funktioniert
                     ? "Das Gerät funktioniert laut Windows, Windows nennt dafür aber keinen eigenen Treiber " +
                       "(häufig bei Empfängern, Bluetooth-Diensten oder Untergeräten). Eine Bewertung ist nicht möglich."
@@ -95,7 +95,7 @@ public static class DriverStatusResolver
             return new ScanFinding(
                 device,
                 installed,
-                DriverStatus.Undetermined,
+                DriverStatus.Unknown,
                 "Passende Treiber konnten nicht ermittelt werden: " + sourceProblem);
         }
 
@@ -106,7 +106,7 @@ public static class DriverStatusResolver
             return new ScanFinding(
                 device,
                 installed,
-                DriverStatus.Undetermined,
+                DriverStatus.Unknown,
                 installed.Version is null
                     ? "Windows nennt keine Version des installierten Treibers; ein Vergleich ist nicht möglich."
                     : $"Die installierte Version „{installed.Version}“ lässt sich nicht zuverlässig vergleichen.");
@@ -122,13 +122,13 @@ public static class DriverStatusResolver
         }
 
         // 7) Neuere Versionen derselben Familie, deren Kompatibilität offen oder widerlegt ist.
-        var unknown = sameFamily.FirstOrDefault(c => c.Compatibility == CompatibilityStatus.Unknown);
+        var unknown = sameFamily.FirstOrDefault(c => c.Compatibility == CompatibilityStatus.Unverified);
         if (unknown is not null)
         {
             return new ScanFinding(
                 device,
                 installed,
-                DriverStatus.RequiresReview,
+                DriverStatus.VerificationRequired,
                 $"Neuere Version {VersionText(unknown)} ({unknown.Source}) gefunden, " +
                 $"die Kompatibilität ist aber nicht belegt: {unknown.CompatibilityReason}",
                 unknown);
@@ -165,12 +165,12 @@ public static class DriverStatusResolver
     {
         // Either a signer name or a Trusted status is enough. Only a candidate lacking both is
         // held for review.
-        if (best.SignerName is null && best.SignatureStatus != SignatureStatus.Trusted)
+        if (best.SignerName is null && best.SignatureStatus != SignatureStatus.Signed)
         {
             return new ScanFinding(
                 device,
                 installed,
-                DriverStatus.RequiresReview,
+                DriverStatus.VerificationRequired,
                 $"Neuere Version {VersionText(best)} vorhanden ({best.Source}), aber ohne Signaturangabe. " +
                 "Prüfung erforderlich – eine Installation bleibt gesperrt.",
                 best);
@@ -184,7 +184,7 @@ public static class DriverStatusResolver
             return new ScanFinding(
                 device,
                 installed,
-                DriverStatus.RequiresReview,
+                DriverStatus.VerificationRequired,
                 $"Version {VersionText(best)} ({best.Source}) ist höher, trägt aber ein älteres Datum " +
                 $"({bestDate.ToString("d", System.Globalization.CultureInfo.CurrentCulture)}) als der installierte Treiber. " +
                 "Windows bevorzugt deshalb bewusst den installierten Treiber. Prüfung erforderlich.",
@@ -199,7 +199,7 @@ public static class DriverStatusResolver
             return new ScanFinding(
                 device,
                 installed,
-                DriverStatus.RequiresReview,
+                DriverStatus.VerificationRequired,
                 $"Neuere Version {VersionText(best)} vorhanden, sie passt laut Windows aber weniger genau " +
                 "zum Gerät als der installierte Treiber. Prüfung erforderlich.",
                 best);
@@ -231,7 +231,7 @@ public static class DriverStatusResolver
         // The source text is compared ordinally and must match exactly. Outside the driver store,
         // family means same vendor plus a Compatible hardware-ID match.
         if (candidate.Source != "Windows-Treiberspeicher")
-            return candidate.MatchLevel == IdMatchLevel.Compatible;
+            return candidate.MatchLevel == IdMatchLevel.CompatibleId;
 
         // Store candidates belong to the family by the same published INF name or the same
         // original INF name.

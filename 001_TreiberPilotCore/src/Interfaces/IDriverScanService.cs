@@ -7,7 +7,7 @@ public interface IDriverScanService
     /// <summary>
     /// Non-nullable, so an implementation must supply a result even before the first scan.
     /// </summary>
-    ScanResult Current { get; }
+    ScanResult? Current { get; }
 
     bool IsScanning { get; }
 

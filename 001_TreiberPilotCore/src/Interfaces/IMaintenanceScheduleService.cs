@@ -8,7 +8,7 @@ public interface IMaintenanceScheduleService
 
     Task<MaintenanceTaskState> SyncAsync(CancellationToken cancellationToken);
 
-    MaintenanceTaskState LastState { get; }
+    MaintenanceTaskState? LastState { get; }
 
     /// <summary>
     /// Synchronous, and LastState is readable without awaiting SyncAsync.

@@ -12,5 +12,5 @@ public interface ISettingsRepository
     /// <summary>
     /// Writes several keys in one call.
     /// </summary>
-    Task SetManyAsync(IReadOnlyDictionary<string, string> values, CancellationToken cancellationToken);
+    Task SetManyAsync(IReadOnlyDictionary<string, string?> values, CancellationToken cancellationToken);
 }

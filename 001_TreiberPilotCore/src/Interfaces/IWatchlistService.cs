@@ -17,5 +17,5 @@ public interface IWatchlistService
 
     Task<WatchlistCheckResult> CheckAsync(CancellationToken cancellationToken);
 
-    Task<WatchlistCheckResult> CheckIfDueAsync(CancellationToken cancellationToken);
+    Task<WatchlistCheckResult?> CheckIfDueAsync(CancellationToken cancellationToken);
 }

@@ -20,7 +20,7 @@ public sealed record AppSettings
     public bool BackupBeforeInstall { get; init; } = true;
 
     /// <summary>Eigener Sicherungsordner — leer für den Standardordner.</summary>
-    public string CustomBackupDirectory { get; init; } = "";
+    public string? CustomBackupDirectory { get; init; } = "";
 
     /// <summary>Online-Suche nach Treibern erlauben.</summary>
     public bool AllowOnlineDriverSearch { get; init; } = true;

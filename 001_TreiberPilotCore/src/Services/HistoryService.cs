@@ -144,7 +144,7 @@ public sealed class HistoryService : IHistoryService
     private static HistoryEntry FromInstallation(InstallationRecord r)
     {
         var isRestore = r.SourceName == RevertSource || r.SourceName == RestoreSource;
-        var category = isRestore ? HistoryCategory.Restore : HistoryCategory.Install;
+        var category = isRestore ? HistoryCategory.Restore : HistoryCategory.Installation;
         var verb = r.SourceName switch
         {
             RevertSource => "Rückgängig gemacht",

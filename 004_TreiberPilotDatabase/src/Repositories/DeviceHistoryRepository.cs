@@ -39,10 +39,10 @@ public sealed class DeviceHistoryRepository : IDeviceHistoryRepository
                            """;
         var parameters = new { Since = since?.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture), Max = max };
         IEnumerable<Row> rows = await connection.QueryAsync<Row>(new CommandDefinition(Sql, parameters, cancellationToken: cancellationToken)).ConfigureAwait(false);
-        // Unrecognised event type text reads back as DeviceAdded, and a malformed date throws.
+        // Unrecognised event type text reads back as Added, and a malformed date throws.
         return rows.Select(r => new DeviceHistoryEntry(
             DateTimeOffset.Parse(r.Date, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
-            Enum.TryParse(r.Type, out DeviceHistoryEventType eventType) ? eventType : DeviceHistoryEventType.DeviceAdded,
+            Enum.TryParse(r.Type, out DeviceHistoryEventType eventType) ? eventType : DeviceHistoryEventType.Added,
             r.InstanceId,
             r.Name,
             r.Description)).ToList();

@@ -165,6 +165,11 @@ public sealed partial class DeviceRepository : IDeviceRepository
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>A driver row is kept only when Windows named the driver's version, INF or provider.</summary>
+    private static bool HasDriverInformation(HardwareDevice device) =>
+        !string.IsNullOrWhiteSpace(device.DriverVersion) || !string.IsNullOrWhiteSpace(device.InfName)
+        || !string.IsNullOrWhiteSpace(device.DriverProvider);
+
     /// <inheritdoc />
     public async Task<IReadOnlyList<HardwareDevice>> GetAllAsync(CancellationToken cancellationToken)
     {

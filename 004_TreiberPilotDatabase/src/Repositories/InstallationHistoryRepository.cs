@@ -88,7 +88,7 @@ public sealed class InstallationHistoryRepository : IInstallationHistoryReposito
             r.OfferedVersion,
             r.InstalledVersion,
             Enum.TryParse<OperationOutcome>(r.Outcome, out var o) ? o : OperationOutcome.Failed,
-            Enum.TryParse<RestartRequirement>(r.Restart, out var rs) ? rs : RestartRequirement.None,
+            Enum.TryParse<RestartRequirement>(r.Restart, out var rs) ? rs : RestartRequirement.NotRequired,
             r.ExitCode is { } ec ? (int)ec : null,
             r.Message ?? "",
             r.PackageSha256,

@@ -35,7 +35,7 @@ public sealed class SettingsRepository : ISettingsRepository
         return await connection.ExecuteScalarAsync<string?>(new CommandDefinition(query, new { Key = key }, cancellationToken: cancellationToken)).ConfigureAwait(false);
     }
 
-    public async Task SetManyAsync(IReadOnlyDictionary<string, string> values, CancellationToken cancellationToken)
+    public async Task SetManyAsync(IReadOnlyDictionary<string, string?> values, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(values);
         // All keys are checked before the connection opens, so one blank key means nothing is
