@@ -63,7 +63,7 @@ public sealed class SecurePackageValidator : IDriverSecurityService
         // When no signer is expected for the source, any valid signature is accepted. Files
         // outside the catalog then always count as problems.
         var expectedSigner = DownloadOriginPolicy.ExpectedSigner(candidate.Source);
-        if (signature.Status != SignatureStatus.Valid)
+        if (signature.Status != SignatureStatus.Signed)
         {
             Record("Signatur des Pakets", PackageCheckState.Failed, signature.Details);
             return Fail();
@@ -151,7 +151,7 @@ public sealed class SecurePackageValidator : IDriverSecurityService
             return Fail(sha256, extract, inf.Path);
         }
         var catalogSignature = await Task.Run(() => _signatures.VerifyFile(catalogPath), cancellationToken).ConfigureAwait(false);
-        if (catalogSignature.Status != SignatureStatus.Valid)
+        if (catalogSignature.Status != SignatureStatus.Signed)
         {
             Record("Treiberkatalog", PackageCheckState.Failed, catalogSignature.Details);
             return Fail(sha256, extract, inf.Path);
@@ -185,7 +185,7 @@ public sealed class SecurePackageValidator : IDriverSecurityService
                 checkedFiles++;
                 // Catalog membership is tried first. The file's own signature is only a fallback.
                 var inCatalog = _signatures.VerifyCatalogMember(catalogPath, path);
-                if (inCatalog.Status == SignatureStatus.Valid)
+                if (inCatalog.Status == SignatureStatus.Signed)
                 {
                     continue;
                 }
@@ -193,7 +193,7 @@ public sealed class SecurePackageValidator : IDriverSecurityService
                 // Dateien, die nicht im Katalog stehen, aber selbst gültig vom erwarteten
                 // Herausgeber signiert sind, werden gesondert gezählt.
                 var direct = _signatures.VerifyFile(path);
-                if (direct.Status == SignatureStatus.Valid && expectedSigner is not null
+                if (direct.Status == SignatureStatus.Signed && expectedSigner is not null
                     && string.Equals(direct.SignerName, expectedSigner, StringComparison.OrdinalIgnoreCase))
                 {
                     selfSigned.Add(file);

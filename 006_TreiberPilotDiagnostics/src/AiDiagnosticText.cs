@@ -56,7 +56,7 @@ public static class AiDiagnosticText
         {
             text.AppendLine(
                 $"- [{DiagnosticReportGenerator.EvidenceText(finding.Evidence)} · " +
-                $"{DiagnosticReportGenerator.SeverityText(finding.Severity)}] {finding.Title}: {finding.Description}" +
+                $"{DiagnosticReportGenerator.SeverityText(finding.Severity)}] {finding.Title}: {finding.Detail}" +
                 (finding.Recommendation is null ? "" : " Empfehlung von TreiberPilot: " + finding.Recommendation));
         }
         text.AppendLine();

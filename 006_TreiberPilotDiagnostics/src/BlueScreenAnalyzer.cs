@@ -58,16 +58,16 @@ public static class BlueScreenAnalyzer
 
         // Zuerst die Protokolleinträge: sie nennen die Uhrzeit und den Stoppcode.
         foreach (DiagnosticEvent entry in events
-            .Where(e => e.Kind == DiagnosticEventKind.BlueScreen && e.BugCheck is not null)
+            .Where(e => e.Kind == DiagnosticEventKind.BugCheck && e.BugCheck is not null)
             .OrderBy(e => e.Time))
         {
             crashes.Add(new Crash(entry.Time, entry.BugCheck!, ["Ereignisprotokoll: " + entry.Source], entry.DriverName));
         }
 
-        // Dann die Protokolleinträge zu Speicherabbildern anhängen. Ohne passenden
+        // Dann die Neustart-Meldungen mit Stoppcode (Kernel-Power 41) anhängen. Ohne passenden
         // Bluescreen-Eintrag entsteht ein eigener Zeugeneintrag.
         foreach (DiagnosticEvent entry in events
-            .Where(e => e.Kind == DiagnosticEventKind.CrashDump && e.BugCheck is not null))
+            .Where(e => e.Kind == DiagnosticEventKind.UnexpectedShutdown && e.BugCheck is not null))
         {
             // Same stop code and at most 15 minutes apart in either direction. A crash at 10:00
             // absorbs an entry at 10:12, but not one at 10:16.

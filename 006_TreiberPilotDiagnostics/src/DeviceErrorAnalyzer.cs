@@ -69,7 +69,7 @@ public sealed class DeviceErrorAnalyzer : IDeviceErrorAnalyzer
         return status switch
         {
             DeviceStatus.Disabled => DiagnosticSeverity.Info,
-            DeviceStatus.InstallError or DeviceStatus.MissingDriver => DiagnosticSeverity.Warning,
+            DeviceStatus.Error or DeviceStatus.DriverMissing => DiagnosticSeverity.Warning,
             _ => DiagnosticSeverity.Notice,
         };
     }
@@ -86,7 +86,7 @@ public sealed class DeviceErrorAnalyzer : IDeviceErrorAnalyzer
         {
             switch (c)
             {
-                // Same text as the MissingDriver status fallback below; keep both in step.
+                // Same text as the DriverMissing status fallback below; keep both in step.
                 case SetupApiErrorCodes.NoDriverInstalled:
                 case SetupApiErrorCodes.DeviceMissingDriver:
                 case SetupApiErrorCodes.DeviceGeneralFailure:
@@ -161,7 +161,7 @@ public sealed class DeviceErrorAnalyzer : IDeviceErrorAnalyzer
         return status switch
         {
             DeviceStatus.Disabled => "Das Gerät ist deaktiviert. Aktiviere es im Geräte-Manager, falls du es benötigst.",
-            DeviceStatus.MissingDriver
+            DeviceStatus.DriverMissing
                 => "Starte einen Treiber-Scan: TreiberPilot sucht über Windows Update und beim Hersteller nach einem passenden Treiber.",
             _ => "Öffne die Gerätedetails und führe einen Treiber-Scan durch.",
         };

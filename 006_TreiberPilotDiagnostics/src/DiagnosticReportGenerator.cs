@@ -41,6 +41,7 @@ public sealed class DiagnosticReportGenerator : IDiagnosticReportGenerator
         DiagnosticSeverity.Critical => "Kritisch",
         DiagnosticSeverity.Error => "Fehler",
         DiagnosticSeverity.Warning => "Warnung",
+        DiagnosticSeverity.Notice => "Hinweis",
         _ => "Information"
     };
 
@@ -64,7 +65,7 @@ public sealed class DiagnosticReportGenerator : IDiagnosticReportGenerator
         foreach (var finding in report.Findings)
         {
             sb.AppendLine($"[{EvidenceText(finding.Evidence)} · {SeverityText(finding.Severity)}] {finding.Title}");
-            sb.AppendLine("  " + finding.Description);
+            sb.AppendLine("  " + finding.Detail);
             if (finding.Recommendation is not null) sb.AppendLine("  Empfehlung: " + finding.Recommendation);
             sb.AppendLine("  Quelle: " + finding.Source);
         }
@@ -136,7 +137,7 @@ public sealed class DiagnosticReportGenerator : IDiagnosticReportGenerator
             // Enum names go into the class attribute without encoding, so they must stay plain
             // identifiers.
             sb.Append($"<tr><td><span class=\"tag {finding.Evidence}\">{EvidenceText(finding.Evidence)}</span><br><span class=\"{finding.Severity}\">{SeverityText(finding.Severity)}</span></td>");
-            sb.Append($"<td><b>{E(finding.Title)}</b><br>{E(finding.Description)}</td><td>{E(finding.Recommendation ?? "")}</td><td class=\"muted\">{E(finding.Source)}</td></tr>");
+            sb.Append($"<td><b>{E(finding.Title)}</b><br>{E(finding.Detail)}</td><td>{E(finding.Recommendation ?? "")}</td><td class=\"muted\">{E(finding.Source)}</td></tr>");
         }
 
         sb.Append("</table><h2>Bluescreens</h2>");
@@ -197,7 +198,7 @@ public sealed class DiagnosticReportGenerator : IDiagnosticReportGenerator
     /// pattern gives day.month.year and a 24-hour time in every culture.
     /// </summary>
     private static string Time(DateTimeOffset time) => time.ToLocalTime().ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture);
-    private static string E(string text) => WebUtility.HtmlEncode(text);
+    private static string E(string? text) => WebUtility.HtmlEncode(text) ?? "";
 
     /// <summary>
     /// Interpolated numbers are formatted without the user's regional settings, so the output stays

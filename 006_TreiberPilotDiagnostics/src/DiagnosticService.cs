@@ -175,8 +175,8 @@ public sealed class DiagnosticService : IDiagnosticService
         }
 
         return new DiagnosticReport(
-            GeneratedAt: now,
-            Days: days,
+            CreatedAt: now,
+            PeriodDays: days,
             WindowsVersion: windows.Length == 0 ? "Windows" : windows,
             Findings: findings,
             Events: events.OrderByDescending(e => e.Time).ToList(),
@@ -187,18 +187,18 @@ public sealed class DiagnosticService : IDiagnosticService
             Limitations: limitations);
     }
 
-    /// <summary>Entfernt unkritische Kernel-Power-Meldungen, die zu einer kritischen Kernel-Power-Meldung gehören.</summary>
+    /// <summary>Entfernt unkritische Meldungen zum unerwarteten Herunterfahren, die zu einer kritischen Kernel-Power-Meldung gehören.</summary>
     internal static List<DiagnosticEvent> Deduplicate(List<DiagnosticEvent> events)
     {
-        // Liegt eine unkritische Kernel-Power-Meldung höchstens 30 Minuten neben
-        // einer kritischen, beschreibt sie denselben Vorfall und wird gestrichen.
-        List<DiagnosticEvent> kernelPower = events.Where(e => e.Kind == DiagnosticEventKind.KernelPower && e.Severity == DiagnosticSeverity.Critical).ToList();
+        // Liegt eine unkritische Meldung (z. B. Ereignis 6008) höchstens 30 Minuten neben
+        // einer kritischen Kernel-Power-Meldung, beschreibt sie denselben Vorfall und wird gestrichen.
+        List<DiagnosticEvent> kernelPower = events.Where(e => e.Kind == DiagnosticEventKind.UnexpectedShutdown && e.Severity == DiagnosticSeverity.Critical).ToList();
         // Keeps every other event and every critical Kernel-Power event. A non-critical
-        // Kernel-Power event is dropped if any critical one lies within 30 minutes before or after
+        // unexpected-shutdown event is dropped if any critical one lies within 30 minutes before or after
         // it. Example: with a critical event at 10:00, a warning at 10:20 is removed and one at
         // 10:45 is kept.
         return events
-            .Where(e => e.Kind != DiagnosticEventKind.KernelPower || e.Severity == DiagnosticSeverity.Critical
+            .Where(e => e.Kind != DiagnosticEventKind.UnexpectedShutdown || e.Severity == DiagnosticSeverity.Critical
                         || !kernelPower.Any(k => (k.Time - e.Time).Duration() <= TimeSpan.FromMinutes(30)))
             .ToList();
     }
@@ -242,7 +242,7 @@ public sealed class DiagnosticService : IDiagnosticService
             {
                 findings.Add(new DiagnosticFinding(
                     Title: "Mögliche Ursache für " + entry.BugCheck.CodeText,
-                    Detail: entry.Assumption,
+                    Detail: entry.Assumption!,
                     Evidence: EvidenceLevel.Assumption,
                     Source: "Bugcheck-Code laut " + string.Join("; ", entry.Sources) + " · typischer Bereich laut Microsoft-Dokumentation",
                     Severity: DiagnosticSeverity.Warning,
@@ -252,7 +252,7 @@ public sealed class DiagnosticService : IDiagnosticService
 
         // 2) unerwartete Neustarts, nicht von einem Bluescreen abgedeckt -------
         List<DiagnosticEvent> surprise = events.Where(e =>
-            e.Kind == DiagnosticEventKind.KernelPower
+            e.Kind == DiagnosticEventKind.UnexpectedShutdown
             && !blueScreens.Any(b => (b.Time - e.Time).Duration() <= TimeSpan.FromMinutes(15))).ToList();
         if (surprise.Count > 0)
         {
@@ -262,7 +262,7 @@ public sealed class DiagnosticService : IDiagnosticService
                 Evidence: EvidenceLevel.Fact,
                 Source: surprise[0].Source,
                 Severity: DiagnosticSeverity.Error,
-                Category: DiagnosticCategory.System,
+                Category: DiagnosticCategory.Stability,
                 Recommendation: "Treten die Neustarts unter Last auf (Spiele, Videos), können Temperatur oder Netzteil eine Rolle spielen."));
         }
 
@@ -281,32 +281,32 @@ public sealed class DiagnosticService : IDiagnosticService
         }
 
         // 4) Ereignisgruppen ---------------------------------------------------
-        AddGroup(findings, events, DiagnosticEventKind.DisplayDriverFailure, DiagnosticCategory.Display,
+        AddGroup(findings, events, DiagnosticEventKind.DisplayTimeout, DiagnosticCategory.Display,
             DiagnosticSeverity.Warning, period,
             "Grafiktreiber reagierte nicht mehr",
             "Der Grafiktreiber musste von Windows wiederhergestellt werden.",
             "Installiere einen aktuellen Grafiktreiber vom Hersteller (Treiber-Scan). Tritt es erst seit einem Update auf, kannst du die vorherige Version einspielen.");
-        AddGroup(findings, events, DiagnosticEventKind.Storage, DiagnosticCategory.Storage,
+        AddGroup(findings, events, DiagnosticEventKind.DiskError, DiagnosticCategory.Storage,
             DiagnosticSeverity.Error, period,
             "Datenträger- oder Dateisystemfehler",
             "Windows hat Fehler beim Zugriff auf einen Datenträger protokolliert.",
             "Sichere wichtige Daten. Prüfe Kabel und Anschluss und den Zustand des Laufwerks mit dem Werkzeug des Herstellers.");
-        AddGroup(findings, events, DiagnosticEventKind.Whea, DiagnosticCategory.Hardware,
+        AddGroup(findings, events, DiagnosticEventKind.HardwareError, DiagnosticCategory.Hardware,
             DiagnosticSeverity.Error, period,
             "Hardwarefehler (WHEA)",
             "Die Hardware hat Fehler gemeldet.",
             "Prüfe Temperatur und Übertaktung und frage bei häufigen Meldungen den Hersteller des PCs.");
-        AddGroup(findings, events, DiagnosticEventKind.DriverLoad, DiagnosticCategory.Driver,
+        AddGroup(findings, events, DiagnosticEventKind.DriverError, DiagnosticCategory.Driver,
             DiagnosticSeverity.Warning, period,
             "Treiber nicht geladen",
             "Windows konnte Treiber nicht laden. Einzelne Meldungen beim Start sind oft harmlos.",
             "Häufen sich Meldungen zum selben Treiber und funktioniert ein Gerät nicht richtig, installiere den Treiber neu (Treiber-Scan).");
-        AddGroup(findings, events, DiagnosticEventKind.DeviceIssue, DiagnosticCategory.Device,
+        AddGroup(findings, events, DiagnosticEventKind.DeviceProblem, DiagnosticCategory.Device,
             DiagnosticSeverity.Warning, period,
             "Geräte mit Startproblemen",
             "Windows meldet Geräte, die nicht gestartet werden konnten.",
             null);
-        AddGroup(findings, events, DiagnosticEventKind.WUdf, DiagnosticCategory.Driver,
+        AddGroup(findings, events, DiagnosticEventKind.DriverFrameworkError, DiagnosticCategory.Driver,
             DiagnosticSeverity.Warning, period,
             "Probleme bei Benutzermodustreibern",
             "Das Treiber-Framework für Benutzermodustreiber hat Fehler gemeldet.",
@@ -315,7 +315,7 @@ public sealed class DiagnosticService : IDiagnosticService
         // 5) zeitlicher Zusammenhang mit Änderungen ---------------------------
         List<(DateTimeOffset Time, string Label)> crashPoints = blueScreens.Select(b => (b.Time, "Bluescreen " + b.BugCheck.CodeText))
             .Concat(surprise.Select(s => (s.Time, "unerwarteter Neustart")))
-            .Concat(events.Where(e => e.Kind == DiagnosticEventKind.DisplayDriverFailure).Select(e => (e.Time, "Ausfall des Grafiktreibers")))
+            .Concat(events.Where(e => e.Kind == DiagnosticEventKind.DisplayTimeout).Select(e => (e.Time, "Ausfall des Grafiktreibers")))
             .ToList();
 
         Dictionary<TimelineEntry, List<(DateTimeOffset Time, string Label)>> byChange = [];
@@ -349,10 +349,10 @@ public sealed class DiagnosticService : IDiagnosticService
                 Title: "Zeitlicher Zusammenhang: " + BlueScreenAnalyzer.DriverLabel(entry),
                 Detail: $"{entry.Title} am {entry.Time.ToLocalTime().ToString("g", CultureInfo.CurrentCulture)}. "
                         + $"Danach (innerhalb von {Hours(hours)}): {labels}. {CorrelationDisclaimer}",
-                Evidence: EvidenceLevel.Correlation,
+                Evidence: EvidenceLevel.Indication,
                 Source: entry.Source + " · zeitlicher Abgleich",
                 Severity: DiagnosticSeverity.Warning,
-                Category: DiagnosticCategory.Change,
+                Category: DiagnosticCategory.Correlation,
                 Recommendation: "Wenn die Probleme seit dieser Änderung auftreten, kannst du auf der Seite „Wiederherstellung“ die vorherige Version einspielen.",
                 DeviceInstanceId: entry.DeviceInstanceId));
         }
@@ -367,7 +367,7 @@ public sealed class DiagnosticService : IDiagnosticService
                 Evidence: EvidenceLevel.Fact,
                 Source: "Ereignisprotokolle und Geräte-Manager",
                 Severity: DiagnosticSeverity.Info,
-                Category: DiagnosticCategory.System));
+                Category: DiagnosticCategory.Stability));
         }
 
         // Sorts by numeric enum order, severity highest first and then evidence level ascending.

@@ -31,12 +31,12 @@ public static class DiagnosticTimelineBuilder
             // counts as an own installation.
             var kind = r.SourceName == RevertSource ? TimelineKind.Revert
                      : r.SourceName == RestoreSource ? TimelineKind.Restore
-                     : TimelineKind.OwnInstallation;
+                     : TimelineKind.Installation;
             var verb = kind == TimelineKind.Revert ? "Rückgängig gemacht"
                      : kind == TimelineKind.Restore ? "Sicherung eingespielt" : "Installiert";
             // Any outcome not named here, including new enum values, shows as failed.
             var outcome = r.Outcome switch { OperationOutcome.Succeeded => "",
-                OperationOutcome.PartiallyCompleted => " (teilweise)", OperationOutcome.Cancelled => " (abgebrochen)", _ => " (fehlgeschlagen)" };
+                OperationOutcome.PartiallySucceeded => " (teilweise)", OperationOutcome.Cancelled => " (abgebrochen)", _ => " (fehlgeschlagen)" };
             // The shown version is the installed one, otherwise the offered one, otherwise "?".
             var detail = $"Version {r.InstalledVersion ?? r.OfferedVersion ?? "?"}, vorher {r.OldVersion ?? "kein Treiber"}";
             entries.Add(new TimelineEntry(r.Date, kind, $"{verb}{outcome}: {r.DeviceName}", detail,
@@ -60,7 +60,7 @@ public static class DiagnosticTimelineBuilder
                     {
                         // Warnings and errors do not enter the merge list, so they never hide a
                         // later Info report.
-                        entries.Add(new TimelineEntry(e.Time, TimelineKind.Malfunction, e.Title, e.Detail, e.Source, e.DeviceInstanceId));
+                        entries.Add(new TimelineEntry(e.Time, TimelineKind.Error, e.Title, e.Detail, e.Source, e.DeviceInstanceId));
                         break;
                     }
                     // Only kept reports are remembered, so the five-minute window is measured from
@@ -75,22 +75,19 @@ public static class DiagnosticTimelineBuilder
                         e.Detail, e.Source, e.DeviceInstanceId));
                     break;
 
-                case DiagnosticEventKind.SystemCrash:
-                    entries.Add(new TimelineEntry(e.Time, TimelineKind.SystemCrash, "Bluescreen " + e.BugCheck?.CodeText,
+                case DiagnosticEventKind.BugCheck:
+                    entries.Add(new TimelineEntry(e.Time, TimelineKind.BlueScreen, "Bluescreen " + e.BugCheck?.CodeText,
                         e.Detail, e.Source, null));
                     break;
 
                 case DiagnosticEventKind.DeviceProblem:
-                    entries.Add(new TimelineEntry(e.Time, TimelineKind.DeviceProblem, e.Title, e.Detail, e.Source, null));
+                    entries.Add(new TimelineEntry(e.Time, TimelineKind.Error, e.Title, e.Detail, e.Source, null));
                     break;
 
-                case DiagnosticEventKind.ServiceCrash:
-                case DiagnosticEventKind.ServiceHang:
-                case DiagnosticEventKind.DriverIoTimeout:
-                case DiagnosticEventKind.GraphicsReset:
-                case DiagnosticEventKind.GraphicsFailure:
-                case DiagnosticEventKind.StorageFault:
-                    entries.Add(new TimelineEntry(e.Time, TimelineKind.Malfunction, e.Title, e.Detail, e.Source, e.DeviceInstanceId));
+                case DiagnosticEventKind.ServiceError:
+                case DiagnosticEventKind.DiskError:
+                case DiagnosticEventKind.DisplayTimeout:
+                    entries.Add(new TimelineEntry(e.Time, TimelineKind.Error, e.Title, e.Detail, e.Source, e.DeviceInstanceId));
                     break;
             }
 

@@ -34,7 +34,7 @@ public static partial class EventClassifier
             // null here and never reaches the provider switch.
             return record.Level is 1 or 2
                 ? new DiagnosticEvent(
-                    record.Time, DiagnosticEventKind.UserModeDriverFailure, DiagnosticSeverity.Notice,
+                    record.Time, DiagnosticEventKind.DriverFrameworkError, DiagnosticSeverity.Notice,
                     "Problem bei einem Benutzermodustreiber",
                     "Das Treiber-Framework für Benutzermodustreiber (UMDF) hat einen Fehler gemeldet. Betroffen sind z. B. Sensoren, Drucker oder tragbare Geräte.",
                     source, Get(record, "InstanceId", "DeviceInstanceId"), Get(record, "DriverName", "ServiceName"), null, null, message)
@@ -84,7 +84,7 @@ public static partial class EventClassifier
             case "Service Control Manager":
                 if (record.EventId == 7026)
                     return new DiagnosticEvent(
-                        record.Time, DiagnosticEventKind.DriverNotLoaded, DiagnosticSeverity.Notice,
+                        record.Time, DiagnosticEventKind.DriverError, DiagnosticSeverity.Notice,
                         "Treiber beim Start nicht geladen",
                         "Mindestens ein Treiber, der beim Systemstart geladen werden sollte, konnte nicht geladen werden.",
                         source, null, Get(record, "param1", "0"), null, null, message);
@@ -92,7 +92,7 @@ public static partial class EventClassifier
                 // is tried first, then the positional key.
                 if (record.EventId is 7000 or 7001 or 7009 or 7011)
                     return new DiagnosticEvent(
-                        record.Time, DiagnosticEventKind.ServiceFailure, DiagnosticSeverity.Info,
+                        record.Time, DiagnosticEventKind.ServiceError, DiagnosticSeverity.Info,
                         "Dienst startete nicht",
                         "Ein Dienst konnte nicht gestartet werden. Das ist meist kein Treiberproblem – manche Dienste werden nur zeitweise oder für bestimmte Geräte benötigt.",
                         source, null, record.EventId is 7009 or 7011 ? Get(record, "param2", "1") : Get(record, "param1", "0"), null, null, message);
@@ -102,14 +102,14 @@ public static partial class EventClassifier
 
             case "Microsoft-Windows-Kernel-PnP" when record.EventId == 219:
                 return new DiagnosticEvent(
-                    record.Time, DiagnosticEventKind.DriverNotLoaded, DiagnosticSeverity.Notice,
+                    record.Time, DiagnosticEventKind.DriverError, DiagnosticSeverity.Notice,
                     "Treiber für ein Gerät nicht geladen",
                     "Windows konnte einen Treiber für ein Gerät nicht laden. Oft wird das Gerät später trotzdem gestartet; tritt es häufig auf, lohnt ein Blick auf das Gerät.",
                     source, Get(record, "DriverName"), Get(record, "FailureName"), null, null, message);
 
             case "Display" when record.EventId == 4101:
                 return new DiagnosticEvent(
-                    record.Time, DiagnosticEventKind.DisplayDriverReset, DiagnosticSeverity.Notice,
+                    record.Time, DiagnosticEventKind.DisplayTimeout, DiagnosticSeverity.Notice,
                     "Grafiktreiber reagierte nicht mehr",
                     "Der Grafiktreiber reagierte nicht mehr und wurde von Windows wiederhergestellt (der Bildschirm wird dabei kurz schwarz).",
                     source, null, Get(record, "param1", "0"), null, null, message);
@@ -122,7 +122,7 @@ public static partial class EventClassifier
                 if (record.EventId is not (1 or 17 or 18 or 19 or 20 or 46 or 47))
                     return null;
                 return new DiagnosticEvent(
-                    record.Time, DiagnosticEventKind.HardwareFault, fatal ? DiagnosticSeverity.Critical : DiagnosticSeverity.Notice,
+                    record.Time, DiagnosticEventKind.HardwareError, fatal ? DiagnosticSeverity.Critical : DiagnosticSeverity.Notice,
                     fatal ? "Schwerer Hardwarefehler" : "Behobener Hardwarefehler",
                     fatal
                         ? "Die Hardware hat einen schweren Fehler gemeldet (Windows-Hardwarefehlerarchitektur, WHEA). Betroffen sein können Prozessor, Arbeitsspeicher, Mainboard oder PCIe-Geräte."
@@ -141,7 +141,7 @@ public static partial class EventClassifier
                 var failed = status is not null && !IsZeroStatus(status);
                 var driver = Get(record, "DriverName");
                 return new DiagnosticEvent(
-                    record.Time, DiagnosticEventKind.DriverInstall,
+                    record.Time, DiagnosticEventKind.DriverInstalled,
                     failed ? DiagnosticSeverity.Warning : DiagnosticSeverity.Info,
                     failed ? "Treiberinstallation fehlgeschlagen" : "Treiber installiert",
                     failed
@@ -162,7 +162,7 @@ public static partial class EventClassifier
         if (storageFault)
         {
             return new DiagnosticEvent(
-                record.Time, DiagnosticEventKind.StorageController,
+                record.Time, DiagnosticEventKind.DiskError,
                 record.Level <= 2 ? DiagnosticSeverity.Warning : DiagnosticSeverity.Notice,
                 "Datenträger- oder Dateisystemfehler",
                 "Windows hat einen Fehler beim Zugriff auf einen Datenträger oder im Dateisystem protokolliert. Sichere wichtige Daten, wenn sich solche Meldungen häufen.",
@@ -174,7 +174,7 @@ public static partial class EventClassifier
         if (GraphicsProviders.Contains(record.ProviderName) && record.Level is 1 or 2)
         {
             return new DiagnosticEvent(
-                record.Time, DiagnosticEventKind.DisplayDriverReset, DiagnosticSeverity.Notice,
+                record.Time, DiagnosticEventKind.DisplayTimeout, DiagnosticSeverity.Notice,
                 "Fehler des Grafiktreibers", "Der Grafiktreiber hat einen Fehler gemeldet.",
                 source, null, record.ProviderName, null, null, message);
         }
@@ -207,9 +207,9 @@ public static partial class EventClassifier
                       + (provider is null ? "" : $" von {provider}") + " zugeordnet"
                       + (inbox ? " (in Windows enthalten)" : "") + ".";
                 return new DiagnosticEvent(
-                    record.Time, DiagnosticEventKind.DriverInstall, DiagnosticSeverity.Info,
+                    record.Time, DiagnosticEventKind.DriverInstalled, DiagnosticSeverity.Info,
                     "Treiber zugeordnet", explanation, source, instanceId, driverName, driverVersion, null,
-                    message, PredominantlyWindows: inbox && !updated);
+                    message, Routine: inbox && !updated);
             }
 
             case 411: // Gerät mit Startproblem

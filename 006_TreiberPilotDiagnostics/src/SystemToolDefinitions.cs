@@ -14,18 +14,18 @@ using TreiberPilot.Core.Models;
 public static partial class SystemToolDefinitions
 {
 	/// <summary>
-	/// relies on the numeric order of the enum: every member from SfcScan through DismRestoreHealth
+	/// relies on the numeric order of the enum: every member from SfcRepair through DismRestoreHealth
 	/// counts as a repair, including any member later placed between them
 	/// </summary>
 	public static bool IsRepair(SystemTool tool) =>
-		(int)tool >= (int)SystemTool.SfcScan && (int)tool <= (int)SystemTool.DismRestoreHealth;
+		(int)tool >= (int)SystemTool.SfcRepair && (int)tool <= (int)SystemTool.DismRestoreHealth;
 
 	public static string DisplayName(SystemTool tool) => tool switch
 	{
 		SystemTool.SfcVerify => "Systemdateien prüfen (SFC, nur prüfen)",
-		SystemTool.DismHealth => "Komponentenspeicher schnell prüfen (DISM CheckHealth)",
+		SystemTool.DismCheckHealth => "Komponentenspeicher schnell prüfen (DISM CheckHealth)",
 		SystemTool.DismScanHealth => "Komponentenspeicher gründlich prüfen (DISM ScanHealth)",
-		SystemTool.SfcScan => "Systemdateien reparieren (SFC /scannow)",
+		SystemTool.SfcRepair => "Systemdateien reparieren (SFC /scannow)",
 		SystemTool.DismRestoreHealth => "Komponentenspeicher reparieren (DISM RestoreHealth)",
 		_ => tool.ToString()
 	};
@@ -47,8 +47,8 @@ public static partial class SystemToolDefinitions
 	public static (string FileName, string Arguments) Command(SystemTool tool) => tool switch
 	{
 		SystemTool.SfcVerify => ("sfc.exe", "/verifyonly"),
-		SystemTool.SfcScan => ("sfc.exe", "/scannow"),
-		SystemTool.DismHealth => ("dism.exe", "/Online /Cleanup-Image /CheckHealth /English"),
+		SystemTool.SfcRepair => ("sfc.exe", "/scannow"),
+		SystemTool.DismCheckHealth => ("dism.exe", "/Online /Cleanup-Image /CheckHealth /English"),
 		SystemTool.DismScanHealth => ("dism.exe", "/Online /Cleanup-Image /ScanHealth /English"),
 		SystemTool.DismRestoreHealth => ("dism.exe", "/Online /Cleanup-Image /RestoreHealth /English"),
 		_ => throw new ArgumentOutOfRangeException(nameof(tool))
@@ -59,8 +59,8 @@ public static partial class SystemToolDefinitions
 	/// </summary>
 	public static string ExpectedDuration(SystemTool tool) => tool switch
 	{
-		SystemTool.DismHealth => "unter einer Minute",
-		SystemTool.SfcVerify or SystemTool.SfcScan => "etwa 5 bis 20 Minuten",
+		SystemTool.DismCheckHealth => "unter einer Minute",
+		SystemTool.SfcVerify or SystemTool.SfcRepair => "etwa 5 bis 20 Minuten",
 		_ => "etwa 5 bis 30 Minuten"
 	};
 
@@ -68,7 +68,7 @@ public static partial class SystemToolDefinitions
 	/// the detailed log file of the tool: sfc writes to the cbs log, dism to its own log
 	/// </summary>
 	public static string LogHint(SystemTool tool) =>
-		tool is SystemTool.SfcVerify or SystemTool.SfcScan
+		tool is SystemTool.SfcVerify or SystemTool.SfcRepair
 			? @"Ausführliches Protokoll: C:\Windows\Logs\CBS\CBS.log"
 			: @"Ausführliches Protokoll: C:\Windows\Logs\DISM\dism.log";
 
@@ -204,11 +204,11 @@ public static partial class SystemToolDefinitions
 		// gefunden", so the clean check must stay ahead of the found check
 		bool Has(params string[] phrases) => phrases.Any(p => text.Contains(p, StringComparison.OrdinalIgnoreCase));
 
-		if (tool is SystemTool.SfcVerify or SystemTool.SfcScan)
+		if (tool is SystemTool.SfcVerify or SystemTool.SfcRepair)
 		{
 			if (Has("did not find any integrity violations", "keine Integritätsverletzungen gefunden"))
 			{
-				return (SystemToolVerdict.Clean, "Keine beschädigten Systemdateien gefunden.");
+				return (SystemToolVerdict.Healthy, "Keine beschädigten Systemdateien gefunden.");
 			}
 
 			if (Has("found corrupt files and successfully repaired",
@@ -220,13 +220,13 @@ public static partial class SystemToolDefinitions
 			if (Has("found corrupt files but was unable to fix",
 				"konnte einige dieser Dateien nicht reparieren", "konnte jedoch einige"))
 			{
-				return (SystemToolVerdict.CorruptionRemains,
+				return (SystemToolVerdict.NotRepairable,
 					"Beschädigte Systemdateien wurden gefunden, aber nicht alle konnten repariert werden. Führe zuerst DISM RestoreHealth und danach SFC erneut aus.");
 			}
 
 			if (Has("found integrity violations", "Integritätsverletzungen gefunden"))
 			{
-				return (SystemToolVerdict.CorruptionFound,
+				return (SystemToolVerdict.ProblemsFound,
 					"Es wurden beschädigte Systemdateien gefunden. Sie wurden nicht repariert (nur Prüfung). Die Reparatur ist unter „Reparieren“ möglich.");
 			}
 
@@ -234,13 +234,13 @@ public static partial class SystemToolDefinitions
 				"konnte den angeforderten Vorgang nicht ausführen",
 				"must be an administrator", "müssen ein Administrator"))
 			{
-				return (SystemToolVerdict.Indeterminate, "SFC konnte die Prüfung nicht ausführen.");
+				return (SystemToolVerdict.Failed, "SFC konnte die Prüfung nicht ausführen.");
 			}
 
 			// a null exit code is read as the tool never having run, and any exit code without a
 			// matching phrase gives Unknown
 			return exitCode is null
-				? (SystemToolVerdict.Indeterminate, "SFC wurde nicht ausgeführt.")
+				? (SystemToolVerdict.Failed, "SFC wurde nicht ausgeführt.")
 				: (SystemToolVerdict.Unknown,
 					string.Create(System.Globalization.CultureInfo.InvariantCulture,
 						$"Das Ergebnis von SFC ist nicht eindeutig (Exitcode {exitCode}). Sieh im Protokoll nach."));
@@ -249,7 +249,7 @@ public static partial class SystemToolDefinitions
 		// dism phrases are English only because Command passes /English
 		if (Has("No component store corruption detected"))
 		{
-			return (SystemToolVerdict.Clean, "Der Komponentenspeicher ist in Ordnung.");
+			return (SystemToolVerdict.Healthy, "Der Komponentenspeicher ist in Ordnung.");
 		}
 
 		if (Has("The restore operation completed successfully"))
@@ -259,18 +259,18 @@ public static partial class SystemToolDefinitions
 
 		if (Has("component store is repairable"))
 		{
-			return (SystemToolVerdict.CorruptionFound, "Der Komponentenspeicher ist beschädigt, lässt sich aber reparieren (DISM RestoreHealth).");
+			return (SystemToolVerdict.ProblemsFound, "Der Komponentenspeicher ist beschädigt, lässt sich aber reparieren (DISM RestoreHealth).");
 		}
 
 		if (Has("component store cannot be repaired"))
 		{
-			return (SystemToolVerdict.CorruptionRemains,
+			return (SystemToolVerdict.NotRepairable,
 				"Der Komponentenspeicher ist beschädigt und kann von DISM nicht repariert werden. Eine Reparaturinstallation von Windows kann nötig sein.");
 		}
 
 		if (Has("source files could not be found"))
 		{
-			return (SystemToolVerdict.Indeterminate,
+			return (SystemToolVerdict.Failed,
 				"DISM fand keine Quelldateien für die Reparatur (Windows Update nicht erreichbar?).");
 		}
 
@@ -279,10 +279,10 @@ public static partial class SystemToolDefinitions
 		return exitCode is 0
 			? (SystemToolVerdict.Unknown, "DISM wurde ohne Fehler beendet, die Ausgabe enthält aber kein eindeutiges Ergebnis.")
 			: exitCode is not null
-				? (SystemToolVerdict.Indeterminate,
+				? (SystemToolVerdict.Failed,
 					string.Create(System.Globalization.CultureInfo.InvariantCulture,
 						$"DISM meldet einen Fehler (Exitcode {exitCode}, 0x{exitCode:X8})."))
-				: (SystemToolVerdict.Indeterminate, "DISM wurde nicht ausgeführt.");
+				: (SystemToolVerdict.Failed, "DISM wurde nicht ausgeführt.");
 	}
 
 	/// <summary>

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.Versioning;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
@@ -60,9 +61,11 @@ public sealed class WindowsEventLogReader : IWindowsEventLogReader
 	/// maxPerLog is clamped to 1..10000, so 0 or a negative value still reads one entry per log;
 	/// the blocking reader runs on the thread pool
 	/// </summary>
+	[SupportedOSPlatform("windows")]
 	public Task<EventLogReadResult> ReadAsync(DateTimeOffset since, int maxPerLog, CancellationToken cancellationToken) =>
 		Task.Run(() => Read(since, Math.Clamp(maxPerLog, 1, 10000), cancellationToken), cancellationToken);
 
+	[SupportedOSPlatform("windows")]
 	private EventLogReadResult Read(DateTimeOffset since, int maxPerLog, CancellationToken cancellationToken)
 	{
 		var records = new List<RawEventRecord>();
@@ -126,6 +129,7 @@ public sealed class WindowsEventLogReader : IWindowsEventLogReader
 		return new EventLogReadResult(records, problems, capped);
 	}
 
+	[SupportedOSPlatform("windows")]
 	private RawEventRecord? ToRaw(EventRecord record, string log)
 	{
 		// entries without a creation time are skipped but still count toward the cap

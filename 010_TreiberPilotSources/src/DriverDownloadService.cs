@@ -130,7 +130,7 @@ public sealed class DriverDownloadService : IDriverDownloadService, IDisposable
         {
             return new DownloadResult(
                 OperationOutcome.Failed, PackagePath: null, BytesReceived: 0,
-                Sha256: null, SourceUri: candidate.DownloadUri, Error: reason);
+                Sha256: null, SourceUri: candidate.DownloadUri, ErrorMessage: reason);
         }
 
         // Downloads and deletion share this gate, so only one runs at a time and no folder is
@@ -206,7 +206,7 @@ public sealed class DriverDownloadService : IDriverDownloadService, IDisposable
                 return new DownloadResult(
                     OperationOutcome.Failed, PackagePath: null, received,
                     Sha256: verification.Sha256, SourceUri: finalUri,
-                    Error: "Blockiert: " + failure, Verification: verification);
+                    ErrorMessage: "Blockiert: " + failure, Verification: verification);
             }
 
             // Erst nach bestandener Prüfung bekommt das Paket seinen dauerhaften Ort
@@ -236,7 +236,7 @@ public sealed class DriverDownloadService : IDriverDownloadService, IDisposable
             progress?.Report(new DownloadProgress("Geprüft", received, received));
 
             return new DownloadResult(
-                OperationOutcome.Passed, releasedPackage, received,
+                OperationOutcome.Succeeded, releasedPackage, received,
                 Sha256: released.Sha256, SourceUri: finalUri, Verification: released);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -245,7 +245,7 @@ public sealed class DriverDownloadService : IDriverDownloadService, IDisposable
                 "Abgebrochen.", started).ConfigureAwait(false);
             return new DownloadResult(OperationOutcome.Cancelled, PackagePath: null, received,
                 Sha256: null, SourceUri: finalUri,
-                Error: "Abgebrochen. Ein erneuter Start setzt den Download fort.");
+                ErrorMessage: "Abgebrochen. Ein erneuter Start setzt den Download fort.");
         }
         catch (DownloadException ex)
         {
@@ -254,7 +254,7 @@ public sealed class DriverDownloadService : IDriverDownloadService, IDisposable
             await RecordAsync(candidate, device, finalUri, null, received, null, "Failed",
                 ex.Message, started).ConfigureAwait(false);
             return new DownloadResult(OperationOutcome.Failed, PackagePath: null, received,
-                Sha256: null, SourceUri: finalUri, Error: ex.Message);
+                Sha256: null, SourceUri: finalUri, ErrorMessage: ex.Message);
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException)
         {
@@ -265,7 +265,7 @@ public sealed class DriverDownloadService : IDriverDownloadService, IDisposable
             await RecordAsync(candidate, device, finalUri, null, received, null, "Failed",
                 message, started).ConfigureAwait(false);
             return new DownloadResult(OperationOutcome.Failed, PackagePath: null, received,
-                Sha256: null, SourceUri: finalUri, Error: message);
+                Sha256: null, SourceUri: finalUri, ErrorMessage: message);
         }
     }
 
@@ -453,9 +453,9 @@ public sealed class DriverDownloadService : IDriverDownloadService, IDisposable
             // the first hardware ID, or the device ID if there is none.
             await _repository.SaveAsync(new DownloadRecord(
                 candidate.Source, candidate.VendorVersion ?? candidate.Version,
-                AssetKey: device.HardwareIds.FirstOrDefault() ?? device.Id,
+                HardwareId: device.HardwareIds.FirstOrDefault() ?? device.Id,
                 uri, path, bytes, verification?.Sha256, status, verification, error,
-                StartedAtUtc: started, CompletedAtUtc: DateTimeOffset.UtcNow),
+                StartedAt: started, FinishedAt: DateTimeOffset.UtcNow),
                 CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)

@@ -12,6 +12,6 @@ public interface IWindowsUpdateDriverSearcher
     /// <summary>
     /// Describes any policy limiting the update source, kept separate from the search.
     /// </summary>
-    string GetPolicyRestriction();
+    string? GetPolicyRestriction();
     IReadOnlyList<WindowsUpdateDriverInfo> SearchDrivers();
 }

@@ -42,7 +42,7 @@ public sealed class WindowsUpdateDriverSource : IDriverSource
         if (!string.IsNullOrEmpty(blocked))
         {
             // No search ran, so the duration is reported as zero.
-            return DriverSourceResult.Empty(Name, DriverSourceState.Refused, blocked, default);
+            return DriverSourceResult.Empty(Name, DriverSourceState.Unavailable, blocked, default);
         }
 
         IReadOnlyList<WindowsUpdateDriverInfo> offers;
@@ -60,19 +60,19 @@ public sealed class WindowsUpdateDriverSource : IDriverSource
             _logger.LogWarning("Windows-Update-Suche hat das Zeitlimit von {Timeout} überschritten.", _timeout);
             return DriverSourceResult.Empty(
                 Name,
-                DriverSourceState.Network,
+                DriverSourceState.TimedOut,
                 "Windows Update hat nicht rechtzeitig geantwortet. Versuche es später erneut.",
                 sw.Elapsed);
         }
         catch (COMException exception)
         {
             _logger.LogWarning(exception, "Windows-Update-Suche fehlgeschlagen (0x{HResult:X8}).", exception.HResult);
-            return DriverSourceResult.Empty(Name, DriverSourceState.Error, Describe(exception.HResult), sw.Elapsed);
+            return DriverSourceResult.Empty(Name, DriverSourceState.Failed, Describe(exception.HResult), sw.Elapsed);
         }
         catch (Exception exception) when (exception is InvalidOperationException or UnauthorizedAccessException or InvalidCastException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
         {
             _logger.LogWarning(exception, "Windows-Update-Suche nicht möglich.");
-            return DriverSourceResult.Empty(Name, DriverSourceState.Error, "Windows Update konnte nicht abgefragt werden. Details stehen im Protokoll.", sw.Elapsed);
+            return DriverSourceResult.Empty(Name, DriverSourceState.Failed, "Windows Update konnte nicht abgefragt werden. Details stehen im Protokoll.", sw.Elapsed);
         }
 
         Dictionary<string, IReadOnlyList<DriverCandidate>> byDevice = Map(devices, offers);
@@ -93,7 +93,7 @@ public sealed class WindowsUpdateDriverSource : IDriverSource
             "Windows Update: {Offers} Treiberangebote, {Matched} zugeordnet ({Duration} ms).",
             offers.Count, matched, (long)sw.Elapsed.TotalMilliseconds);
 
-        return new DriverSourceResult(Name, DriverSourceState.Success, message, byDevice, sw.Elapsed);
+        return new DriverSourceResult(Name, DriverSourceState.Searched, message, byDevice, sw.Elapsed);
     }
 
     /// <summary>

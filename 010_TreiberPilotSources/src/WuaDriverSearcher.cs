@@ -103,13 +103,13 @@ public sealed class WuaDriverSearcher : IWindowsUpdateDriverSearcher
                     updates.Add(new WindowsUpdateDriverInfo(
                         Title: title.Trim(),
                         UpdateId: (string)update.Identity.UpdateID,
-                        DriverHardwareId: driverHardwareId.Trim(),
-                        DriverProvider: (string)update.DriverProvider,
-                        DriverManufacturer: (string)update.DriverManufacturer,
+                        HardwareId: driverHardwareId.Trim(),
+                        Provider: (string)update.DriverProvider,
+                        Manufacturer: (string)update.DriverManufacturer,
                         DriverModel: (string)update.DriverModel,
                         DriverClass: (string)update.DriverClass,
-                        DriverVerDate: driverDateOffset,
-                        SupportUrl: Uri.TryCreate(supportUrl, UriKind.Absolute, out var parsedSupportUrl)
+                        DriverDate: driverDateOffset,
+                        SupportUri: Uri.TryCreate(supportUrl, UriKind.Absolute, out var parsedSupportUrl)
                             ? parsedSupportUrl
                             : null));
                 }

@@ -243,7 +243,7 @@ public sealed partial class LicenseService : ILicenseService
                 // await.
                 var verification = LeaseVerifier.Verify(lease, _keys, DeviceIdentity.HashDeviceId(_deviceId.Value), now);
                 // Only Invalid discards the answer. An Expired result is still saved, and Evaluate
-                // then turns it into a Restricted state.
+                // then turns it into an Expired state.
                 if (verification.Result == LeaseCheck.Invalid)
                 {
                     // Unprüfbare Antwort: der bisherige gültige Lease bleibt.
@@ -423,7 +423,7 @@ public sealed partial class LicenseService : ILicenseService
             case LeaseCheck.Expired when payload?.LicenseExpires is { } ended && ended <= _time.GetUtcNow():
                 // Ablauf = Übergang, kein Widerruf: nur die Pro-Funktionen gesperrt,
                 // alles andere bleibt kostenlos nutzbar.
-                return new LicenseState(LicenseStatus.Restricted,
+                return new LicenseState(LicenseStatus.Expired,
                     isTrial ? "Testversion abgelaufen" : "Lizenz abgelaufen",
                     (isTrial ? "Die Testversion ist am " : "Die Lizenz ist am ") + Format(ended) +
                     " abgelaufen. Die Pro-Funktionen sind gesperrt; Scan, Backup, " +
@@ -435,7 +435,7 @@ public sealed partial class LicenseService : ILicenseService
             case LeaseCheck.Expired:
                 // Offline-Frist des Lease abgelaufen: Pro gesperrt, Schlüssel
                 // und Lease bleiben für die nächste Online-Bestätigung erhalten.
-                return new LicenseState(LicenseStatus.Restricted, "Lizenz muss online bestätigt werden",
+                return new LicenseState(LicenseStatus.Expired, "Lizenz muss online bestätigt werden",
                     "TreiberPilot konnte die Lizenz seit " +
                     (stored.LastOnlineCheck is { } lastCheck ? Format(lastCheck) : "längerer Zeit") +
                     " nicht online bestätigen. Verbinde den PC mit dem Internet und wähle " +

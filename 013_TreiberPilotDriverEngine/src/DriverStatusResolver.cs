@@ -229,9 +229,9 @@ public static class DriverStatusResolver
         }
 
         // The source text is compared ordinally and must match exactly. Outside the driver store,
-        // family means same vendor plus a Compatible hardware-ID match.
+        // family means same vendor plus a match on a hardware or compatible ID.
         if (candidate.Source != "Windows-Treiberspeicher")
-            return candidate.MatchLevel == IdMatchLevel.CompatibleId;
+            return candidate.MatchLevel >= IdMatchLevel.CompatibleId;
 
         // Store candidates belong to the family by the same published INF name or the same
         // original INF name.

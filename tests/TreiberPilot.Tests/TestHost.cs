@@ -3,6 +3,12 @@ using TreiberPilot.Core;
 using TreiberPilot.Core.Interfaces;
 using TreiberPilot.Core.Services;
 using TreiberPilot.Database;
+using TreiberPilot.Diagnostics;
+using TreiberPilot.DriverEngine;
+using TreiberPilot.Hardware;
+using TreiberPilot.Security;
+using TreiberPilot.Sources;
+using TreiberPilot.Stubs;
 
 namespace TreiberPilot.Tests;
 
@@ -11,7 +17,10 @@ namespace TreiberPilot.Tests;
 /// </summary>
 public sealed class TestHost : IDisposable
 {
-    public TestHost()
+    /// <param name="configure">Adds or replaces registrations after the parts, before the provider is built.</param>
+    /// <param name="withWindowsStandIns">Adds the parts above the database as AppHost does, with the Windows
+    /// facilities replaced by the stand-ins over <see cref="Machine"/> after <paramref name="configure"/>.</param>
+    public TestHost(Action<IServiceCollection>? configure = null, bool withWindowsStandIns = false)
     {
         Root = Path.Combine(Path.GetTempPath(), "treiberpilot-tests", Guid.NewGuid().ToString("N"));
         Paths = new AppPaths(Root);
@@ -19,12 +28,27 @@ public sealed class TestHost : IDisposable
         var services = new ServiceCollection().AddLogging();
         services.AddSingleton<IAppPaths>(Paths);
         services.AddTreiberPilotCore().AddTreiberPilotDatabase();
+        Machine = new MachineFolder(Path.Combine(Root, "machine"));
+        if (withWindowsStandIns)
+        {
+            services.AddTreiberPilotHardware().AddTreiberPilotDriverEngine().AddTreiberPilotSources()
+                .AddTreiberPilotSecurity().AddTreiberPilotDiagnostics();
+        }
+
+        configure?.Invoke(services);
+        if (withWindowsStandIns)
+        {
+            services.AddWindowsStandIns(Machine);
+        }
+
         Services = services.BuildServiceProvider();
     }
 
     public string Root { get; }
 
     public AppPaths Paths { get; }
+
+    public MachineFolder Machine { get; }
 
     public ServiceProvider Services { get; }
 

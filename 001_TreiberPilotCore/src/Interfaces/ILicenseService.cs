@@ -6,7 +6,7 @@ public interface ILicenseService
 {
     LicenseState Current { get; }
 
-    LicenseLease CurrentLease { get; }
+    LicenseLease? CurrentLease { get; }
 
     /// <summary>
     /// Carries the new LicenseState with each change.

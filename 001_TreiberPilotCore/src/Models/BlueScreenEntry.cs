@@ -7,9 +7,9 @@ namespace TreiberPilot.Core.Models;
 public sealed record BlueScreenEntry(
     DateTimeOffset Time,
     BugCheckData BugCheck,
-    string CodeName,
+    string? CodeName,
     string Explanation,
     IReadOnlyList<string> Sources,
     string? DumpFile,
-    IReadOnlyList<TimelineEntry>? RecentDriverChanges,
+    IReadOnlyList<TimelineEntry> RecentDriverChanges,
     string? Assumption);

@@ -8,7 +8,7 @@ namespace TreiberPilot.Core.Models;
 public sealed record DeviceErrorFinding(
     string DeviceInstanceId,
     string DeviceName,
-    string DeviceClass,
+    string? DeviceClass,
     TreiberPilot.Core.Enums.DeviceStatus Status,
     int? ErrorCode,
     string Explanation,

@@ -8,7 +8,7 @@ namespace TreiberPilot.Core.Models;
 /// </summary>
 public sealed record DiagnosticFinding(
     string Title,
-    string Description,
+    string Detail,
     EvidenceLevel Evidence,
     string Source,
     DiagnosticSeverity Severity,

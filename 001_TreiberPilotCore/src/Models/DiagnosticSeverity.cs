@@ -7,7 +7,12 @@ public enum DiagnosticSeverity
     /// value.
     /// </summary>
     Info = 0,
-    Warning = 1,
-    Error = 2,
-    Critical = 3,
+
+    /// <summary>
+    /// Worth a look but not a fault yet, e.g. a display driver reset or a corrected hardware error.
+    /// </summary>
+    Notice = 1,
+    Warning = 2,
+    Error = 3,
+    Critical = 4,
 }

@@ -29,7 +29,7 @@ public sealed record DriverCandidate
     public string Source { get; init; } = "";
     public string Manufacturer { get; init; } = "";
     public string Version { get; init; } = "";
-    public string VendorVersion { get; init; } = "";
+    public string? VendorVersion { get; init; }
     public string? Title { get; init; }
     public DateTimeOffset? DriverDate { get; init; }
     public string HardwareId { get; init; } = "";

@@ -6,17 +6,17 @@ public sealed record GpuInfo(
     string Vendor,
     string VendorId,
     ulong? MemoryBytes,
-    string DriverVersion,
-    string DriverDate,
+    string? DriverVersion,
+    string? DriverDate,
     string DriverProvider,
-    string WddmVersion,
+    string? WddmVersion,
     string MatchingDeviceId);
 
 /// <summary>Direct3D rendering support of the running machine.</summary>
 public sealed record Direct3DInfo(
-    string FeatureLevel,
+    string? FeatureLevel,
     bool? Direct3D12,
-    string ShaderModel,
+    string? ShaderModel,
     string Message);
 
 /// <summary>

@@ -39,14 +39,14 @@ public sealed record OfflineTransferEntry(string Folder, OfflineTransferManifest
 public sealed record OfflineImportedPackage(OfflineTransferItem Item, string PackagePath, string Message);
 
 /// <summary>
-/// PackagePath, Sha256 and ErrorMessage may be null, and Verification defaults to null when a
-/// caller passes no verification details.
+/// PackagePath, Sha256, SourceUri and ErrorMessage may be null; ErrorMessage and Verification
+/// default to null when a caller passes none.
 /// </summary>
 public sealed record DownloadResult(
     OperationOutcome Outcome,
     string? PackagePath,
     long BytesReceived,
     string? Sha256,
-    Uri SourceUri,
-    string? ErrorMessage,
+    Uri? SourceUri,
+    string? ErrorMessage = null,
     PackageVerification? Verification = null);

@@ -11,9 +11,9 @@ public sealed record PackageCheck(string Name, PackageCheckState State, string D
 /// </summary>
 public sealed record PackageVerification(
     IReadOnlyList<PackageCheck> Checks,
-    string Sha256,
-    string DriverDirectory,
-    string InfPath)
+    string? Sha256 = null,
+    string? DriverDirectory = null,
+    string? InfPath = null)
 {
     /// <summary>True when at least one check passed and none of them failed.</summary>
     public bool IsTrusted => Checks.Any(c => c.State == PackageCheckState.Passed)

@@ -8,4 +8,4 @@ public sealed record RawEventRecord(
     int EventId,
     int Level,
     IReadOnlyDictionary<string, string> Properties,
-    string Message);
+    string? Message);

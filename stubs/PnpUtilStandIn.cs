@@ -1,0 +1,104 @@
+// Stand-in for pnputil.exe: acts on the machine folder's driver store (driver-store.json) and
+// devices (devices.json) and prints what pnputil prints. It runs as "pnputil.exe" on PATH (see
+// StandInPrograms).
+using System.Globalization;
+using TreiberPilot.Hardware;
+
+namespace TreiberPilot.Stubs;
+
+public static class PnpUtilStandIn
+{
+    public static int Run(MachineFolder machine, IReadOnlyList<string> args, TextWriter output)
+    {
+        var store = machine.Read<List<StoreDriver>>(MachineFolder.DriverStoreFile) ?? [];
+        var devices = machine.Read<List<RawDeviceRecord>>(MachineFolder.DevicesFile) ?? [];
+        output.WriteLine("Microsoft PnP Utility");
+        output.WriteLine();
+        switch (args.FirstOrDefault()?.ToLowerInvariant())
+        {
+            case "/enum-drivers":
+                foreach (var driver in store)
+                {
+                    WriteDriver(output, driver, "", null, null);
+                    output.WriteLine();
+                }
+
+                return 0;
+
+            case "/enum-devices":
+                foreach (var device in devices.Where(d => d.InstanceId is not null))
+                {
+                    WriteDevice(output, device, store, args.Contains("/drivers", StringComparer.OrdinalIgnoreCase));
+                }
+
+                return 0;
+
+            default:
+                output.WriteLine("Invalid command line.");
+                return 87;
+        }
+    }
+
+    private static void WriteDevice(TextWriter output, RawDeviceRecord device, IReadOnlyList<StoreDriver> store, bool drivers)
+    {
+        Line(output, "", "Instance ID", device.InstanceId);
+        Line(output, "", "Device Description", device.FriendlyName ?? device.Description);
+        Line(output, "", "Class Name", device.ClassName);
+        Line(output, "", "Class GUID", device.ClassGuid?.ToString("B"));
+        Line(output, "", "Manufacturer Name", device.Manufacturer);
+        Line(output, "", "Status", !device.IsPresent ? "Disconnected" : device.ProblemCode == 22 ? "Disabled" : device.ProblemCode > 0 ? "Problem" : "Started");
+        Line(output, "", "Driver Name", device.InfName);
+        if (drivers)
+        {
+            var ids = (device.HardwareIds ?? []).Concat(device.CompatibleIds ?? []).ToList();
+            var matches = store
+                .Select(d => (Driver: d, Index: ids.FindIndex(id => d.HardwareIds.Contains(id, StringComparer.OrdinalIgnoreCase))))
+                .Where(m => m.Index >= 0)
+                .ToList();
+            if (matches.Count > 0)
+            {
+                output.WriteLine("Matching Drivers:");
+                foreach (var (driver, index) in matches)
+                {
+                    // Windows ranks hardware-id matches before compatible-id matches, and signed before unsigned.
+                    var hardwareCount = device.HardwareIds?.Count ?? 0;
+                    var rank = 0x00FF0000 + (index < hardwareCount ? index : 0x2000 + index - hardwareCount) + (driver.SignerName is null ? 0x8000 : 0);
+                    var installed = string.Equals(driver.PublishedName, device.InfName, StringComparison.OrdinalIgnoreCase);
+                    WriteDriver(output, driver, "    ", ids[index], (rank, installed ? "Best Ranked / Installed" : "Outranked"));
+                }
+            }
+        }
+
+        output.WriteLine();
+    }
+
+    private static void WriteDriver(TextWriter output, StoreDriver driver, string indent, string? matchingId, (int Rank, string Status)? match)
+    {
+        Line(output, indent, match is null ? "Published Name" : "Driver Name", driver.PublishedName);
+        Line(output, indent, "Original Name", driver.OriginalName);
+        Line(output, indent, "Provider Name", driver.Provider);
+        Line(output, indent, "Class Name", driver.ClassName);
+        Line(output, indent, "Class GUID", driver.ClassGuid?.ToString("B"));
+        if (driver.IsExtension)
+        {
+            Line(output, indent, "Extension ID", "{" + Guid.Empty + "}");
+        }
+
+        Line(output, indent, "Driver Version", $"{driver.Date?.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture) ?? "01/01/2000"} {driver.Version}");
+        Line(output, indent, "Signer Name", driver.SignerName ?? "");
+        if (match is { } m)
+        {
+            Line(output, indent, "Matching Device ID", matchingId);
+            Line(output, indent, "Driver Rank", m.Rank.ToString("X8", CultureInfo.InvariantCulture));
+            Line(output, indent, "Driver Status", m.Status);
+        }
+    }
+
+    private static void Line(TextWriter output, string indent, string name, string? value)
+    {
+        if (value is not null)
+        {
+            output.WriteLine($"{indent}{name + ":",-24}{value}");
+        }
+    }
+}

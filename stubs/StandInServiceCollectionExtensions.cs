@@ -1,0 +1,35 @@
+// Swaps the Windows facilities in a service collection for the stand-ins of stubs/, all reading
+// one machine folder. Everything else stays as the program registers it.
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Logging;
+using TreiberPilot.Core.Interfaces;
+using TreiberPilot.Hardware;
+using TreiberPilot.Licensing;
+using TreiberPilot.Sources;
+
+namespace TreiberPilot.Stubs;
+
+public static class StandInServiceCollectionExtensions
+{
+    public static IServiceCollection AddWindowsStandIns(this IServiceCollection services, MachineFolder machine)
+    {
+        StandInPrograms.Install(machine);
+        services.AddSingleton(machine);
+        services.Replace(ServiceDescriptor.Singleton<IDeviceDataSource, FolderDeviceDataSource>());
+        services.Replace(ServiceDescriptor.Singleton<ISystemInformationService, FolderSystemInformationService>());
+        services.Replace(ServiceDescriptor.Singleton<IGamingInfoService, FolderGamingInfoService>());
+        services.Replace(ServiceDescriptor.Singleton<IDriverSignatureVerifier, FolderSignatureVerifier>());
+        services.Replace(ServiceDescriptor.Singleton<IWindowsUpdateDriverSearcher, FolderWindowsUpdateSearcher>());
+        services.AddSingleton<LicenseServerStandIn>();
+        services.AddOptions<LicenseServerOptions>().Configure<LicenseServerStandIn>((o, server) => o.Address = server.Address);
+        services.AddSingleton<NvidiaServerStandIn>();
+        services.AddOptions<NvidiaLookupOptions>().Configure<NvidiaServerStandIn>((o, server) => o.Address = server.LookupAddress);
+        services.Replace(ServiceDescriptor.Singleton<IDriverDownloadService>(sp => new DriverDownloadService(
+            new NvidiaDownloadHandler(sp.GetRequiredService<NvidiaServerStandIn>()), sp.GetRequiredService<IAppPaths>(),
+            sp.GetRequiredService<IDriverSecurityService>(), sp.GetRequiredService<ILogger<DriverDownloadService>>(),
+            sp.GetService<IDownloadRepository>())));
+        services.Replace(ServiceDescriptor.Singleton<IWindowsEventLogReader, FolderEventLogReader>());
+        return services;
+    }
+}
