@@ -1,6 +1,8 @@
 // Stand-in for pnputil.exe: acts on the machine folder's driver store (driver-store.json) and
 // devices (devices.json) and prints what pnputil prints. It runs as "pnputil.exe" on PATH (see
-// StandInPrograms).
+// StandInPrograms). Commands: /enum-drivers, /enum-devices [/drivers], and
+// /export-driver <oemN.inf> <folder>, which copies the package's files from the machine folder's
+// driver-store/<oemN.inf>/ (see StoreDriver) into the folder.
 using System.Globalization;
 using TreiberPilot.Hardware;
 
@@ -33,10 +35,35 @@ public static class PnpUtilStandIn
 
                 return 0;
 
+            case "/export-driver" when args.Count == 3:
+                return ExportDriver(machine, store, args[1], args[2], output);
+
             default:
                 output.WriteLine("Invalid command line.");
                 return 87;
         }
+    }
+
+    private static int ExportDriver(MachineFolder machine, IReadOnlyList<StoreDriver> store, string publishedName, string target, TextWriter output)
+    {
+        var driver = store.FirstOrDefault(d => string.Equals(d.PublishedName, publishedName, StringComparison.OrdinalIgnoreCase));
+        output.WriteLine($"Exporting driver package:   {publishedName}{(driver is null ? "" : $" ({driver.OriginalName})")}");
+        var files = driver?.FilesPath(machine);
+        if (files is null || !Directory.Exists(files))
+        {
+            output.WriteLine("Failed to export driver package: The system cannot find the file specified.");
+            return 2;
+        }
+
+        foreach (var file in Directory.EnumerateFiles(files, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(target, Path.GetRelativePath(files, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy, overwrite: true);
+        }
+
+        output.WriteLine("Driver package exported successfully.");
+        return 0;
     }
 
     private static void WriteDevice(TextWriter output, RawDeviceRecord device, IReadOnlyList<StoreDriver> store, bool drivers)

@@ -304,9 +304,9 @@ public sealed partial class OfflineTransferService : IOfflineTransferService
                     HardwareId = candidate.HardwareId,
                     DownloadUri = candidate.DownloadUri
                 });
-                // On a later failure, results still lists earlier items as Completed even though
+                // On a later failure, results still lists earlier items as Succeeded even though
                 // the folder is deleted.
-                results.Add(new BackupItemResult(package.Device.DeviceName, null, candidate.Version, BackupItemState.Completed, "Kopiert.", Path.GetDirectoryName(target)!, new FileInfo(target).Length));
+                results.Add(new BackupItemResult(package.Device.DeviceName, null, candidate.Version, BackupItemState.Succeeded, "Kopiert.", Path.GetDirectoryName(target)!, new FileInfo(target).Length));
             }
 
             var manifest = new OfflineTransferManifest
@@ -324,7 +324,7 @@ public sealed partial class OfflineTransferService : IOfflineTransferService
                 cancellationToken).ConfigureAwait(false);
 
             progress?.Report(new BackupProgress("Fertig", packages.Count, packages.Count));
-            return new BackupRunResult(OperationOutcome.Success, folder, results,
+            return new BackupRunResult(OperationOutcome.Succeeded, folder, results,
                 $"{items.Count} {(items.Count == 1 ? "Paket" : "Pakete")} für „{report.PcLabel}“ übertragen. Auf dem Ziel-PC: Offline-Modus → „Übertragung einspielen“.");
         }
         catch (OperationCanceledException)
@@ -504,8 +504,8 @@ public sealed partial class OfflineTransferService : IOfflineTransferService
         && DownloadOriginPolicy.IsDownloadSource(item.Source ?? "")
         && DownloadOriginPolicy.IsAllowed(item.Source, item.DownloadUri);
 
-    /// <summary>Nur Pfade innerhalb des Übertragungsordners – kein Laufwerk, kein "..".</summary>
-    private static bool IsSafeRelative(string? path) =>
+    /// <summary>Nur Pfade innerhalb des Übertragungs- oder Sicherungsordners – kein Laufwerk, kein "..".</summary>
+    internal static bool IsSafeRelative(string? path) =>
         !string.IsNullOrWhiteSpace(path)
         && path.Length <= 200
         && !Path.IsPathRooted(path)
@@ -528,7 +528,7 @@ public sealed partial class OfflineTransferService : IOfflineTransferService
     /// <summary>
     /// CreateNew means the target must not exist yet.
     /// </summary>
-    private static async Task CopyAsync(string source, string target, CancellationToken cancellationToken)
+    internal static async Task CopyAsync(string source, string target, CancellationToken cancellationToken)
     {
         await using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
         await using var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true);
@@ -538,7 +538,7 @@ public sealed partial class OfflineTransferService : IOfflineTransferService
     /// <summary>
     /// Returns 64 upper-case hex characters.
     /// </summary>
-    private static async Task<string> HashAsync(string path, CancellationToken cancellationToken)
+    internal static async Task<string> HashAsync(string path, CancellationToken cancellationToken)
     {
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
         var bytes = await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false);
@@ -574,7 +574,7 @@ public sealed partial class OfflineTransferService : IOfflineTransferService
     private static partial Regex IdPattern();
 
     [GeneratedRegex(@"^[0-9A-Fa-f]{64}$")]
-    private static partial Regex Sha256Pattern();
+    internal static partial Regex Sha256Pattern();
 
     [GeneratedRegex(@"^\d{1,5}(\.\d{1,5}){1,3}$")]
     private static partial Regex VersionPattern();

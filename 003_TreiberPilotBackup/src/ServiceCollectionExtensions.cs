@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using TreiberPilot.Core.Interfaces;
 
 namespace TreiberPilot.Backup;
@@ -7,6 +8,8 @@ public static class ServiceCollectionExtensions
 {
     public static IServiceCollection AddTreiberPilotBackup(this IServiceCollection services)
     {
+        // TryAdd keeps a TimeProvider registered earlier, such as a test clock.
+        services.TryAddSingleton(TimeProvider.System);
         // Every consumer shares one instance; calling this twice adds a second registration, and
         // the later one wins.
         services.AddSingleton<IDriverBackupService, DriverBackupService>();

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using TreiberPilot.Backup;
 using TreiberPilot.Core;
 using TreiberPilot.Core.Interfaces;
 using TreiberPilot.Core.Services;
@@ -32,7 +33,7 @@ public sealed class TestHost : IDisposable
         if (withWindowsStandIns)
         {
             services.AddTreiberPilotHardware().AddTreiberPilotDriverEngine().AddTreiberPilotSources()
-                .AddTreiberPilotSecurity().AddTreiberPilotDiagnostics();
+                .AddTreiberPilotSecurity().AddTreiberPilotDiagnostics().AddTreiberPilotBackup().AddTreiberPilotOffline();
         }
 
         configure?.Invoke(services);

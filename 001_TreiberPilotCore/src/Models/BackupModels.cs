@@ -70,17 +70,17 @@ public sealed record DriverBackupManifest
 /// <summary>Result of backing up one device (§9.2).</summary>
 public sealed record BackupItemResult(
     string DeviceName,
-    string PublishedInfName,
+    string? PublishedInfName,
     string Version,
     BackupItemState State,
     string Message,
-    string Folder,
+    string? Folder,
     long Bytes = 0);
 
 /// <summary>Summary of a backup run across all selected devices.</summary>
 public sealed record BackupRunResult(
     OperationOutcome Outcome,
-    string SetDirectory,
+    string? SetDirectory,
     IReadOnlyList<BackupItemResult> Items,
     string Message)
 {

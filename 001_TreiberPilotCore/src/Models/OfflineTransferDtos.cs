@@ -12,8 +12,8 @@ public sealed record OfflineTransferItem
     public string Source { get; init; } = "";
     public string Manufacturer { get; init; } = "";
     public string Version { get; init; } = "";
-    public string VendorVersion { get; init; } = "";
-    public string Title { get; init; } = "";
+    public string? VendorVersion { get; init; }
+    public string? Title { get; init; }
     public string HardwareId { get; init; } = "";
     public Uri? DownloadUri { get; init; }
 
@@ -36,7 +36,7 @@ public sealed record OfflineTransferItem
 
 public sealed record OfflineTransferEntry(string Folder, OfflineTransferManifest Manifest);
 
-public sealed record OfflineImportedPackage(OfflineTransferItem Item, string PackagePath, string Message);
+public sealed record OfflineImportedPackage(OfflineTransferItem Item, string? PackagePath, string Message);
 
 /// <summary>
 /// PackagePath, Sha256, SourceUri and ErrorMessage may be null; ErrorMessage and Verification
