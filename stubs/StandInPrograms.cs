@@ -1,10 +1,10 @@
-// Puts the stand-in programs for Windows tools (pnputil.exe) on PATH: small scripts in the machine
+// Puts the stand-in programs for Windows tools (pnputil.exe, sfc.exe, dism.exe) on PATH: small scripts in the machine
 // folder's bin/ that run this assembly with the tool's name and the machine folder.
 namespace TreiberPilot.Stubs;
 
 public static class StandInPrograms
 {
-    public static readonly IReadOnlyList<string> Names = ["pnputil"];
+    public static readonly IReadOnlyList<string> Names = ["pnputil", "sfc", "dism"];
 
     public static void Install(MachineFolder machine)
     {

@@ -5,7 +5,10 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using TreiberPilot.Core.Interfaces;
 using TreiberPilot.Hardware;
+using TreiberPilot.Ipc;
 using TreiberPilot.Licensing;
+using TreiberPilot.Service.Installation;
+using TreiberPilot.Service.Ipc;
 using TreiberPilot.Sources;
 
 namespace TreiberPilot.Stubs;
@@ -30,6 +33,9 @@ public static class StandInServiceCollectionExtensions
             sp.GetRequiredService<IDriverSecurityService>(), sp.GetRequiredService<ILogger<DriverDownloadService>>(),
             sp.GetService<IDownloadRepository>())));
         services.Replace(ServiceDescriptor.Singleton<IWindowsEventLogReader, FolderEventLogReader>());
+        services.Replace(ServiceDescriptor.Singleton<IServiceControl, StandInServiceControl>());
+        services.Replace(ServiceDescriptor.Singleton<IPipeClientVerifier, StandInPipeClientVerifier>());
+        services.Replace(ServiceDescriptor.Singleton<IRestorePointService, StandInRestorePointService>());
         return services;
     }
 }

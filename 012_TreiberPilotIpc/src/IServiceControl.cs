@@ -23,3 +23,6 @@ public interface IServiceControl
     /// </summary>
     ServiceInstance? RunningInstance();
 }
+
+/// <summary>The running service process, by which the app recognises the pipe server as the service.</summary>
+public sealed record ServiceInstance(int ProcessId);

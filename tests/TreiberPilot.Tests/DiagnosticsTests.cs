@@ -166,10 +166,9 @@ public sealed class DiagnosticsTests
         Assert.Equal("Starte den PC neu, damit das Gerät funktioniert.", findings[2].Recommendation);
     }
 
-    [Fact]
-    public void MinidumpReaderReadsTheHeaderAndRejectsATruncatedDump()
+    /// <summary>A made-up 64-bit minidump header with a bug check 0x133 (1, 0x1E00) at the given time.</summary>
+    internal static byte[] MadeUpDump(DateTimeOffset crash)
     {
-        var crash = new DateTimeOffset(2024, 5, 1, 10, 0, 0, TimeSpan.Zero);
         var header = new byte[MinidumpReader.HeaderSize + 100];
         Encoding.ASCII.GetBytes("PAGEDU64").CopyTo(header, 0);
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(12), 22621);
@@ -178,6 +177,14 @@ public sealed class DiagnosticsTests
         BinaryPrimitives.WriteUInt64LittleEndian(header.AsSpan(72), 0x1E00);
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(3992), 4);
         BinaryPrimitives.WriteInt64LittleEndian(header.AsSpan(4008), crash.ToFileTime());
+        return header;
+    }
+
+    [Fact]
+    public void MinidumpReaderReadsTheHeaderAndRejectsATruncatedDump()
+    {
+        var crash = new DateTimeOffset(2024, 5, 1, 10, 0, 0, TimeSpan.Zero);
+        var header = MadeUpDump(crash);
         var folder = Directory.CreateTempSubdirectory("treiberpilot-dumps");
         try
         {

@@ -13,4 +13,9 @@ public enum OperationOutcome
     PartiallySucceeded = 1,
     Failed = 2,
     Cancelled = 3,
+
+    /// <summary>
+    /// The operation ran, but whether it worked cannot be told yet, e.g. before a pending restart.
+    /// </summary>
+    Unknown = 4,
 }

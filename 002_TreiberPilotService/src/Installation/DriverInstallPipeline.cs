@@ -252,11 +252,11 @@ public sealed class DriverInstallPipeline : IDriverInstallPipeline
         }
         if (sameVersion)
         {
-            if (status == DeviceStatus.Healthy)
+            if (status == DeviceStatus.Working)
             {
                 return Make(OperationOutcome.Succeeded, restart == RestartRequirement.Required ? "Treiber " + installed + " installiert. Ein Neustart ist erforderlich, damit er vollständig aktiv wird." : "Treiber " + installed + " installiert. Das Gerät funktioniert.", restart);
             }
-            if (status is DeviceStatus.Problem or DeviceStatus.NotWorking)
+            if (status is DeviceStatus.Error or DeviceStatus.DriverMissing)
             {
                 var code = after?.ErrorCode is { } error ? $" (Code {error})" : "";
                 // A device error with a pending restart may clear after rebooting, so it is

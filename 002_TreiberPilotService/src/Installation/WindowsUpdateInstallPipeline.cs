@@ -272,12 +272,12 @@ public sealed class WindowsUpdateInstallPipeline : IWindowsUpdateInstallPipeline
                     restart);
             }
             // With a reboot pending the error may clear after restart, so the outcome is
-            // RebootRequired; otherwise the run has failed.
-            if (status is DeviceStatus.HasErrorCode or DeviceStatus.Disabled)
+            // Unknown until the restart; otherwise the run has failed.
+            if (status is DeviceStatus.Error or DeviceStatus.Disabled)
             {
                 var code = after?.ErrorCode is { } c ? string.Create(CultureInfo.InvariantCulture, $" (Code {c})") : "";
                 return restart == RestartRequirement.Required
-                    ? Make(OperationOutcome.RebootRequired,
+                    ? Make(OperationOutcome.Unknown,
                         subject + " installiert, das Gerät meldet noch einen Fehler" + code +
                         ". Starte neu und scanne erneut.", restart)
                     : Make(OperationOutcome.Failed,
@@ -285,7 +285,7 @@ public sealed class WindowsUpdateInstallPipeline : IWindowsUpdateInstallPipeline
                         restart);
             }
             // Any other status does not prove success, so the user is asked to check the device.
-            return Make(OperationOutcome.RebootRequired,
+            return Make(OperationOutcome.Unknown,
                 $"{subject} installiert; Gerätestatus: {status}. Bitte prüfe das Gerät.",
                 restart);
         }
@@ -295,7 +295,7 @@ public sealed class WindowsUpdateInstallPipeline : IWindowsUpdateInstallPipeline
         {
             // Windows reported success but no change is visible. A pending reboot may explain
             // this, so the outcome waits for a restart and a rescan.
-            return Make(OperationOutcome.RebootRequired,
+            return Make(OperationOutcome.Unknown,
                 "Windows verlangt einen Neustart, bevor der neue Treiber bestätigt werden kann. " +
                 "Starte neu und scanne erneut.",
                 restart);

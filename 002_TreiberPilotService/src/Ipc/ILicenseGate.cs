@@ -8,5 +8,5 @@ public interface ILicenseGate
     /// <summary>
     /// Decides from the given LicenseLease alone and returns its answer as a string.
     /// </summary>
-    string CheckInstall(LicenseLease lease);
+    string? CheckInstall(LicenseLease? lease);
 }

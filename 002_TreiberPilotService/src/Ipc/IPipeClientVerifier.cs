@@ -6,5 +6,5 @@ public interface IPipeClientVerifier
     /// <summary>
     /// Receives the server side of the pipe in order to check whoever connected to it.
     /// </summary>
-    string Verify(System.IO.Pipes.NamedPipeServerStream pipe);
+    string? Verify(System.IO.Pipes.NamedPipeServerStream pipe);
 }

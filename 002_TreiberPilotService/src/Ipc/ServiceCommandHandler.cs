@@ -125,7 +125,7 @@ public sealed class ServiceCommandHandler : IDisposable
 			// Dünnes Netz unter der Plattform-Prüfung der App (ADR-0016): ein Fremdprozess am Dienst
 			// ohne Pro-Lizensierung fährt die Installation nicht zum Laufen.
 			var denied = _licenseGate == null
-				? ProFeatures.LockedMessage(ProFeature.BoardAudit)
+				? ProFeatures.LockedMessage(ProFeature.DriverInstall)
 				: _licenseGate.CheckInstall(request.License);
 			if (denied != null)
 			{
