@@ -2,9 +2,14 @@
 // devices (devices.json) and prints what pnputil prints. It runs as "pnputil.exe" on PATH (see
 // StandInPrograms). Commands: /enum-drivers, /enum-devices [/drivers], and
 // /export-driver <oemN.inf> <folder>, which copies the package's files from the machine folder's
-// driver-store/<oemN.inf>/ (see StoreDriver) into the folder.
+// driver-store/<oemN.inf>/ (see StoreDriver) into the folder; /add-driver <inf> [/install], which
+// publishes the INF's folder as the next oemN.inf and, with /install, puts it on every present device
+// whose IDs it names (the stand-in does not rank drivers); /delete-driver <oemN.inf> [/uninstall],
+// which refuses a package in use unless told to take it off its devices; and /scan-devices, which
+// gives a device without driver the newest package in the store that names it.
 using System.Globalization;
 using TreiberPilot.Hardware;
+using TreiberPilot.Security;
 
 namespace TreiberPilot.Stubs;
 
@@ -38,6 +43,21 @@ public static class PnpUtilStandIn
             case "/export-driver" when args.Count == 3:
                 return ExportDriver(machine, store, args[1], args[2], output);
 
+            case "/add-driver" when args.Count >= 2:
+                return AddDriver(machine, store, devices, args[1], args.Contains("/install", StringComparer.OrdinalIgnoreCase), output);
+
+            case "/delete-driver" when args.Count >= 2:
+                return DeleteDriver(machine, store, devices, args[1], args.Contains("/uninstall", StringComparer.OrdinalIgnoreCase), output);
+
+            case "/scan-devices":
+                var scanned = devices.Select(d => d.InfName is null && d.IsPresent
+                    ? store.Where(p => Names(p, d)).MaxBy(p => Version.TryParse(p.Version, out var v) ? v : new Version()) is { } best ? Install(d, best) : d
+                    : d).ToList();
+                machine.Write(MachineFolder.DevicesFile, scanned);
+                output.WriteLine("Scanning for device hardware changes.");
+                output.WriteLine("Scan complete.");
+                return 0;
+
             default:
                 output.WriteLine("Invalid command line.");
                 return 87;
@@ -65,6 +85,88 @@ public static class PnpUtilStandIn
         output.WriteLine("Driver package exported successfully.");
         return 0;
     }
+
+    private static int AddDriver(MachineFolder machine, List<StoreDriver> store, List<RawDeviceRecord> devices, string infPath, bool install, TextWriter output)
+    {
+        output.WriteLine($"Adding driver package:  {Path.GetFileName(infPath)}");
+        InfInfo inf;
+        try
+        {
+            inf = InfReader.Read(infPath);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or FormatException)
+        {
+            output.WriteLine("Failed to add driver package: The system cannot find the file specified.");
+            return 2;
+        }
+
+        var original = Path.GetFileName(infPath).ToLowerInvariant();
+        var driver = store.FirstOrDefault(d => d.OriginalName.Equals(original, StringComparison.OrdinalIgnoreCase) && d.Version == inf.Version);
+        if (driver is null)
+        {
+            var sibling = store.FirstOrDefault(d => d.OriginalName.Equals(original, StringComparison.OrdinalIgnoreCase));
+            var number = store.Select(d => int.TryParse(d.PublishedName[3..^4], out var n) ? n : 0).DefaultIfEmpty(-1).Max() + 1;
+            driver = new StoreDriver
+            {
+                PublishedName = $"oem{number}.inf", OriginalName = original, Provider = sibling?.Provider ?? "", ClassName = inf.ClassName ?? "",
+                Version = inf.Version ?? "", Date = inf.DriverDate, SignerName = sibling?.SignerName, HardwareIds = inf.HardwareIds.ToList(),
+            };
+            var files = driver.FilesPath(machine);
+            foreach (var file in Directory.EnumerateFiles(Path.GetDirectoryName(Path.GetFullPath(infPath))!))
+            {
+                Directory.CreateDirectory(files);
+                File.Copy(file, Path.Combine(files, Path.GetFileName(file)), overwrite: true);
+            }
+
+            store.Add(driver);
+            machine.Write(MachineFolder.DriverStoreFile, store);
+        }
+
+        output.WriteLine("Driver package added successfully.");
+        output.WriteLine($"Published Name:         {driver.PublishedName}");
+        if (install)
+        {
+            machine.Write(MachineFolder.DevicesFile, devices.Select(d => d.IsPresent && Names(driver, d) ? Install(d, driver) : d).ToList());
+            output.WriteLine("Driver package installed on matching devices.");
+        }
+
+        return 0;
+    }
+
+    private static int DeleteDriver(MachineFolder machine, List<StoreDriver> store, List<RawDeviceRecord> devices, string publishedName, bool uninstall, TextWriter output)
+    {
+        bool Uses(RawDeviceRecord d) => string.Equals(d.InfName, publishedName, StringComparison.OrdinalIgnoreCase);
+        var removed = store.RemoveAll(d => d.PublishedName.Equals(publishedName, StringComparison.OrdinalIgnoreCase));
+        if (removed == 0 || (!uninstall && devices.Any(Uses)))
+        {
+            output.WriteLine("Failed to delete driver package: " + (removed == 0
+                ? "The system cannot find the file specified."
+                : "One or more devices are presently installed using the specified INF."));
+            return removed == 0 ? 2 : 1;
+        }
+
+        machine.Write(MachineFolder.DriverStoreFile, store);
+        machine.Write(MachineFolder.DevicesFile, devices.Select(d => Uses(d)
+            ? d with { InfName = null, DriverVersion = null, DriverProvider = null, DriverDate = null, ProblemCode = 28 }
+            : d).ToList());
+        var files = Path.Combine(machine.Path, StoreDriver.FilesFolder, publishedName);
+        if (Directory.Exists(files))
+        {
+            Directory.Delete(files, recursive: true);
+        }
+
+        output.WriteLine("Driver package deleted successfully.");
+        return 0;
+    }
+
+    private static bool Names(StoreDriver driver, RawDeviceRecord device) =>
+        (device.HardwareIds ?? []).Concat(device.CompatibleIds ?? []).Any(id => driver.HardwareIds.Contains(id, StringComparer.OrdinalIgnoreCase));
+
+    private static RawDeviceRecord Install(RawDeviceRecord device, StoreDriver driver) => device with
+    {
+        InfName = driver.PublishedName, DriverVersion = driver.Version, DriverProvider = driver.Provider, DriverDate = driver.Date,
+        ProblemCode = 0, StatusFlags = device.StatusFlags ?? 0,
+    };
 
     private static void WriteDevice(TextWriter output, RawDeviceRecord device, IReadOnlyList<StoreDriver> store, bool drivers)
     {

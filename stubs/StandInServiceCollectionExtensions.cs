@@ -36,6 +36,7 @@ public static class StandInServiceCollectionExtensions
         services.Replace(ServiceDescriptor.Singleton<IServiceControl, StandInServiceControl>());
         services.Replace(ServiceDescriptor.Singleton<IPipeClientVerifier, StandInPipeClientVerifier>());
         services.Replace(ServiceDescriptor.Singleton<IRestorePointService, StandInRestorePointService>());
+        services.Replace(ServiceDescriptor.Singleton<IWindowsUpdateDriverInstaller, FolderWindowsUpdateInstaller>());
         return services;
     }
 }

@@ -318,7 +318,7 @@ public sealed partial class DriverBackupService : IDriverBackupService
     /// Checks a folder against its manifest: the manifest is readable, names an INF, every file is
     /// there with its size and SHA-256. Files the manifest does not list only give a warning.
     /// </summary>
-    private static async Task<IReadOnlyList<PackageCheck>> CheckAsync(string folder, string manifestName, CancellationToken cancellationToken)
+    public static async Task<IReadOnlyList<PackageCheck>> CheckAsync(string folder, string manifestName, CancellationToken cancellationToken)
     {
         var manifest = ReadManifest(Path.Combine(folder, manifestName));
         if (manifest is null)

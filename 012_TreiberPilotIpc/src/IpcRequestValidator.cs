@@ -36,7 +36,7 @@ public static class IpcRequestValidator
                 : Path(restore.BackupFolder, "Der Sicherungsordner") ?? Texts(restore.DeviceInstanceId, restore.DeviceName),
             IpcActions.RevertInstallation => request.Revert is not { } revert
                 ? "Es fehlen die Angaben zur Installation."
-                : Path(revert.BackupPath, "Die Sicherung") ?? Texts(revert.DeviceInstanceId, revert.DeviceName),
+                : (revert.BackupPath is null ? null : Path(revert.BackupPath, "Die Sicherung")) ?? Texts(revert.DeviceInstanceId, revert.DeviceName, revert.InstalledVersion),
             IpcActions.RunSystemTool => request.Tool is not { } tool || !Enum.IsDefined(tool.Tool)
                 ? "Unbekanntes Systemwerkzeug."
                 : null,

@@ -6,7 +6,7 @@ namespace TreiberPilot.Ipc;
 
 public sealed record RestoreBackupRequest(string BackupFolder, string DeviceInstanceId, string DeviceName);
 
-public sealed record RevertInstallationRequest(string DeviceInstanceId, string DeviceName, string InstalledVersion, string BackupPath);
+public sealed record RevertInstallationRequest(string DeviceInstanceId, string DeviceName, string InstalledVersion, string? BackupPath);
 
 public sealed record InstallWindowsUpdateRequest(string UpdateId, string DeviceInstanceId, string DeviceName, string HardwareId, string Version, string Title);
 

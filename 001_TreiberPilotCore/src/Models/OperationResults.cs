@@ -11,7 +11,7 @@ public sealed record InstallationResult(
     int? WindowsExitCode,
     RestartRequirement Restart,
     DeviceStatus DeviceStatusAfter,
-    string LogPath,
+    string? LogPath,
     string Message,
     string? InstalledVersion = null,
     string? BackupPath = null,

@@ -1,4 +1,6 @@
+using System.Globalization;
 using Microsoft.Extensions.Logging;
+using TreiberPilot.Backup;
 using TreiberPilot.Core.Enums;
 using TreiberPilot.Core.Interfaces;
 using TreiberPilot.Core.Models;
@@ -8,23 +10,32 @@ using TreiberPilot.Security;
 namespace TreiberPilot.Service.Installation;
 
 /// <summary>
-/// Spielt eine Treibersicherung wieder ein und macht eine Installation rückgängig. Windows setzt
-/// einen älteren Treiber nur ein, wenn der neuere nicht mehr im Treiberspeicher liegt; beim
-/// Rückgängigmachen wird der installierte Treiber deshalb zuerst entfernt.
+/// Spielt eine Treibersicherung wieder ein und macht eine Installation rückgängig – im Dienst, mit
+/// Protokoll und Wiederherstellungspunkt.
 /// </summary>
+/// <remarks>
+/// Einspielen: Sicherung in den geschützten Bereich kopieren, dort Prüfsummen, Hardware-ID und
+/// Katalogsignatur prüfen, den aktuellen Treiber sichern, dann den gesicherten Treiber für die
+/// Hardware-ID installieren. Rückgängig: nur wenn noch genau die installierte Version aktiv ist; mit
+/// Sicherung wird zuerst der vorherige Treiber eingespielt und erst, wenn er nachweislich aktiv ist,
+/// das neuere Paket aus dem Treiberspeicher entfernt; ohne Sicherung wird das Paket entfernt und
+/// Windows nimmt wieder seinen eigenen Treiber.
+/// </remarks>
 public sealed class DriverRestorePipeline : IDriverRestorePipeline
 {
     private readonly IHardwareDetectionService _hardware;
+    private readonly IDriverSignatureVerifier _signatures;
     private readonly IPnpUtilInstaller _pnpUtil;
     private readonly IRestorePointService _restorePoints;
     private readonly ServicePaths _paths;
     private readonly TimeProvider _time;
     private readonly ILogger<DriverRestorePipeline> _logger;
 
-    public DriverRestorePipeline(IHardwareDetectionService hardware, IPnpUtilInstaller pnpUtil, IRestorePointService restorePoints,
-        ServicePaths paths, TimeProvider time, ILogger<DriverRestorePipeline> logger)
+    public DriverRestorePipeline(IHardwareDetectionService hardware, IDriverSignatureVerifier signatures, IPnpUtilInstaller pnpUtil,
+        IRestorePointService restorePoints, ServicePaths paths, TimeProvider time, ILogger<DriverRestorePipeline> logger)
     {
         _hardware = hardware;
+        _signatures = signatures;
         _pnpUtil = pnpUtil;
         _restorePoints = restorePoints;
         _paths = paths;
@@ -32,96 +43,150 @@ public sealed class DriverRestorePipeline : IDriverRestorePipeline
         _logger = logger;
     }
 
-    public Task<InstallationResult> RestoreAsync(RestoreBackupRequest request, Func<string, Task> progress, CancellationToken cancellationToken) =>
-        RunAsync(new IpcRequest(PipeProtocol.CurrentVersion, IpcActions.RestoreDriverBackup, Restore: request), request.DeviceInstanceId,
-            request.DeviceName, request.BackupFolder, null, progress, cancellationToken);
+    public async Task<InstallationResult> RestoreAsync(RestoreBackupRequest request, Func<string, Task> progress, CancellationToken cancellationToken)
+    {
+        using var run = Start(new IpcRequest(PipeProtocol.CurrentVersion, IpcActions.RestoreDriverBackup, Restore: request), request.DeviceName, progress);
+        var device = await run.CheckAsync(this, request.DeviceInstanceId, cancellationToken).ConfigureAwait(false);
+        if (run.Refusal is not null)
+        {
+            return run.Refusal;
+        }
 
-    public Task<InstallationResult> RevertAsync(RevertInstallationRequest request, Func<string, Task> progress, CancellationToken cancellationToken) =>
-        RunAsync(new IpcRequest(PipeProtocol.CurrentVersion, IpcActions.RevertInstallation, Revert: request), request.DeviceInstanceId,
-            request.DeviceName, request.BackupPath, request.InstalledVersion, progress, cancellationToken);
+        var staging = Path.Combine(_paths.Staging, Guid.NewGuid().ToString("N"));
+        try
+        {
+            await run.Step("Sicherung wird in den geschützten Bereich des Dienstes kopiert …").ConfigureAwait(false);
+            Copy(request.BackupFolder, staging);
+            await run.Step("Sicherung wird geprüft (Prüfsummen, Hardware-ID, Signatur) …").ConfigureAwait(false);
+            var checks = new BackupVerification(await DriverBackupService.CheckAsync(staging, DriverBackupManifest.FileName, cancellationToken).ConfigureAwait(false));
+            if (!checks.IsIntact)
+            {
+                return run.Fail("Die Sicherung ist nicht unversehrt: " + checks.FirstFailure?.Details, device!.Status);
+            }
 
-    /// <param name="installedVersion">Set for a revert: the version the installation put on the device, which is removed first.</param>
-    private async Task<InstallationResult> RunAsync(IpcRequest ipc, string instanceId, string deviceName, string backupFolder,
-        string? installedVersion, Func<string, Task> progress, CancellationToken cancellationToken)
+            var inf = FindInf(staging, device!);
+            if (inf is null)
+            {
+                return run.Fail("Die Sicherung enthält keinen Treiber für dieses Gerät.", device.Status);
+            }
+
+            var catalog = inf.Value.Info.CatalogFile is { } name ? Path.Combine(Path.GetDirectoryName(inf.Value.Path)!, name) : null;
+            var signature = catalog is null ? null : _signatures.VerifyFile(catalog);
+            if (signature?.Status != SignatureStatus.Signed)
+            {
+                return run.Fail("Der Treiberkatalog der Sicherung ist nicht gültig signiert: " + (signature?.Details ?? "keine Katalogdatei."), device.Status);
+            }
+
+            var backup = await DriverBackup.RunAsync(_pnpUtil, _paths, _time, device, request.DeviceName, run.Log, run.Step, cancellationToken).ConfigureAwait(false);
+            if (!backup.Succeeded)
+            {
+                return run.Fail(backup.Message, device.Status, backup.ExitCode);
+            }
+
+            var result = await InstallAsync(run, inf.Value, device, request.DeviceInstanceId, cancellationToken).ConfigureAwait(false);
+            return result with { BackupPath = backup.BackupPath, BackupMessage = backup.Message };
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            return run.Fail("Die Sicherung konnte nicht eingespielt werden: " + exception.Message, device!.Status);
+        }
+        finally
+        {
+            if (Directory.Exists(staging))
+            {
+                Directory.Delete(staging, recursive: true);
+            }
+        }
+    }
+
+    public async Task<InstallationResult> RevertAsync(RevertInstallationRequest request, Func<string, Task> progress, CancellationToken cancellationToken)
+    {
+        using var run = Start(new IpcRequest(PipeProtocol.CurrentVersion, IpcActions.RevertInstallation, Revert: request), request.DeviceName, progress);
+        var device = await run.CheckAsync(this, request.DeviceInstanceId, cancellationToken).ConfigureAwait(false);
+        if (run.Refusal is not null)
+        {
+            return run.Refusal;
+        }
+
+        // Only the driver this installation put on the device is removed; a later change is left alone.
+        var installedInf = device!.InfName;
+        if (!string.Equals(device.DriverVersion, request.InstalledVersion, StringComparison.OrdinalIgnoreCase) || !PnpUtilInstaller.IsPublishedOemInf(installedInf))
+        {
+            return run.Fail($"Auf dem Gerät ist nicht mehr Version {request.InstalledVersion} aktiv – es wird nichts geändert.", device.Status);
+        }
+
+        if (request.BackupPath is null)
+        {
+            run.RestorePoint = _restorePoints.TryCreate(request.DeviceName + " – Rückgängig");
+            await run.Step($"Version {request.InstalledVersion} ({installedInf}) wird entfernt …").ConfigureAwait(false);
+            var removed = await _pnpUtil.DeleteDriverAsync(installedInf!, uninstall: true, cancellationToken).ConfigureAwait(false);
+            await _pnpUtil.ScanDeviceAsync(request.DeviceInstanceId, cancellationToken).ConfigureAwait(false);
+            var after = await FindDeviceAsync(request.DeviceInstanceId, cancellationToken).ConfigureAwait(false);
+            var gone = removed.ExitCode == 0 && !string.Equals(after?.InfName, installedInf, StringComparison.OrdinalIgnoreCase);
+            return run.Done(new InstallationResult(gone ? OperationOutcome.Succeeded : OperationOutcome.Failed, removed.ExitCode,
+                RestartRequirement.NotRequired, after?.Status ?? DeviceStatus.Unknown, "", gone
+                    ? $"Version {request.InstalledVersion} entfernt; Windows nutzt wieder seinen eigenen Treiber ({after?.DriverVersion ?? "keiner"})."
+                    : $"Version {request.InstalledVersion} konnte nicht entfernt werden.", after?.DriverVersion));
+        }
+
+        var inf = Directory.Exists(request.BackupPath) ? FindInf(request.BackupPath, device) : null;
+        if (inf is null)
+        {
+            return run.Fail("Die Sicherung enthält keinen Treiber für dieses Gerät.", device.Status);
+        }
+
+        var result = await InstallAsync(run, inf.Value, device, request.DeviceInstanceId, cancellationToken).ConfigureAwait(false);
+        if (result.Outcome != OperationOutcome.Succeeded)
+        {
+            return result with { Message = result.Message + $" Version {request.InstalledVersion} bleibt im Treiberspeicher." };
+        }
+
+        await run.Step($"Version {request.InstalledVersion} ({installedInf}) wird aus dem Treiberspeicher entfernt …").ConfigureAwait(false);
+        var delete = await _pnpUtil.DeleteDriverAsync(installedInf!, uninstall: false, cancellationToken).ConfigureAwait(false);
+        run.Log.Write($"  delete-driver: Exitcode {delete.ExitCode?.ToString(CultureInfo.InvariantCulture) ?? "–"}");
+        return delete.ExitCode == 0 ? result : result with { Message = result.Message + $" {installedInf} konnte nicht aus dem Treiberspeicher entfernt werden." };
+    }
+
+    /// <summary>Requests a restore point, installs the INF for the device's hardware ID and checks the device afterwards.</summary>
+    private async Task<InstallationResult> InstallAsync(Run run, (string Path, InfInfo Info) inf, HardwareDevice device, string instanceId,
+        CancellationToken cancellationToken)
+    {
+        run.RestorePoint = _restorePoints.TryCreate(device.DeviceName + " " + inf.Info.Version);
+        await run.Step($"Treiber {inf.Info.Version} wird eingespielt …").ConfigureAwait(false);
+        var hardwareId = device.HardwareIds.Concat(device.CompatibleIds).First(id => inf.Info.HardwareIds.Contains(id.ToUpperInvariant()));
+        var install = await _pnpUtil.InstallForHardwareIdAsync(inf.Path, hardwareId, cancellationToken).ConfigureAwait(false);
+        run.Log.Write($"  Installation für {hardwareId}: Exitcode {install.ExitCode?.ToString(CultureInfo.InvariantCulture) ?? "–"}");
+        await run.Step("Ergebnis wird überprüft …").ConfigureAwait(false);
+        var after = await FindDeviceAsync(instanceId, cancellationToken).ConfigureAwait(false);
+        return run.Done(DriverInstallPipeline.Evaluate(inf.Info.Version ?? "", install.ExitCode, after));
+    }
+
+    private Run Start(IpcRequest request, string deviceName, Func<string, Task> progress)
     {
         _paths.EnsureDirectories();
-        using var log = InstallLog.Create(_paths.InstallLogs, deviceName, _time.GetLocalNow());
-        async Task Step(string message)
-        {
-            log.Write(message);
-            await progress(message).ConfigureAwait(false);
-        }
+        return new Run(request, InstallLog.Create(_paths.InstallLogs, deviceName, _time.GetLocalNow()), progress, _logger);
+    }
 
-        InstallationResult Fail(string message, DeviceStatus status = DeviceStatus.Unknown, int? exitCode = null, string? restoreMessage = null)
-        {
-            log.Write("ABBRUCH/FEHLER: " + message);
-            _logger.LogWarning("Wiederherstellung für {Device} nicht erfolgreich: {Message}", deviceName, message);
-            return new InstallationResult(OperationOutcome.Failed, exitCode, RestartRequirement.NotRequired, status, log.Path ?? "", message,
-                BackupPath: backupFolder, RestorePointMessage: restoreMessage);
-        }
-
-        log.Write($"Anfrage {ipc.Action}: Gerät „{deviceName}“ ({instanceId}), Sicherung {backupFolder}");
-        if (IpcRequestValidator.Validate(ipc) is { } invalid)
-        {
-            return Fail("Die Anfrage ist ungültig: " + invalid);
-        }
-
-        await Step("Gerät wird geprüft …").ConfigureAwait(false);
-        var device = await FindDeviceAsync(instanceId, cancellationToken).ConfigureAwait(false);
-        if (device is null || !device.IsPresent)
-        {
-            return Fail("Das Gerät ist nicht (mehr) angeschlossen.");
-        }
-
-        await Step("Sicherung wird gelesen …").ConfigureAwait(false);
+    private (string Path, InfInfo Info)? FindInf(string folder, HardwareDevice device)
+    {
         var ids = device.HardwareIds.Concat(device.CompatibleIds).Select(id => id.ToUpperInvariant()).ToHashSet();
-        var inf = Directory.Exists(backupFolder)
-            ? Directory.EnumerateFiles(backupFolder, "*.inf", SearchOption.AllDirectories)
-                .Select(path => (Path: path, Info: TryRead(path)))
-                .FirstOrDefault(i => i.Info is not null && i.Info.HardwareIds.Overlaps(ids))
-            : default;
-        if (inf.Info is null)
+        foreach (var path in Directory.EnumerateFiles(folder, "*.inf", SearchOption.AllDirectories))
         {
-            return Fail("Die Sicherung enthält keinen Treiber für dieses Gerät.", device.Status);
-        }
-
-        if (installedVersion is not null)
-        {
-            // Only the driver this installation put on the device is removed; a later change is left alone.
-            if (!string.Equals(device.DriverVersion, installedVersion, StringComparison.OrdinalIgnoreCase) || !PnpUtilInstaller.IsPublishedOemInf(device.InfName))
+            try
             {
-                return Fail($"Auf dem Gerät ist nicht mehr Version {installedVersion} installiert – es wird nichts geändert.", device.Status);
+                var info = InfReader.Read(path);
+                if (info.HardwareIds.Overlaps(ids))
+                {
+                    return (path, info);
+                }
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or FormatException)
+            {
+                _logger.LogWarning(exception, "INF-Datei {Path} nicht lesbar.", path);
             }
         }
 
-        var restoreMessage = _restorePoints.TryCreate(deviceName + " – Wiederherstellung");
-        log.Write("  " + restoreMessage);
-        if (installedVersion is not null)
-        {
-            await Step($"Installierter Treiber {device.InfName} wird entfernt …").ConfigureAwait(false);
-            var delete = await _pnpUtil.DeleteDriverAsync(device.InfName!, uninstall: true, cancellationToken).ConfigureAwait(false);
-            log.Write($"  delete-driver: Exitcode {delete.ExitCode?.ToString() ?? "–"}");
-            if (delete.TimedOut || delete.ExitCode is not (0 or 3010))
-            {
-                return Fail("Der installierte Treiber konnte nicht entfernt werden.", device.Status, delete.ExitCode, restoreMessage);
-            }
-        }
-
-        await Step($"Gesicherter Treiber {inf.Info.Version} wird eingespielt …").ConfigureAwait(false);
-        var install = await _pnpUtil.InstallForHardwareIdAsync(inf.Path, device.HardwareId ?? ids.First(), cancellationToken).ConfigureAwait(false);
-        log.Write($"  add-driver /install: Exitcode {install.ExitCode?.ToString() ?? "–"}");
-        await _pnpUtil.ScanDeviceAsync(instanceId, cancellationToken).ConfigureAwait(false);
-
-        await Step("Ergebnis wird überprüft …").ConfigureAwait(false);
-        var after = await FindDeviceAsync(instanceId, cancellationToken).ConfigureAwait(false);
-        var result = DriverInstallPipeline.Evaluate(inf.Info.Version ?? "", install.ExitCode, after) with
-        {
-            LogPath = log.Path ?? "",
-            BackupPath = backupFolder,
-            RestorePointMessage = restoreMessage,
-        };
-        log.Write($"ERGEBNIS: {result.Outcome} – {result.Message}");
-        return result;
+        return null;
     }
 
     private async Task<HardwareDevice?> FindDeviceAsync(string instanceId, CancellationToken cancellationToken)
@@ -130,16 +195,73 @@ public sealed class DriverRestorePipeline : IDriverRestorePipeline
         return devices.FirstOrDefault(d => string.Equals(d.DeviceInstanceId, instanceId, StringComparison.OrdinalIgnoreCase));
     }
 
-    private InfInfo? TryRead(string path)
+    /// <summary>Copies the folder's files, refusing links, so only what was checked gets installed.</summary>
+    private static void Copy(string source, string target)
     {
-        try
+        var root = new DirectoryInfo(source);
+        if (!root.Exists || root.Attributes.HasFlag(FileAttributes.ReparsePoint))
         {
-            return InfReader.Read(path);
+            throw new InvalidOperationException("Der Sicherungsordner fehlt oder ist ein Verweis.");
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or FormatException)
+
+        foreach (var file in root.EnumerateFiles("*", SearchOption.AllDirectories))
         {
-            _logger.LogWarning(exception, "INF-Datei {Path} nicht lesbar.", path);
-            return null;
+            if (file.Attributes.HasFlag(FileAttributes.ReparsePoint) || file.Directory!.Attributes.HasFlag(FileAttributes.ReparsePoint))
+            {
+                throw new InvalidOperationException("Die Sicherung enthält Verweise und wird nicht eingespielt.");
+            }
+
+            var destination = Path.Combine(target, Path.GetRelativePath(root.FullName, file.FullName));
+            Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+            file.CopyTo(destination);
         }
+    }
+
+    /// <summary>One run: its log, its progress and how it ends.</summary>
+    private sealed class Run(IpcRequest request, InstallLog log, Func<string, Task> progress, ILogger logger) : IDisposable
+    {
+        public InstallLog Log { get; } = log;
+
+        public InstallationResult? Refusal { get; private set; }
+
+        public string? RestorePoint { get; set; }
+
+        public async Task Step(string message)
+        {
+            Log.Write(message);
+            await progress(message).ConfigureAwait(false);
+        }
+
+        /// <summary>Validates the request and reads the device; sets Refusal when the run may not go on.</summary>
+        public async Task<HardwareDevice?> CheckAsync(DriverRestorePipeline pipeline, string instanceId, CancellationToken cancellationToken)
+        {
+            Log.Write($"Anfrage {request.Action}: {instanceId}");
+            if (IpcRequestValidator.Validate(request) is { } invalid)
+            {
+                Refusal = Fail("Die Anfrage ist ungültig: " + invalid);
+                return null;
+            }
+
+            await Step("Gerät wird geprüft …").ConfigureAwait(false);
+            var device = await pipeline.FindDeviceAsync(instanceId, cancellationToken).ConfigureAwait(false);
+            if (device is null || !device.IsPresent)
+            {
+                Refusal = Fail("Das Gerät ist nicht (mehr) angeschlossen.");
+            }
+
+            return device;
+        }
+
+        public InstallationResult Fail(string message, DeviceStatus status = DeviceStatus.Unknown, int? exitCode = null) =>
+            Done(new InstallationResult(OperationOutcome.Failed, exitCode, RestartRequirement.NotRequired, status, "", message));
+
+        public InstallationResult Done(InstallationResult result)
+        {
+            Log.Write($"ERGEBNIS: {result.Outcome} – {result.Message}");
+            logger.LogInformation("{Action}: {Outcome} – {Message}", request.Action, result.Outcome, result.Message);
+            return result with { LogPath = Log.Path ?? "", RestorePointMessage = RestorePoint };
+        }
+
+        public void Dispose() => Log.Dispose();
     }
 }

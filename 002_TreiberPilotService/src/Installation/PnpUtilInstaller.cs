@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using TreiberPilot.Hardware;
@@ -28,13 +29,29 @@ public sealed partial class PnpUtilInstaller : IPnpUtilInstaller
     }
 
     /// <summary>
-    /// pnputil has no switch for one hardware ID: the package is installed on the devices it
-    /// matches, which the caller has limited to the one device by removing the newer package first.
+    /// Installs the package on every device with this hardware ID even when Windows ranks another
+    /// driver higher, as a restore needs (UpdateDriverForPlugAndPlayDevices, which pnputil has no
+    /// switch for). Off Windows the pnputil program on PATH adds and installs the package.
     /// </summary>
-    public Task<PnpUtilResult> InstallForHardwareIdAsync(string infPath, string hardwareId, CancellationToken cancellationToken)
+    public async Task<PnpUtilResult> InstallForHardwareIdAsync(string infPath, string hardwareId, CancellationToken cancellationToken)
     {
         _logger.LogInformation("Treiber {Inf} wird für {HardwareId} installiert.", infPath, hardwareId);
-        return AddAndInstallAsync(infPath, cancellationToken);
+        if (!OperatingSystem.IsWindows())
+        {
+            return await AddAndInstallAsync(infPath, cancellationToken).ConfigureAwait(false);
+        }
+
+        return await Task.Run(() =>
+        {
+            const int installFlagForce = 0x1;
+            if (UpdateDriverForPlugAndPlayDevicesW(0, hardwareId, infPath, installFlagForce, out var reboot))
+            {
+                return new PnpUtilResult(reboot ? 3010 : 0, "", false);
+            }
+
+            var error = Marshal.GetLastPInvokeError();
+            return new PnpUtilResult(error, new System.ComponentModel.Win32Exception(error).Message, false);
+        }, cancellationToken).ConfigureAwait(false);
     }
 
     public Task<PnpUtilResult> DeleteDriverAsync(string publishedInfName, bool uninstall, CancellationToken cancellationToken) =>
@@ -58,6 +75,11 @@ public sealed partial class PnpUtilInstaller : IPnpUtilInstaller
             return new PnpUtilResult(null, exception.Message, false);
         }
     }
+
+    [DllImport("newdev.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool UpdateDriverForPlugAndPlayDevicesW(nint hwndParent, string hardwareId, string fullInfPath, int installFlags,
+        [MarshalAs(UnmanagedType.Bool)] out bool rebootRequired);
 
     [GeneratedRegex(@"^oem\d+\.inf$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex OemInf();
