@@ -7,6 +7,7 @@ return args.FirstOrDefault() switch
     "pnputil" => PnpUtilStandIn.Run(MachineFolder.FromEnvironment(), args[1..], Console.Out),
     "sfc" => SystemToolStandIn.Sfc(MachineFolder.FromEnvironment(), args[1..], Console.OpenStandardOutput()),
     "dism" => SystemToolStandIn.Dism(MachineFolder.FromEnvironment(), args[1..], Console.Out),
+    "schtasks" => SchtasksStandIn.Run(MachineFolder.FromEnvironment(), args[1..], Console.Out, Console.Error),
     "service" when args.Length == 2 => await ServiceStandInHost.RunAsync(new MachineFolder(args[1])),
     _ => Usage(),
 };

@@ -4,7 +4,7 @@ namespace TreiberPilot.Stubs;
 
 public static class StandInPrograms
 {
-    public static readonly IReadOnlyList<string> Names = ["pnputil", "sfc", "dism"];
+    public static readonly IReadOnlyList<string> Names = ["pnputil", "sfc", "dism", "schtasks"];
 
     public static void Install(MachineFolder machine)
     {

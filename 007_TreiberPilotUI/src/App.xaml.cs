@@ -163,7 +163,7 @@ public partial class App : System.Windows.Application
     private async Task RefreshLicenseAsync(ILicenseService license)
     {
         // Community licences have nothing to refresh.
-        if (license.Current.Status == Core.Models.LicenseStatus.Community)
+        if (license.Current.Status == Core.Models.LicenseStatus.None)
         {
             return; // nichts zu erneuern
         }

@@ -10,6 +10,7 @@ using TreiberPilot.Hardware;
 using TreiberPilot.Security;
 using TreiberPilot.Sources;
 using TreiberPilot.Stubs;
+using TreiberPilot.Worker;
 
 namespace TreiberPilot.Tests;
 
@@ -33,7 +34,7 @@ public sealed class TestHost : IDisposable
         if (withWindowsStandIns)
         {
             services.AddTreiberPilotHardware().AddTreiberPilotDriverEngine().AddTreiberPilotSources()
-                .AddTreiberPilotSecurity().AddTreiberPilotDiagnostics().AddTreiberPilotBackup().AddTreiberPilotOffline();
+                .AddTreiberPilotSecurity().AddTreiberPilotDiagnostics().AddTreiberPilotBackup().AddTreiberPilotOffline().AddTreiberPilotWorker();
         }
 
         configure?.Invoke(services);

@@ -19,7 +19,7 @@ public interface IDialogService
     bool Confirm(string title, string message);
 
     /// <summary>Ordnerdialog; <c>null</c> bei Abbruch.</summary>
-    string? SelectFolder(string title, string? initialDirectory);
+    string? SelectFolder(string title, string? initialDirectory = null);
 
     /// <summary>Dateidialog; <c>null</c> bei Abbruch.</summary>
     string? SelectFile(string title, string filter);
@@ -49,7 +49,7 @@ public sealed class DialogService : IDialogService
         => AppDialog.Show(title, message, AppDialogKind.Information);
 
     public bool Confirm(string title, string message)
-        => AppDialog.Show(title, message, AppDialogKind.Question, "Ja", "Nein");
+        => AppDialog.Show(title, message, AppDialogKind.Confirm, "Ja", "Nein");
 
     public string? SelectFolder(string title, string? initialDirectory)
     {

@@ -40,9 +40,9 @@ public sealed class ReportExporter : IReportExporter
             throw new ArgumentOutOfRangeException(nameof(format), format, "Unbekanntes Format.");
         }
         // Checked before TargetPath, so a locked PDF creates neither a folder nor a file.
-        if (format == "pdf" && _license is not null && !_license.IsEnabled(ProFeature.PdfReports))
+        if (format == "pdf" && _license is not null && !_license.IsEnabled(ProFeature.ExportPdf))
         {
-            throw new ProFeatureLockedException(ProFeature.PdfReports);
+            throw new ProFeatureLockedException(ProFeature.ExportPdf);
         }
 
         // The name is validated before anything is written.

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
+using TreiberPilot.Core.Enums;
 using TreiberPilot.Core.Interfaces;
 using TreiberPilot.Core.Models;
 using TreiberPilot.UI.Services;
@@ -345,8 +346,8 @@ public sealed partial class BackupViewModel : PageViewModel
     {
         // Items that changed are listed first and unchanged ones last. Within each group, the
         // order given by the result is kept.
-        foreach (var item in result.Items.Where(i => i.State != BackupItemState.Unchanged)
-                                         .Concat(result.Items.Where(i => i.State == BackupItemState.Unchanged)))
+        foreach (var item in result.Items.Where(i => i.State != BackupItemState.Skipped)
+                                         .Concat(result.Items.Where(i => i.State == BackupItemState.Skipped)))
         {
             Results.Add(new BackupResultItemViewModel(item));
         }
@@ -354,7 +355,7 @@ public sealed partial class BackupViewModel : PageViewModel
         ResultBadge = result.Outcome switch
         {
             OperationOutcome.Succeeded => new StatusBadgeViewModel("Ok", "Gesichert"),
-            OperationOutcome.PartiallyApplied => new StatusBadgeViewModel("Check", "Teilweise"),
+            OperationOutcome.PartiallySucceeded => new StatusBadgeViewModel("Check", "Teilweise"),
             _ => new StatusBadgeViewModel("Problem", "Fehlgeschlagen")
         };
         ResultText = result.Message;

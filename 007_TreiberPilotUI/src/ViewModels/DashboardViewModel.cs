@@ -144,8 +144,8 @@ public sealed partial class DashboardViewModel : PageViewModel
                 ? ScanHistoryEntry.From(current)
                 : (await _history.GetRecentAsync(10, cancellationToken))
                     .FirstOrDefault(e =>
-                        e.Outcome is Core.Enums.OperationOutcome.Completed
-                            or Core.Enums.OperationOutcome.CompletedWithWarnings);
+                        e.Outcome is Core.Enums.OperationOutcome.Succeeded
+                            or Core.Enums.OperationOutcome.PartiallySucceeded);
             ApplyScan(entry);
         }
         catch (OperationCanceledException)
@@ -187,7 +187,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         LastScanDetails = string.Create(
             culture,
             $"{entry.DevicesScanned} Geräte geprüft · {entry.UpdatesFound} Empfehlungen · {actionNeeded} mit Handlungsbedarf · {uncertain} unklar.");
-        if (entry.Outcome == Core.Enums.OperationOutcome.CompletedWithWarnings)
+        if (entry.Outcome == Core.Enums.OperationOutcome.PartiallySucceeded)
         {
             LastScanDetails += " Der Scan war eingeschränkt.";
         }

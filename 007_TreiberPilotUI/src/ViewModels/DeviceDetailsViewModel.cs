@@ -223,8 +223,8 @@ public sealed partial class DeviceDetailsViewModel : PageViewModel
         ArgumentNullException.ThrowIfNull(result);
         return result.Status switch
         {
-            SignatureStatus.Valid => result.FilesSignedSeparately > 0 ? new StatusBadgeViewModel("Check", "Gültig, mit Hinweis") : new StatusBadgeViewModel("Ok", "Gültig signiert"),
-            SignatureStatus.Unreadable => new StatusBadgeViewModel("Neutral", "Nicht prüfbar"),
+            SignatureStatus.Signed => result.FilesSignedSeparately > 0 ? new StatusBadgeViewModel("Check", "Gültig, mit Hinweis") : new StatusBadgeViewModel("Ok", "Gültig signiert"),
+            SignatureStatus.Unknown => new StatusBadgeViewModel("Neutral", "Nicht prüfbar"),
             SignatureStatus.Unsigned => new StatusBadgeViewModel("Problem", "Nicht signiert"),
             SignatureStatus.Revoked => new StatusBadgeViewModel("Problem", "Zertifikat widerrufen"),
             SignatureStatus.Untrusted => new StatusBadgeViewModel("Problem", "Nicht vertrauenswürdig"),

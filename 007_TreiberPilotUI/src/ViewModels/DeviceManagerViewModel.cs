@@ -49,8 +49,8 @@ public sealed class DeviceItemViewModel
     /// </summary>
     public string StatusKind => Device.Status switch
     {
-        DeviceStatus.Ok => "Ok",
-        DeviceStatus.Problem or DeviceStatus.MissingDriver => "Problem",
+        DeviceStatus.Working => "Ok",
+        DeviceStatus.Error or DeviceStatus.DriverMissing => "Problem",
         DeviceStatus.Disabled => "Disabled",
         DeviceStatus.NotPresent => "Absent",
         _ => "Unknown"
@@ -63,7 +63,7 @@ public sealed class DeviceItemViewModel
     /// given.
     /// </summary>
     public string DriverVersion =>
-        Device.DriverVersion ?? (Device.Status == DeviceStatus.MissingDriver ? "Kein Treiber" : Missing);
+        Device.DriverVersion ?? (Device.Status == DeviceStatus.DriverMissing ? "Kein Treiber" : Missing);
 
     public string DriverDate => FormatDate(Device.DriverDate) ?? Missing;
 

@@ -121,20 +121,20 @@ public sealed class TimelineItemViewModel
         // badge.
         KindBadge = entry.Kind switch
         {
-            TimelineKind.BugCheck => new StatusBadgeViewModel("Problem", "Bluescreen"),
-            TimelineKind.UnexpectedReboot => new StatusBadgeViewModel("Problem", "Neustart"),
-            TimelineKind.DeviceError => new StatusBadgeViewModel("Check", "Problem"),
-            TimelineKind.DriverSwitch => new StatusBadgeViewModel("Update", "TreiberPilot"),
-            TimelineKind.DriverRollback => new StatusBadgeViewModel("Update", "Rückgängig"),
-            TimelineKind.DriverBackup => new StatusBadgeViewModel("Update", "Sicherung"),
+            TimelineKind.BlueScreen => new StatusBadgeViewModel("Problem", "Bluescreen"),
+            TimelineKind.UnexpectedShutdown => new StatusBadgeViewModel("Problem", "Neustart"),
+            TimelineKind.Error => new StatusBadgeViewModel("Check", "Problem"),
+            TimelineKind.Installation => new StatusBadgeViewModel("Update", "TreiberPilot"),
+            TimelineKind.Revert => new StatusBadgeViewModel("Update", "Rückgängig"),
+            TimelineKind.Restore => new StatusBadgeViewModel("Update", "Sicherung"),
             _ => new StatusBadgeViewModel("Neutral", "Treiberwechsel"),
         };
         // Bug checks and device errors share one warning glyph. Every kind not listed gets the
         // default glyph.
         Glyph = entry.Kind switch
         {
-            TimelineKind.BugCheck or TimelineKind.DeviceError => "\uE7BA",
-            TimelineKind.UnexpectedReboot => "\uE7E8",
+            TimelineKind.BlueScreen or TimelineKind.Error => "\uE7BA",
+            TimelineKind.UnexpectedShutdown => "\uE7E8",
             _ => "\uE8FD",
         };
     }
@@ -197,7 +197,7 @@ public sealed class SystemToolResultViewModel
         // failure.
         Badge = result.Verdict switch
         {
-            SystemToolVerdict.Ok => new StatusBadgeViewModel("Ok", "In Ordnung"),
+            SystemToolVerdict.Healthy => new StatusBadgeViewModel("Ok", "In Ordnung"),
             SystemToolVerdict.Repaired => new StatusBadgeViewModel("Ok", "Repariert"),
             SystemToolVerdict.ProblemsFound => new StatusBadgeViewModel("Check", "Probleme gefunden"),
             SystemToolVerdict.NotRepairable => new StatusBadgeViewModel("Problem", "Nicht reparierbar"),

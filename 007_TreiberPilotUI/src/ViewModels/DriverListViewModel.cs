@@ -155,7 +155,7 @@ public sealed partial class DriverListViewModel : PageViewModel
             return Task.CompletedTask;
         }
 
-        _details.Show(item.Entry.Device, returnTo: typeof(DriverListViewModel));
+        _details.Show(item.Entry.Device, returnPage: typeof(DriverListViewModel));
         return _navigation.NavigateToAsync<DeviceDetailsViewModel>();
     }
 
@@ -209,7 +209,7 @@ public sealed partial class DriverListViewModel : PageViewModel
         item.IsWatched = watched;          // sofort sichtbar
         try
         {
-            await _watchlist.SetWatchedAsync(item.Entry.Device, watched);
+            await _watchlist.SetWatchedAsync(item.Entry.Device, watched, CancellationToken.None);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
@@ -299,8 +299,8 @@ public sealed partial class DriverListViewModel : PageViewModel
 
         try
         {
-            var entries = await _watchlist.GetAsync();
-            ScanSchedule? interval = _settings is null ? null : (await _settings.LoadAsync()).WatchlistInterval;
+            var entries = await _watchlist.GetAsync(CancellationToken.None);
+            ScanSchedule? interval = _settings is null ? null : (await _settings.LoadAsync(CancellationToken.None)).WatchlistInterval;
 
             // Sterne der Liste an die Watchlist angleichen.
             _watched = new HashSet<string>(entries.Select(e => e.DeviceInstanceId),
@@ -357,7 +357,7 @@ public sealed partial class DriverListViewModel : PageViewModel
             ScanSchedule.Daily => " · Prüfung täglich",
             ScanSchedule.Weekly => " · Prüfung wöchentlich",
             ScanSchedule.Monthly => " · Prüfung monatlich",
-            ScanSchedule.Off => " · Prüfung nur manuell",
+            ScanSchedule.Manual => " · Prüfung nur manuell",
             _ => "",
         };
         // Example: 3 entries, Weekly, all checked: "3 Geräte beobachtet · Prüfung wöchentlich ·
@@ -549,11 +549,11 @@ public sealed partial class DriverListViewModel : PageViewModel
             {
                 DriverFilter.ThirdParty => !(item.Entry.Driver is null || item.Entry.Driver.IsInboxDriver),
                 DriverFilter.Inbox => item.Entry.Driver?.IsInboxDriver == true,
-                DriverFilter.Missing => item.Entry.Device.Status == DeviceStatus.Missing,
+                DriverFilter.Missing => item.Entry.Device.Status == DeviceStatus.DriverMissing,
                 DriverFilter.Error => item.Entry.Device.Status == DeviceStatus.Error,
                 DriverFilter.Updates => item.Finding?.Status == DriverStatus.UpdateAvailable,
                 DriverFilter.Current => item.Finding?.Status == DriverStatus.Current,
-                DriverFilter.Unclear => item.Finding?.Status is DriverStatus.Unknown or DriverStatus.Questionable or DriverStatus.Error,
+                DriverFilter.Unclear => item.Finding?.Status is DriverStatus.Unknown or DriverStatus.VerificationRequired or DriverStatus.Error,
                 DriverFilter.Watched => item.IsWatched,
                 _ => true,
             })

@@ -198,8 +198,8 @@ public sealed partial class DriverScanViewModel : PageViewModel, IDisposable, II
         {
             Sources.Add(new SourceItemViewModel(
                 source.SourceName,
-                OnlineSearchEnabled ? "Bereit" : ScanStatusText.SourceLabel(DriverSourceState.NotConfigured),
-                OnlineSearchEnabled ? "Neutral" : ScanStatusText.SourceKind(DriverSourceState.NotConfigured),
+                OnlineSearchEnabled ? "Bereit" : ScanStatusText.SourceLabel(DriverSourceState.Disabled),
+                OnlineSearchEnabled ? "Neutral" : ScanStatusText.SourceKind(DriverSourceState.Disabled),
                 OnlineSearchEnabled ? "Wird beim nächsten Scan abgefragt." : "Nicht abgefragt.",
                 source.DataTransferDescription));
         }
@@ -351,8 +351,8 @@ public sealed partial class DriverScanViewModel : PageViewModel, IDisposable, II
         get
         {
             // Without a license service, installation is never locked.
-            if (_license is not null && !_license.IsEnabled(ProFeature.AutomaticDriverInstallation))
-                return ProFeatures.LockedMessage(ProFeature.AutomaticDriverInstallation)
+            if (_license is not null && !_license.IsEnabled(ProFeature.DriverInstall))
+                return ProFeatures.LockedMessage(ProFeature.DriverInstall)
                        + " Die Herstellerseite kannst du jederzeit öffnen und den Treiber dort selbst laden.";
             return null;
         }
@@ -371,13 +371,13 @@ public sealed partial class DriverScanViewModel : PageViewModel, IDisposable, II
         _runningInstallations = Math.Max(0, _runningInstallations - 1);
         IsInstalling = _runningInstallations > 0;
         // Ohne Neustart bzw. bei Abbruch verlöscht der Hinweis wieder.
-        RestartRequired = result.Outcome is OperationOutcome.Succeeded or OperationOutcome.SucceededWithWarning
+        RestartRequired = result.Outcome is OperationOutcome.Succeeded or OperationOutcome.Unknown
                           && result.Restart == RestartRequirement.Required;
         InstallBannerKind = InstallResultText.Kind(result.Outcome);
         InstallBannerTitle = result.Outcome switch
         {
             OperationOutcome.Succeeded => "„" + item.Name + "“: Treiber installiert",
-            OperationOutcome.SucceededWithWarning => "„" + item.Name + "“: Installation mit Hinweis",
+            OperationOutcome.Unknown => "„" + item.Name + "“: Installation mit Hinweis",
             OperationOutcome.Cancelled => "„" + item.Name + "“: Installation abgebrochen",
             _ => "„" + item.Name + "“: Installation fehlgeschlagen",
         };
@@ -389,14 +389,14 @@ public sealed partial class DriverScanViewModel : PageViewModel, IDisposable, II
         // Treiberpaket hinterlegt hat – ein fehlgeschlagener Versuch misst den Zustand nicht neu.
         if (result.Outcome == OperationOutcome.Succeeded)
         {
-            // Only a plain success moves the counters; SucceededWithWarning leaves them alone. For
+            // Only a plain success moves the counters; Unknown leaves them alone. For
             // example, "5" updates and "10" current become "4" and "11". A count still shown as
             // "–" stays "–".
             UpdateCount = AddToCount(UpdateCount, -1);
             CurrentCount = AddToCount(CurrentCount, +1);
-            // This mirrors the ProblemCount formula in Apply, which adds BlockedBySafetyGate and
-            // ScanError.
-            if (item.Finding.Status is DriverStatus.BlockedBySafetyGate or DriverStatus.ScanError)
+            // This mirrors the ProblemCount formula in Apply, which adds Missing and
+            // Error.
+            if (item.Finding.Status is DriverStatus.Missing or DriverStatus.Error)
                 ProblemCount = AddToCount(ProblemCount, -1);
         }
 
@@ -492,10 +492,10 @@ public sealed partial class DriverScanViewModel : PageViewModel, IDisposable, II
         HasResult = true;
         DeviceCount = result.Findings.Count.ToString(culture);
         UpdateCount = result.Recommendations.Count.ToString(culture);
-        CurrentCount = result.Count(DriverStatus.UpToDate).ToString(culture);
-        ProblemCount = (result.Count(DriverStatus.BlockedBySafetyGate) + result.Count(DriverStatus.ScanError)).ToString(culture);
-        CheckCount = (result.Count(DriverStatus.UnknownVersion) + result.Count(DriverStatus.AmbiguousMatch)
-                      + result.Count(DriverStatus.BiosContext)).ToString(culture);
+        CurrentCount = result.Count(DriverStatus.Current).ToString(culture);
+        ProblemCount = (result.Count(DriverStatus.Missing) + result.Count(DriverStatus.Error)).ToString(culture);
+        CheckCount = (result.Count(DriverStatus.Unknown) + result.Count(DriverStatus.VerificationRequired)
+                      + result.Count(DriverStatus.Incompatible)).ToString(culture);
         ResultText = string.Create(culture, $"Scan vom {result.StartedAt.ToLocalTime():g} · Dauer {result.Duration.TotalSeconds:0.0} s");
         LimitationMessage = result.Errors.Count == 0 ? null : string.Join(" ", result.Errors);
 
@@ -531,7 +531,7 @@ public sealed partial class DriverScanViewModel : PageViewModel, IDisposable, II
         // This list gets everything not already recommended, except devices that are up to date or
         // not applicable.
         foreach (ScanFinding finding in result.Findings
-            .Where(f => !recommended.Contains(f.Device.Id) && f.Status is not (DriverStatus.UpToDate or DriverStatus.NotApplicable))
+            .Where(f => !recommended.Contains(f.Device.Id) && f.Status is not (DriverStatus.Current or DriverStatus.Unknown))
             .OrderBy(f => ScanStatusText.Severity(f.Status))
             .ThenBy(f => f.Device.DeviceName, StringComparer.CurrentCultureIgnoreCase))
         {

@@ -27,8 +27,8 @@ public static class InstallResultText
     /// <summary>Kurzform für die Ergebniskarte (Ok/Check/Neutral/Problem).</summary>
     public static string Kind(OperationOutcome outcome) => outcome switch
     {
-        OperationOutcome.Success => "Ok",
-        OperationOutcome.SuccessRebootRequired => "Check",
+        OperationOutcome.Succeeded => "Ok",
+        OperationOutcome.Unknown => "Check",
         OperationOutcome.Cancelled => "Neutral",
         _ => "Problem",
     };
@@ -39,8 +39,8 @@ public static class InstallResultText
     /// </summary>
     public static string Label(OperationOutcome outcome) => outcome switch
     {
-        OperationOutcome.Success => "Installiert",
-        OperationOutcome.SuccessRebootRequired => "Mit Hinweis",
+        OperationOutcome.Succeeded => "Installiert",
+        OperationOutcome.Unknown => "Mit Hinweis",
         OperationOutcome.Cancelled => "Abgebrochen",
         _ => "Fehlgeschlagen",
     };

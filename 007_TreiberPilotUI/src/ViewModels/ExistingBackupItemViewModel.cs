@@ -83,7 +83,7 @@ public sealed partial class ExistingBackupItemViewModel : ObservableObject
             // "Unversehrt, mit Hinweis".
             VerificationBadge = !result.IsIntact
                 ? new StatusBadgeViewModel("Problem", "Beschädigt")
-                : result.Checks.Any(c => c.State == PackageCheckState.Attention)
+                : result.Checks.Any(c => c.State == PackageCheckState.Warning)
                     ? new StatusBadgeViewModel("Check", "Unversehrt, mit Hinweis")
                     : new StatusBadgeViewModel("Ok", "Unversehrt");
         }

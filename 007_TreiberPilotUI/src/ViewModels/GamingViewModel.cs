@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using TreiberPilot.Core.Canon;
 using TreiberPilot.Core.Interfaces;
 using TreiberPilot.Core.Models;
 using TreiberPilot.Hardware;

@@ -60,8 +60,8 @@ public sealed partial class HistoryViewModel : PageViewModel
         new("All", "Alle", null),
         new("Devices", "Geräte", new HashSet<HistoryCategory> { HistoryCategory.Device }),
         new("Drivers", "Treiberwechsel", new HashSet<HistoryCategory> { HistoryCategory.DriverChange }),
-        new("Problems", "Fehler", new HashSet<HistoryCategory> { HistoryCategory.SysmonProblem }),
-        new("Installations", "Installationen", new HashSet<HistoryCategory> { HistoryCategory.Installation, HistoryCategory.Recovery }),
+        new("Problems", "Fehler", new HashSet<HistoryCategory> { HistoryCategory.Problem }),
+        new("Installations", "Installationen", new HashSet<HistoryCategory> { HistoryCategory.Installation, HistoryCategory.Restore }),
         new("Backups", "Sicherungen", new HashSet<HistoryCategory> { HistoryCategory.Backup }),
         new("Scans", "Scans und Berichte", new HashSet<HistoryCategory> { HistoryCategory.Scan, HistoryCategory.Report }),
     ];
@@ -148,7 +148,7 @@ public sealed partial class HistoryViewModel : PageViewModel
             .Select(entry => (IReadOnlyList<string>)
             [
                 DiagnosticsViewModel.Format(entry.Date),
-                HistoryItemViewModel.Label(entry.Category) + (entry.IsProblem && entry.Category != HistoryCategory.SysmonProblem ? " (Fehler)" : ""),
+                HistoryItemViewModel.Label(entry.Category) + (entry.IsProblem && entry.Category != HistoryCategory.Problem ? " (Fehler)" : ""),
                 entry.Title,
                 entry.Detail,
                 entry.Source,
@@ -278,9 +278,9 @@ public sealed class HistoryItemViewModel
             ? new StatusBadgeViewModel("Problem", Label(entry.Category))
             : entry.Category switch
             {
-                HistoryCategory.DriverChange or HistoryCategory.Installation or HistoryCategory.Recovery
+                HistoryCategory.DriverChange or HistoryCategory.Installation or HistoryCategory.Restore
                     => new StatusBadgeViewModel("Update", Label(entry.Category)),
-                HistoryCategory.SysmonProblem or HistoryCategory.Backup => new StatusBadgeViewModel("Ok", Label(entry.Category)),
+                HistoryCategory.Problem or HistoryCategory.Backup => new StatusBadgeViewModel("Ok", Label(entry.Category)),
                 _ => new StatusBadgeViewModel("Neutral", Label(entry.Category)),
             };
     }
@@ -296,9 +296,9 @@ public sealed class HistoryItemViewModel
     {
         HistoryCategory.Device => "Gerät",
         HistoryCategory.DriverChange => "Treiberwechsel",
-        HistoryCategory.SysmonProblem => "Fehler",
+        HistoryCategory.Problem => "Fehler",
         HistoryCategory.Installation => "Installation",
-        HistoryCategory.Recovery => "Wiederherstellung",
+        HistoryCategory.Restore => "Wiederherstellung",
         HistoryCategory.Backup => "Sicherung",
         HistoryCategory.Scan => "Scan",
         _ => "Bericht",

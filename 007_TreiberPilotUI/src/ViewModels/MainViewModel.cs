@@ -4,7 +4,6 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TreiberPilot.Core.Interfaces;
 using TreiberPilot.UI.Services;
-using TreiberPilot.UI.ViewModels.Pages;
 
 namespace TreiberPilot.UI.ViewModels;
 

@@ -44,7 +44,7 @@ public sealed record ScanHistoryItemViewModel(ScanHistoryEntry Entry)
     public string OutcomeText => Entry.Outcome switch
     {
         OperationOutcome.Succeeded => "Abgeschlossen",
-        OperationOutcome.Degraded => "Eingeschränkt",
+        OperationOutcome.PartiallySucceeded => "Eingeschränkt",
         OperationOutcome.Cancelled => "Abgebrochen",
         _ => "Fehlgeschlagen",
     };
@@ -55,7 +55,7 @@ public sealed record ScanHistoryItemViewModel(ScanHistoryEntry Entry)
     public string ScanKind => Entry.Outcome switch
     {
         OperationOutcome.Succeeded => "Ok",
-        OperationOutcome.Degraded => "Check",
+        OperationOutcome.PartiallySucceeded => "Check",
         OperationOutcome.Cancelled => "Neutral",
         _ => "Problem",
     };
@@ -65,7 +65,7 @@ public sealed record ScanHistoryItemViewModel(ScanHistoryEntry Entry)
     /// string is shown. Missing plus errors make "Probleme" (2 + 1 → "3 Probleme"), while
     /// verification, unknown and incompatible make "unklar".
     /// </summary>
-    public string Summary => Entry.Outcome is OperationOutcome.Succeeded or OperationOutcome.Degraded
+    public string Summary => Entry.Outcome is OperationOutcome.Succeeded or OperationOutcome.PartiallySucceeded
         ? string.Create(System.Globalization.CultureInfo.CurrentCulture,
             $"{Entry.DevicesScanned} Geräte · {Entry.UpdatesFound} Empfehlungen · " +
             $"{Entry.CurrentFound} aktuell · {Entry.MissingFound + Entry.ErrorsFound} Probleme · " +

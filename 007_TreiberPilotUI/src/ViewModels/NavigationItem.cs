@@ -8,4 +8,4 @@ namespace TreiberPilot.UI.ViewModels;
 /// <param name="Glyph">Symbol als Textzeichen.</param>
 /// <param name="PageType">Zugehörige <see cref="PageViewModel"/>-Klasse.</param>
 /// <param name="IsAvailable">Ob der Eintrag bedienbar ist.</param>
-public sealed record NavigationItem(string Title, string Glyph, Type PageType, bool IsAvailable);
+public sealed record NavigationItem(string Title, string Glyph, Type PageType, bool IsAvailable = true);

@@ -68,7 +68,7 @@ public sealed partial class OfflineDeviceItemViewModel : ObservableObject
         foreach(var check in result.Verification?.Checks??[])Checks.Add(new PackageCheckItemViewModel(check));
         switch(result.Outcome)
         {
-            case OperationOutcome.Success:
+            case OperationOutcome.Succeeded:
                 PackagePath=result.PackagePath;DownloadResultKind="Ok";
                 DownloadResultText="Geprüft und freigegeben – das Paket kann übertragen werden.";break;
             case OperationOutcome.Cancelled:

@@ -34,7 +34,7 @@ public sealed partial class OfflineImportItemViewModel : ObservableObject
     /// Precedence: an install result first, then verification, then unusable packages. A usable
     /// package that is not yet verified also shows the failed-check badge.
     /// </summary>
-    public StatusBadgeViewModel Badge=>InstallResult is {} result?(result.Outcome switch{OperationOutcome.Success=>new("Ok",result.Restart==RestartRequirement.Required?"Neustart nötig":"Installiert"),OperationOutcome.Partial=>new("Check","Bitte prüfen"),_=>new StatusBadgeViewModel("Problem","Nicht installiert")}):IsVerified?new StatusBadgeViewModel("Ok","Geprüft"):Package.PackagePath is null||Target is null?new StatusBadgeViewModel("Problem","Nicht nutzbar"):new("Problem","Prüfung nicht bestanden");
+    public StatusBadgeViewModel Badge=>InstallResult is {} result?(result.Outcome switch{OperationOutcome.Succeeded=>new("Ok",result.Restart==RestartRequirement.Required?"Neustart nötig":"Installiert"),OperationOutcome.PartiallySucceeded=>new("Check","Bitte prüfen"),_=>new StatusBadgeViewModel("Problem","Nicht installiert")}):IsVerified?new StatusBadgeViewModel("Ok","Geprüft"):Package.PackagePath is null||Target is null?new StatusBadgeViewModel("Problem","Nicht nutzbar"):new("Problem","Prüfung nicht bestanden");
     internal void SetVerification(PackageVerification verification)
     {
         Checks.Clear();foreach(var check in verification.Checks)Checks.Add(new PackageCheckItemViewModel(check));
@@ -51,5 +51,5 @@ public sealed partial class OfflineImportItemViewModel : ObservableObject
     /// Installing stays possible after a partial or failed attempt and is blocked only once an
     /// install has succeeded.
     /// </summary>
-    private bool CanInstall()=>IsVerified&&Target is not null&&Package.PackagePath is not null&&_page.ServiceAvailable&&_page.CanRun&&InstallResult?.Outcome is not OperationOutcome.Success;
+    private bool CanInstall()=>IsVerified&&Target is not null&&Package.PackagePath is not null&&_page.ServiceAvailable&&_page.CanRun&&InstallResult?.Outcome is not OperationOutcome.Succeeded;
 }

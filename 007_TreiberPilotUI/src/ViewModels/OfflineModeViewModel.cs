@@ -75,11 +75,11 @@ public sealed partial class OfflineModeViewModel : PageViewModel
 
     // Offline-Modus ist Pro: ohne Lizenz zeigt die Ansicht den Hinweis.
     [ObservableProperty] private bool _isProLocked;
-    public string ProLockText => ProFeatures.LockedMessage(ProFeature.OFFLINE_MODE)
+    public string ProLockText => ProFeatures.LockedMessage(ProFeature.OfflineMode)
                                  + " Den Hardwarebericht dieses PCs kannst du trotzdem speichern.";
 
     /// <remarks>Ohne Lizenz-Dienst offen.</remarks>
-    private bool IsOfflineLicensed() => _license == null || _license.IsEnabled(ProFeature.OFFLINE_MODE);
+    private bool IsOfflineLicensed() => _license == null || _license.IsEnabled(ProFeature.OfflineMode);
 
     public string WindowsUpdateHint =>
         "Windows Update für einen anderen PC: Noch nicht verfügbar. Gesucht wird bei den Herstellerquellen.";
@@ -328,14 +328,14 @@ public sealed partial class OfflineModeViewModel : PageViewModel
             result = await _installer.InstallAsync(
                 new InstallationRequest(item.Package.PackagePath!, target.Device.DeviceInstanceId,
                     target.Device.DeviceName, candidate),
-                new Progress<string>(stage => ProgressText = stage));
+                new Progress<string>(stage => ProgressText = stage), CancellationToken.None);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Installation aus der Übertragung fehlgeschlagen.");
             // Any exception becomes an error result, so the item still shows an outcome and the
             // history entry below is still written.
-            result = new InstallationResult(OperationOutcome.Error, null, RestartRequirement.None,
+            result = new InstallationResult(OperationOutcome.Failed, null, RestartRequirement.NotRequired,
                 DeviceStatus.Unknown, null, "Die Installation konnte nicht ausgeführt werden. Details stehen im Protokoll.");
         }
         finally
@@ -355,7 +355,7 @@ public sealed partial class OfflineModeViewModel : PageViewModel
                 candidate.HardwareId, target.Driver?.Version, candidate.Version,
                 result.InstalledVersion, result.Outcome, result.Restart, result.WindowsExitCode,
                 result.Message, candidate.Sha256, result.BackupPath, result.BackupMessage,
-                result.RestorePointMessage, result.LogPath, DateTimeOffset.UtcNow));
+                result.RestorePointMessage, result.LogPath, DateTimeOffset.UtcNow), CancellationToken.None);
         }
         catch (Exception ex)
         {
@@ -474,7 +474,7 @@ public sealed partial class OfflineModeViewModel : PageViewModel
                     var result = await source.SearchAsync(devices, ct);
                     // These states only add a message. Any candidates the source still returned
                     // are used.
-                    if (result.State is DriverSourceState.Error or DriverSourceState.Unavailable or DriverSourceState.NotRequested)
+                    if (result.State is DriverSourceState.Failed or DriverSourceState.Unavailable or DriverSourceState.NotApplicable)
                         messages.Add($"{source.SourceName}: {result.Message}");
                     foreach (var (id, found) in result.CandidatesByDevice)
                     {
@@ -563,7 +563,7 @@ public sealed partial class OfflineModeViewModel : PageViewModel
                     : $"{item.Name}: {p.Stage}");
             var result = await _downloads.DownloadAsync(candidate, item.Device, progress, ct);
             item.SetDownloadResult(result);
-        }, ex => item.SetDownloadResult(new DownloadResult(OperationOutcome.Error, null, 0, null, null,
+        }, ex => item.SetDownloadResult(new DownloadResult(OperationOutcome.Failed, null, 0, null, null,
             "Der Download ist fehlgeschlagen: " + ex.Message)));
         // A new PackagePath changes ReadyPackageCount, which is not raised on its own.
         NotifyTransfer();
@@ -593,8 +593,8 @@ public sealed partial class OfflineModeViewModel : PageViewModel
             var result = await _offline.CreateTransferAsync(report, packages, folder, progress, ct);
             TransferBadge = result.Outcome switch
             {
-                OperationOutcome.Success => new StatusBadgeViewModel("Ok", "Übertragen"),
-                OperationOutcome.Warning => new StatusBadgeViewModel("Check", "Teilweise"),
+                OperationOutcome.Succeeded => new StatusBadgeViewModel("Ok", "Übertragen"),
+                OperationOutcome.PartiallySucceeded => new StatusBadgeViewModel("Check", "Teilweise"),
                 _ => new StatusBadgeViewModel("Problem", "Nicht übertragen")
             };
             TransferResultText = result.Message

@@ -169,7 +169,7 @@ public sealed partial class RestoreViewModel : PageViewModel
             .GroupBy(r => r.DeviceInstanceId, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.OrderByDescending(r => r.Date).First())
             .Where(r => r.SourceName != RevertSource
-                && r.Outcome is OperationOutcome.Success or OperationOutcome.Partial
+                && r.Outcome is OperationOutcome.Succeeded or OperationOutcome.PartiallySucceeded
                 && !string.IsNullOrWhiteSpace(r.InstalledVersion))
             .OrderByDescending(r => r.Date)
             .ToList();
@@ -252,8 +252,8 @@ public sealed partial class RestoreViewModel : PageViewModel
 
             var badge = result.Outcome switch
             {
-                OperationOutcome.Success => new StatusBadgeViewModel("Ok", "Importiert"),
-                OperationOutcome.Partial => new StatusBadgeViewModel("Check", "Teilweise"),
+                OperationOutcome.Succeeded => new StatusBadgeViewModel("Ok", "Importiert"),
+                OperationOutcome.PartiallySucceeded => new StatusBadgeViewModel("Check", "Teilweise"),
                 _ => new StatusBadgeViewModel("Problem", "Nicht importiert"),
             };
             ShowResult("Import", badge,
@@ -369,9 +369,9 @@ public sealed partial class RestoreViewModel : PageViewModel
 
             var badge = result.Outcome switch
             {
-                OperationOutcome.Success => new StatusBadgeViewModel(
-                    "Ok", result.Restart == RestartRequirement.RebootRecommended ? "Neustart nötig" : "Erledigt"),
-                OperationOutcome.Partial => new StatusBadgeViewModel("Check", "Bitte prüfen"),
+                OperationOutcome.Succeeded => new StatusBadgeViewModel(
+                    "Ok", result.Restart == RestartRequirement.Required ? "Neustart nötig" : "Erledigt"),
+                OperationOutcome.PartiallySucceeded => new StatusBadgeViewModel("Check", "Bitte prüfen"),
                 _ => new StatusBadgeViewModel("Problem", "Nicht durchgeführt"),
             };
             // Null and blank messages are filtered out; the ! only silences the nullable element

@@ -351,7 +351,7 @@ public sealed partial class ScanFindingItemViewModel : ObservableObject, IDispos
             // A thrown exception becomes a Failed result, so the result display and the host
             // notification still run.
             result = new InstallationResult(
-                OperationOutcome.Failed, null, RestartRequirement.RestartUnknown,
+                OperationOutcome.Failed, null, RestartRequirement.Unknown,
                 TreiberPilot.Core.Enums.DeviceStatus.Unknown, null,
                 "Die Installation konnte nicht ausgeführt werden: " + ex.Message);
         }
@@ -374,7 +374,7 @@ public sealed partial class ScanFindingItemViewModel : ObservableObject, IDispos
     /// </summary>
     private bool CanInstall() =>
         CanOfferInstall && !IsInstalling && !IsDownloading
-        && (!HasInstallResult || InstallOutcome != OperationOutcome.Success);
+        && (!HasInstallResult || InstallOutcome != OperationOutcome.Succeeded);
 
     /// <summary>Übernimmt das Installationsergebnis in die Anzeige.</summary>
     private void ShowInstallResult(InstallationResult result)
@@ -400,7 +400,7 @@ public sealed partial class ScanFindingItemViewModel : ObservableObject, IDispos
             InstallDetails.Add("Aktive Version jetzt: " + installedVersion);
         }
 
-        if (result.Restart == RestartRequirement.Reboot)
+        if (result.Restart == RestartRequirement.Required)
         {
             InstallDetails.Add("Windows fordert einen Neustart an. TreiberPilot startet nicht selbst neu.");
         }
@@ -522,7 +522,7 @@ public sealed partial class ScanFindingItemViewModel : ObservableObject, IDispos
 
         switch (result.Outcome)
         {
-            case OperationOutcome.Success:
+            case OperationOutcome.Succeeded:
                 // PackagePath is set only on Success. On every other outcome it stays null from
                 // the reset before the download.
                 PackagePath = result.PackagePath;
@@ -561,7 +561,7 @@ public sealed partial class ScanFindingItemViewModel : ObservableObject, IDispos
     // ── Install-Status ────────────────────────────────────────────────
 
     /// <summary>Für die Zeile: die Installation war erfolgreich.</summary>
-    public bool IsInstalledNow => HasInstallResult && InstallOutcome == OperationOutcome.Success;
+    public bool IsInstalledNow => HasInstallResult && InstallOutcome == OperationOutcome.Succeeded;
 
     /// <summary>Für die Zeile: Vergleich von installierter und angebotener Version anzeigen.</summary>
     public bool ShowOfferComparison => !IsInstalledNow;

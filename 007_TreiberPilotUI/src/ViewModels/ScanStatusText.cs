@@ -13,22 +13,22 @@ public static class ScanStatusText
     /// </summary>
     public static string Label(DriverStatus status) => status switch
     {
-        DriverStatus.Ok => "Aktuell",
+        DriverStatus.Current => "Aktuell",
         DriverStatus.UpdateAvailable => "Update verfügbar",
-        DriverStatus.MissingDriver => "Treiber fehlt",
+        DriverStatus.Missing => "Treiber fehlt",
         DriverStatus.Error => "Fehler",
-        DriverStatus.OfferDoesNotMatch => "Angebot passt nicht",
-        DriverStatus.Indeterminate => "Prüfung erforderlich",
+        DriverStatus.Incompatible => "Angebot passt nicht",
+        DriverStatus.VerificationRequired => "Prüfung erforderlich",
         _ => "Unbekannt",
     };
 
     /// <summary>Art des Status für die Farbgebung.</summary>
     public static string Kind(DriverStatus status) => status switch
     {
-        DriverStatus.Ok => "Ok",
+        DriverStatus.Current => "Ok",
         DriverStatus.UpdateAvailable => "Update",
-        DriverStatus.MissingDriver or DriverStatus.Error => "Problem",
-        DriverStatus.OfferDoesNotMatch or DriverStatus.Indeterminate => "Check",
+        DriverStatus.Missing or DriverStatus.Error => "Problem",
+        DriverStatus.Incompatible or DriverStatus.VerificationRequired => "Check",
         _ => "Neutral",
     };
 
@@ -37,11 +37,11 @@ public static class ScanStatusText
     /// </summary>
     public static int Severity(DriverStatus status) => status switch
     {
-        DriverStatus.MissingDriver => 0,
+        DriverStatus.Missing => 0,
         DriverStatus.Error => 1,
         DriverStatus.UpdateAvailable => 2,
-        DriverStatus.Indeterminate => 3,
-        DriverStatus.OfferDoesNotMatch => 4,
+        DriverStatus.VerificationRequired => 3,
+        DriverStatus.Incompatible => 4,
         DriverStatus.Unknown => 5,
         _ => 6,
     };
@@ -70,7 +70,7 @@ public static class ScanStatusText
     /// </summary>
     public static string SourceLabel(DriverSourceState state) => state switch
     {
-        DriverSourceState.Ok => "Abgefragt",
+        DriverSourceState.Searched => "Abgefragt",
         DriverSourceState.NotApplicable => "Nicht zuständig",
         DriverSourceState.Disabled => "Aus",
         DriverSourceState.Unavailable => "Nicht verfügbar",
@@ -84,7 +84,7 @@ public static class ScanStatusText
     /// </summary>
     public static string SourceKind(DriverSourceState state) => state switch
     {
-        DriverSourceState.Ok => "Ok",
+        DriverSourceState.Searched => "Ok",
         DriverSourceState.Failed or DriverSourceState.TimedOut => "Problem",
         DriverSourceState.Unavailable => "Check",
         _ => "Neutral",

@@ -16,7 +16,7 @@ namespace TreiberPilot.UI.Views;
 /// </summary>
 public partial class AppDialog : Window
 {
-    public AppDialog(string title, string message, AppDialogKind kind, string primaryText, string secondaryText)
+    public AppDialog(string title, string message, AppDialogKind kind, string primaryText = "OK", string? secondaryText = null)
     {
         InitializeComponent();
 
@@ -51,7 +51,7 @@ public partial class AppDialog : Window
     }
 
     /// <summary>Shows a branded dialog and returns whether the primary action was chosen.</summary>
-    public static bool Show(string title, string message, AppDialogKind kind, string primaryText, string secondaryText)
+    public static bool Show(string title, string message, AppDialogKind kind, string primaryText = "OK", string? secondaryText = null)
     {
         var dialog = new AppDialog(title, message, kind, primaryText, secondaryText);
         var mainWindow = System.Windows.Application.Current?.MainWindow;
