@@ -1,5 +1,5 @@
-using System.Diagnostics;
 using System.Globalization;
+using TreiberPilot.Core.Services;
 
 namespace TreiberPilot.Hardware;
 
@@ -9,47 +9,12 @@ namespace TreiberPilot.Hardware;
 /// </summary>
 public static class PnpUtil
 {
-    public static string ExecutablePath =>
-        OperatingSystem.IsWindows() ? Path.Combine(Environment.SystemDirectory, "pnputil.exe") : "pnputil.exe";
+    public static string ExecutablePath => ToolProcess.SystemTool("pnputil.exe");
 
-    /// <summary>
-    /// Runs pnputil with the given arguments. A run past the timeout is killed and reported with
-    /// TimedOut and no exit code; a program that cannot be started throws.
-    /// </summary>
-    public static async Task<(int? ExitCode, string Output, bool TimedOut)> RunAsync(
-        IEnumerable<string> arguments, TimeSpan timeout, CancellationToken cancellationToken)
-    {
-        var start = new ProcessStartInfo(ExecutablePath)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
-        foreach (var argument in arguments)
-        {
-            start.ArgumentList.Add(argument);
-        }
-
-        using var process = Process.Start(start) ?? throw new InvalidOperationException("pnputil.exe konnte nicht gestartet werden.");
-        var output = process.StandardOutput.ReadToEndAsync(cancellationToken);
-        var error = process.StandardError.ReadToEndAsync(cancellationToken);
-        using var timer = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        timer.CancelAfter(timeout);
-        try
-        {
-            await process.WaitForExitAsync(timer.Token).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException)
-        {
-            process.Kill(entireProcessTree: true);
-            cancellationToken.ThrowIfCancellationRequested();
-            return (null, "", true);
-        }
-
-        var text = await output.ConfigureAwait(false) + await error.ConfigureAwait(false);
-        return (process.ExitCode, text, false);
-    }
+    /// <summary>Runs pnputil; see <see cref="ToolProcess.RunAsync"/>.</summary>
+    public static Task<(int? ExitCode, string Output, bool TimedOut)> RunAsync(
+        IEnumerable<string> arguments, TimeSpan timeout, CancellationToken cancellationToken) =>
+        ToolProcess.RunAsync(ExecutablePath, arguments, timeout, cancellationToken);
 
     /// <summary>
     /// Splits the "Name:   Value" lines of the output; lines without a name are skipped and the

@@ -1,11 +1,11 @@
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Globalization;
 using System.Xml;
 using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
 using TreiberPilot.Core.Interfaces;
 using TreiberPilot.Core.Models;
+using TreiberPilot.Core.Services;
 
 namespace TreiberPilot.Worker;
 
@@ -34,8 +34,7 @@ public sealed class SchtasksMaintenanceScheduler : IMaintenanceScheduler
         _logger = logger;
     }
 
-    public static string ExecutablePath =>
-        OperatingSystem.IsWindows() ? Path.Combine(Environment.SystemDirectory, "schtasks.exe") : "schtasks.exe";
+    public static string ExecutablePath => ToolProcess.SystemTool("schtasks.exe");
 
     public async Task<MaintenanceTaskState?> GetStateAsync(CancellationToken cancellationToken)
     {
@@ -173,36 +172,10 @@ public sealed class SchtasksMaintenanceScheduler : IMaintenanceScheduler
     /// </summary>
     private static async Task<(bool Success, string Output)> RunAsync(IEnumerable<string> arguments, CancellationToken cancellationToken)
     {
-        var start = new ProcessStartInfo(ExecutablePath)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
-        foreach (var argument in arguments)
-        {
-            start.ArgumentList.Add(argument);
-        }
-
-        using var process = Process.Start(start) ?? throw new Win32Exception("schtasks.exe konnte nicht gestartet werden.");
-        var output = process.StandardOutput.ReadToEndAsync(cancellationToken);
-        var error = process.StandardError.ReadToEndAsync(cancellationToken);
-        using var timer = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        timer.CancelAfter(Timeout);
-        try
-        {
-            await process.WaitForExitAsync(timer.Token).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException)
-        {
-            process.Kill(entireProcessTree: true);
-            cancellationToken.ThrowIfCancellationRequested();
-            throw new TimeoutException("Die Windows-Aufgabenplanung (schtasks.exe) hat nicht rechtzeitig geantwortet.");
-        }
-
-        var text = (await output.ConfigureAwait(false) + await error.ConfigureAwait(false)).Trim();
-        return (process.ExitCode == 0, text);
+        var (exitCode, output, timedOut) = await ToolProcess.RunAsync(ExecutablePath, arguments, Timeout, cancellationToken).ConfigureAwait(false);
+        return timedOut
+            ? throw new TimeoutException("Die Windows-Aufgabenplanung (schtasks.exe) hat nicht rechtzeitig geantwortet.")
+            : (exitCode == 0, output.Trim());
     }
 
     private sealed record ScheduledTask(int? DaysInterval, string? Command, string? Arguments);
