@@ -65,6 +65,10 @@ public sealed class WindowsServiceControl : IServiceControl
         }
     }
 
+    /// <summary>
+    /// Opened with query rights only, so a standard user can read the service's process, which
+    /// ServiceController.ServiceHandle (all access) would refuse.
+    /// </summary>
     public ServiceInstance? RunningInstance()
     {
         if (!OperatingSystem.IsWindows())
@@ -72,19 +76,38 @@ public sealed class WindowsServiceControl : IServiceControl
             return null;
         }
 
-        try
-        {
-            using var service = new ServiceController(ServiceName);
-            var handle = service.ServiceHandle;
-            var status = new ServiceStatusProcess();
-            return QueryServiceStatusEx(handle, ScStatusProcessInfo, ref status, Marshal.SizeOf<ServiceStatusProcess>(), out _)
-                   && status.ProcessId != 0
-                ? new ServiceInstance((int)status.ProcessId)
-                : null;
-        }
-        catch (InvalidOperationException)
+        const uint scManagerConnect = 0x0001;
+        const uint serviceQueryStatus = 0x0004;
+        var manager = OpenSCManagerW(null, null, scManagerConnect);
+        if (manager == 0)
         {
             return null;
+        }
+
+        try
+        {
+            var service = OpenServiceW(manager, ServiceName, serviceQueryStatus);
+            if (service == 0)
+            {
+                return null;
+            }
+
+            try
+            {
+                var status = new ServiceStatusProcess();
+                return QueryServiceStatusEx(service, ScStatusProcessInfo, ref status, Marshal.SizeOf<ServiceStatusProcess>(), out _)
+                       && status.ProcessId != 0
+                    ? new ServiceInstance((int)status.ProcessId)
+                    : null;
+            }
+            finally
+            {
+                CloseServiceHandle(service);
+            }
+        }
+        finally
+        {
+            CloseServiceHandle(manager);
         }
     }
 
@@ -104,5 +127,15 @@ public sealed class WindowsServiceControl : IServiceControl
 
     [DllImport("advapi32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool QueryServiceStatusEx(SafeHandle service, int infoLevel, ref ServiceStatusProcess buffer, int bufferSize, out int bytesNeeded);
+    private static extern bool QueryServiceStatusEx(nint service, int infoLevel, ref ServiceStatusProcess buffer, int bufferSize, out int bytesNeeded);
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern nint OpenSCManagerW(string? machineName, string? databaseName, uint desiredAccess);
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern nint OpenServiceW(nint manager, string serviceName, uint desiredAccess);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool CloseServiceHandle(nint handle);
 }
