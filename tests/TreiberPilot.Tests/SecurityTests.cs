@@ -46,6 +46,11 @@ public sealed class SecurityTests
         return path;
     }
 
+    /// <summary>A 7-Zip archive with one file, Display.Driver/nv.inf, holding "inf" (made with 7z a).</summary>
+    private const string SevenZipWithInf =
+        "N3q8ryccAATMR5HgBwAAAAAAAAByAAAAAAAAAAcWGagBAAJpbmYAAQQGAAEJBwAHCwEAASEhAQAMAwAICgH5q+jnAAAFARkMAAAAAAAAAAAAAAAAES0ARABpAHMAcABs" +
+        "AGEAeQAuAEQAcgBpAHYAZQByAC8AbgB2AC4AaQBuAGYAAAAUCgEAxfuOriKM3QEVBgEAIICkgQAA";
+
     internal static string Sha(byte[] data) => Convert.ToHexString(SHA256.HashData(data));
 
     [Fact]
@@ -111,6 +116,13 @@ public sealed class SecurityTests
 
             var fine = Zip(folder, ("a/b/c.sys", new byte[600]), ("a/d.inf", new byte[400]));
             Assert.Equal(new ExtractionResult(2, 1000), Extract(fine));
+            Directory.Delete(target, recursive: true);
+
+            // A self-extracting package as NVIDIA ships it: program code, then a 7-Zip archive holding Display.Driver/nv.inf.
+            var sfx = Path.Combine(folder, "treiber.exe");
+            File.WriteAllBytes(sfx, [.. "MZ"u8, .. new byte[5000], .. Convert.FromBase64String(SevenZipWithInf)]);
+            Assert.Equal(new ExtractionResult(1, 3), extractor.Extract(sfx, target, SecurePackageValidator.IncludeFilter("NVIDIA"), CancellationToken.None));
+            Assert.Equal("inf", File.ReadAllText(Path.Combine(target, "Display.Driver", "nv.inf")));
             Directory.Delete(target, recursive: true);
 
             var bytes = File.ReadAllBytes(fine);
