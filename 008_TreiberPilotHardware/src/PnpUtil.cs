@@ -17,26 +17,64 @@ public static class PnpUtil
         ToolProcess.RunAsync(ExecutablePath, arguments, timeout, cancellationToken);
 
     /// <summary>
-    /// Splits the "Name:   Value" lines of the output; lines without a name are skipped and the
-    /// indentation of a line is kept as its depth.
+    /// The lines of the output that carry a value ("Name:   Value") and the blank lines between
+    /// records. Only values are kept: pnputil prints its names in the language of Windows, so the
+    /// parsers go by the order of the lines and the shape of the values instead.
     /// </summary>
-    public static IReadOnlyList<(int Depth, string Key, string Value)> ParseLines(string output)
+    public static IEnumerable<(bool Blank, int Depth, string Value)> Lines(string output)
     {
-        var lines = new List<(int, string, string)>();
         foreach (var line in output.Split('\n'))
         {
             var colon = line.IndexOf(':');
-            if (colon <= 0)
+            if (string.IsNullOrWhiteSpace(line))
             {
-                continue;
+                yield return (true, 0, "");
             }
+            else if (colon > 0)
+            {
+                yield return (false, line.Length - line.TrimStart().Length, line[(colon + 1)..].Trim());
+            }
+        }
+    }
 
-            var depth = line.Length - line.TrimStart().Length;
-            lines.Add((depth, line[..colon].Trim(), line[(colon + 1)..].Trim()));
+    /// <summary>The records of the output, each as the values of its lines; blank lines separate them.</summary>
+    public static IReadOnlyList<IReadOnlyList<string>> Records(string output)
+    {
+        var records = new List<IReadOnlyList<string>>();
+        var current = new List<string>();
+        foreach (var (blank, _, value) in Lines(output).Append((true, 0, "")))
+        {
+            if (!blank)
+            {
+                current.Add(value);
+            }
+            else if (current.Count > 0)
+            {
+                records.Add(current);
+                current = [];
+            }
         }
 
-        return lines;
+        return records;
     }
+
+    /// <summary>Index of the "date version" value, e.g. "08/29/2023 1.3.40.14", or -1.</summary>
+    public static int DriverVersionIndex(IReadOnlyList<string> values)
+    {
+        for (var i = 0; i < values.Count; i++)
+        {
+            if (ParseDriverVersion(values[i]) is { Date: not null, Version: not null })
+            {
+                return i;
+            }
+        }
+
+        return -1;
+    }
+
+    public static bool IsInf(string value) => value.EndsWith(".inf", StringComparison.OrdinalIgnoreCase);
+
+    public static Guid? AsGuid(string value) => value.StartsWith('{') && Guid.TryParse(value, out var guid) ? guid : null;
 
     /// <summary>"MM/dd/yyyy 1.2.3.4" as pnputil prints it: the date and the version.</summary>
     public static (DateTimeOffset? Date, string? Version) ParseDriverVersion(string? value)

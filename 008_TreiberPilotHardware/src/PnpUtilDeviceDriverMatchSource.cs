@@ -41,98 +41,85 @@ public sealed class PnpUtilDeviceDriverMatchSource : IDeviceDriverMatchSource
     }
 
     /// <summary>
-    /// Devices start at "Instance ID"; each "Driver Name" below "Matching Drivers" starts a
-    /// candidate. Devices without matching drivers are left out.
+    /// A device starts with its instance ID after a blank line; its own driver is the INF among its
+    /// values, and the value-less line opens its matching drivers, indented below. Each matching
+    /// driver starts with its INF name, followed by the original name, provider and class; after
+    /// its driver version come the signer, the matching device ID and the rank. The installed one
+    /// is the device's own driver. Devices without matching drivers are left out.
     /// </summary>
     public static IReadOnlyDictionary<string, IReadOnlyList<DriverCandidate>> Parse(string output)
     {
         var result = new Dictionary<string, IReadOnlyList<DriverCandidate>>(StringComparer.OrdinalIgnoreCase);
         string? device = null;
-        var candidates = new List<DriverCandidate>();
-        DriverCandidate? current = null;
-        var inMatches = false;
+        string? installed = null;
+        var drivers = new List<List<string>>();
+        var newRecord = true;
 
         void Flush()
         {
-            if (current is not null)
+            if (device is not null && drivers.Count > 0)
             {
-                candidates.Add(current);
-                current = null;
+                result[device] = drivers.Select(values => ToCandidate(values, installed)).ToList();
             }
 
-            if (device is not null && candidates.Count > 0)
-            {
-                result[device] = candidates.ToList();
-            }
-
-            candidates.Clear();
+            drivers = [];
+            installed = null;
         }
 
-        foreach (var (_, key, value) in PnpUtil.ParseLines(output))
+        foreach (var (blank, depth, value) in PnpUtil.Lines(output))
         {
-            if (key == "Instance ID")
+            if (blank)
+            {
+                newRecord = true;
+                continue;
+            }
+
+            if (depth == 0 && newRecord)
             {
                 Flush();
                 device = value;
-                inMatches = false;
-                continue;
+            }
+            else if (depth == 0)
+            {
+                installed ??= PnpUtil.IsInf(value) ? value : null;
+            }
+            else if (PnpUtil.IsInf(value) && (drivers.Count == 0 || drivers[^1].Count >= 3))
+            {
+                drivers.Add([value]);
+            }
+            else if (drivers.Count > 0)
+            {
+                drivers[^1].Add(value);
             }
 
-            if (key == "Matching Drivers")
-            {
-                inMatches = true;
-                continue;
-            }
-
-            if (!inMatches)
-            {
-                continue;
-            }
-
-            if (key == "Driver Name")
-            {
-                if (current is not null)
-                {
-                    candidates.Add(current);
-                }
-
-                current = new DriverCandidate
-                {
-                    Source = DriverCandidate.LocalDriverStoreSource,
-                    PublishedName = value,
-                    IsMatchedByWindows = true,
-                };
-                continue;
-            }
-
-            if (current is null)
-            {
-                continue;
-            }
-
-            var (date, version) = PnpUtil.ParseDriverVersion(value);
-            current = key switch
-            {
-                "Original Name" => current with { OriginalInfName = value },
-                "Provider Name" => current with { Manufacturer = value },
-                "Class Name" => current with { ClassName = value },
-                "Driver Version" => current with { DriverDate = date, Version = version ?? "" },
-                "Signer Name" => current with
-                {
-                    SignerName = value.Length > 0 ? value : null,
-                    SignatureStatus = value.Length > 0 ? SignatureStatus.Signed : SignatureStatus.Unknown,
-                },
-                "Matching Device ID" => current with { HardwareId = value },
-                "Driver Rank" => current with
-                {
-                    WindowsRank = int.TryParse(value, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var rank) ? rank : null,
-                },
-                "Driver Status" => current with { IsInstalled = value.Contains("Installed", StringComparison.OrdinalIgnoreCase) },
-                _ => current,
-            };
+            newRecord = false;
         }
 
         Flush();
         return result;
+    }
+
+    private static DriverCandidate ToCandidate(IReadOnlyList<string> values, string? installed)
+    {
+        string? At(int index) => index >= 0 && index < values.Count && values[index].Length > 0 ? values[index] : null;
+        var version = PnpUtil.DriverVersionIndex(values);
+        var (date, number) = version < 0 ? (null, null) : PnpUtil.ParseDriverVersion(values[version]);
+        var signer = version < 0 ? null : At(version + 1);
+        return new DriverCandidate
+        {
+            Source = DriverCandidate.LocalDriverStoreSource,
+            PublishedName = values[0],
+            OriginalInfName = At(1),
+            Manufacturer = At(2) ?? "",
+            ClassName = At(3),
+            DriverDate = date,
+            Version = number ?? "",
+            SignerName = signer,
+            SignatureStatus = signer is null ? SignatureStatus.Unknown : SignatureStatus.Signed,
+            HardwareId = (version < 0 ? null : At(version + 2)) ?? "",
+            WindowsRank = int.TryParse(version < 0 ? null : At(version + 3), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var rank) ? rank : null,
+            IsInstalled = string.Equals(values[0], installed, StringComparison.OrdinalIgnoreCase),
+            IsMatchedByWindows = true,
+        };
     }
 }

@@ -35,46 +35,37 @@ public sealed class PnpUtilDriverPackageSource : IDriverPackageSource
         return new DriverPackageReadResult(true, packages, $"{packages.Count} Treiberpakete im Treiberspeicher.");
     }
 
-    /// <summary>One package per "Published Name" line; lines before the first one are ignored.</summary>
+    /// <summary>
+    /// One package per record: published name, original name, provider and class come first; the
+    /// class GUID is the first GUID, a second one is the extension ID; the signer follows the
+    /// driver version. Records not starting with a published name (oemN.inf) are skipped.
+    /// </summary>
     public static IReadOnlyList<DriverPackage> Parse(string output)
     {
         var packages = new List<DriverPackage>();
-        DriverPackage? current = null;
-        foreach (var (_, key, value) in PnpUtil.ParseLines(output))
+        foreach (var values in PnpUtil.Records(output))
         {
-            if (key == "Published Name")
-            {
-                if (current is not null)
-                {
-                    packages.Add(current);
-                }
-
-                current = new DriverPackage { PublishedName = value };
-                continue;
-            }
-
-            if (current is null)
+            if (!PnpUtil.IsInf(values[0]) || values.Count < 4)
             {
                 continue;
             }
 
-            var (date, version) = PnpUtil.ParseDriverVersion(value);
-            current = key switch
+            var guids = values.Select(PnpUtil.AsGuid).OfType<Guid>().ToList();
+            var version = PnpUtil.DriverVersionIndex(values);
+            var (date, number) = version < 0 ? (null, null) : PnpUtil.ParseDriverVersion(values[version]);
+            var signer = version >= 0 && version + 1 < values.Count ? values[version + 1] : "";
+            packages.Add(new DriverPackage
             {
-                "Original Name" => current with { OriginalName = value },
-                "Provider Name" => current with { Provider = value },
-                "Class Name" => current with { ClassName = value },
-                "Class GUID" => current with { ClassGuid = Guid.TryParse(value, out var guid) ? guid : null },
-                "Driver Version" => current with { DriverDate = date, Version = version },
-                "Signer Name" => current with { SignerName = value.Length > 0 ? value : null },
-                "Extension ID" => current with { IsExtension = true },
-                _ => current,
-            };
-        }
-
-        if (current is not null)
-        {
-            packages.Add(current);
+                PublishedName = values[0],
+                OriginalName = values[1],
+                Provider = values[2],
+                ClassName = values[3],
+                ClassGuid = guids.Count > 0 ? guids[0] : null,
+                IsExtension = guids.Count > 1,
+                DriverDate = date,
+                Version = number,
+                SignerName = signer.Length > 0 ? signer : null,
+            });
         }
 
         return packages;

@@ -110,7 +110,7 @@ public sealed class HardwareTests
     }
 
     [Fact]
-    public void PnpUtilOutputIsReadPerPackage()
+    public void PnpUtilOutputIsReadByOrderAndShapeInAnyLanguage()
     {
         const string output = """
             Microsoft PnP Utility
@@ -119,19 +119,28 @@ public sealed class HardwareTests
             Original Name:      ext.inf
             Provider Name:      Contoso
             Class Name:         Extensions
+            Class GUID:         {e2f84ce7-8efa-411c-aa69-97454ca4cb57}
             Extension ID:       {11111111-2222-3333-4444-555555555555}
             Driver Version:     12/24/2023 2.10.0.1
             Signer Name:
 
-            Published Name:     oem8.inf
-            Driver Version:     kaputt
+            Veröffentlichter Name:  oem8.inf
+            Originalname:           net.inf
+            Anbieter:               Fabrikam
+            Klasse:                 Netzwerkadapter
+            Klassen-GUID:           {4d36e972-e325-11ce-bfc1-08002be10318}
+            Treiberversion:         kaputt
+            Signaturgeber:          Fabrikam Ltd.
             """;
 
         var packages = PnpUtilDriverPackageSource.Parse(output);
 
         Assert.Equal(2, packages.Count);
-        Assert.Equal(("ext.inf", true, null, "2.10.0.1"), (packages[0].OriginalName, packages[0].IsExtension, packages[0].SignerName, packages[0].Version));
+        Assert.Equal(("ext.inf", "Contoso", true, null, "2.10.0.1"),
+            (packages[0].OriginalName, packages[0].Provider, packages[0].IsExtension, packages[0].SignerName, packages[0].Version));
         Assert.Equal(new DateTimeOffset(2023, 12, 24, 0, 0, 0, TimeSpan.Zero), packages[0].DriverDate);
-        Assert.Equal(("oem8.inf", null, "kaputt"), (packages[1].PublishedName, packages[1].DriverDate, packages[1].Version));
+        Assert.Equal(("oem8.inf", "Netzwerkadapter", false, null, (DateTimeOffset?)null),
+            (packages[1].PublishedName, packages[1].ClassName, packages[1].IsExtension, packages[1].Version, packages[1].DriverDate));
+        Assert.Equal(new Guid("4d36e972-e325-11ce-bfc1-08002be10318"), packages[1].ClassGuid);
     }
 }
