@@ -1,4 +1,4 @@
-// Puts the stand-in programs for Windows tools (pnputil.exe, sfc.exe, dism.exe) on PATH: small scripts in the machine
+// Puts the stand-in programs for Windows tools (pnputil.exe, sfc.exe, dism.exe, schtasks.exe) on PATH: small scripts in the machine
 // folder's bin/ that run this assembly with the tool's name and the machine folder.
 namespace TreiberPilot.Stubs;
 
