@@ -1,4 +1,5 @@
 using System.Globalization;
+using Microsoft.Extensions.Logging;
 using TreiberPilot.Core.Services;
 
 namespace TreiberPilot.Hardware;
@@ -15,6 +16,34 @@ public static class PnpUtil
     public static Task<(int? ExitCode, string Output, bool TimedOut)> RunAsync(
         IEnumerable<string> arguments, TimeSpan timeout, CancellationToken cancellationToken) =>
         ToolProcess.RunAsync(ExecutablePath, arguments, timeout, cancellationToken);
+
+    /// <summary>
+    /// Runs pnputil for its output. Null when it could not be started (Started false), or ran past
+    /// the timeout or ended with an error (Started true); each case is logged.
+    /// </summary>
+    public static async Task<(string? Output, bool Started)> ReadAsync(
+        string[] arguments, TimeSpan timeout, ILogger logger, CancellationToken cancellationToken)
+    {
+        var command = string.Join(' ', arguments);
+        (int? ExitCode, string Output, bool TimedOut) run;
+        try
+        {
+            run = await RunAsync(arguments, timeout, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            logger.LogWarning(exception, "pnputil {Command} konnte nicht gestartet werden.", command);
+            return (null, false);
+        }
+
+        if (run.TimedOut || run.ExitCode != 0)
+        {
+            logger.LogWarning("pnputil {Command}: Exitcode {Code}, Zeitüberschreitung {TimedOut}.", command, run.ExitCode, run.TimedOut);
+            return (null, true);
+        }
+
+        return (run.Output, true);
+    }
 
     /// <summary>
     /// The lines of the output that carry a value ("Name:   Value") and the blank lines between

@@ -19,24 +19,13 @@ public sealed class PnpUtilDeviceDriverMatchSource : IDeviceDriverMatchSource
 
     public async Task<DeviceDriverMatchResult> ReadAsync(CancellationToken cancellationToken)
     {
-        (int? ExitCode, string Output, bool TimedOut) run;
-        try
+        var (output, started) = await PnpUtil.ReadAsync(["/enum-devices", "/drivers"], Timeout, _logger, cancellationToken).ConfigureAwait(false);
+        if (output is null)
         {
-            run = await PnpUtil.RunAsync(["/enum-devices", "/drivers"], Timeout, cancellationToken).ConfigureAwait(false);
-        }
-        catch (Exception exception) when (exception is not OperationCanceledException)
-        {
-            _logger.LogWarning(exception, "pnputil /enum-devices konnte nicht gestartet werden.");
-            return DeviceDriverMatchResult.Unavailable("Die passenden Treiber im Treiberspeicher konnten nicht ermittelt werden (pnputil.exe nicht startbar).");
+            return DeviceDriverMatchResult.Unavailable("Die passenden Treiber im Treiberspeicher konnten nicht ermittelt werden" + (started ? "." : " (pnputil.exe nicht startbar)."));
         }
 
-        if (run.TimedOut || run.ExitCode != 0)
-        {
-            _logger.LogWarning("pnputil /enum-devices: Exitcode {Code}, Zeitüberschreitung {TimedOut}.", run.ExitCode, run.TimedOut);
-            return DeviceDriverMatchResult.Unavailable("Die passenden Treiber im Treiberspeicher konnten nicht ermittelt werden.");
-        }
-
-        var byDevice = Parse(run.Output);
+        var byDevice = Parse(output);
         return new DeviceDriverMatchResult(true, byDevice, $"{byDevice.Count} Geräte mit Treibern im Treiberspeicher.");
     }
 

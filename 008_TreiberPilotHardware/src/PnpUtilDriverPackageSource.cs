@@ -14,24 +14,13 @@ public sealed class PnpUtilDriverPackageSource : IDriverPackageSource
 
     public async Task<DriverPackageReadResult> ReadPackagesAsync(CancellationToken cancellationToken)
     {
-        (int? ExitCode, string Output, bool TimedOut) run;
-        try
+        var (output, started) = await PnpUtil.ReadAsync(["/enum-drivers"], Timeout, _logger, cancellationToken).ConfigureAwait(false);
+        if (output is null)
         {
-            run = await PnpUtil.RunAsync(["/enum-drivers"], Timeout, cancellationToken).ConfigureAwait(false);
-        }
-        catch (Exception exception) when (exception is not OperationCanceledException)
-        {
-            _logger.LogWarning(exception, "pnputil /enum-drivers konnte nicht gestartet werden.");
-            return DriverPackageReadResult.Unavailable("Der Windows-Treiberspeicher konnte nicht gelesen werden (pnputil.exe nicht startbar).");
+            return DriverPackageReadResult.Unavailable("Der Windows-Treiberspeicher konnte nicht gelesen werden" + (started ? "." : " (pnputil.exe nicht startbar)."));
         }
 
-        if (run.TimedOut || run.ExitCode != 0)
-        {
-            _logger.LogWarning("pnputil /enum-drivers: Exitcode {Code}, Zeitüberschreitung {TimedOut}.", run.ExitCode, run.TimedOut);
-            return DriverPackageReadResult.Unavailable("Der Windows-Treiberspeicher konnte nicht gelesen werden.");
-        }
-
-        var packages = Parse(run.Output);
+        var packages = Parse(output);
         return new DriverPackageReadResult(true, packages, $"{packages.Count} Treiberpakete im Treiberspeicher.");
     }
 
