@@ -60,7 +60,6 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
         new(90, "Letzte 90 Tage"),
     ];
 
-    public IReadOnlyList<string> ExportFormats { get; } = ["html", "txt", "json", "ki"];
 
     public ObservableCollection<DiagnosticTileViewModel> Tiles { get; } = [];
     public ObservableCollection<DiagnosticFindingItemViewModel> Findings { get; } = [];
