@@ -60,7 +60,6 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
         new(90, "Letzte 90 Tage"),
     ];
 
-
     public ObservableCollection<DiagnosticTileViewModel> Tiles { get; } = [];
     public ObservableCollection<DiagnosticFindingItemViewModel> Findings { get; } = [];
     public ObservableCollection<DeviceErrorItemViewModel> DeviceErrors { get; } = [];
