@@ -1,8 +1,10 @@
 // Stands in for the Windows Update Agent (WuaDriverSearcher in the app, WuaDriverInstaller in the
 // service): the driver offers in the machine folder's windows-update.json, its policy switch "no
-// drivers through Windows Update", and an install that puts the offered version on the devices
-// whose IDs name the offer's hardware ID.
+// drivers through Windows Update", and an install that, as Windows stages an update, publishes the
+// offered driver as a new package in the stand-in store and puts it on the devices whose IDs name the
+// offer's hardware ID (as pnputil /add-driver /install does).
 using TreiberPilot.Hardware;
+using TreiberPilot.Security;
 using TreiberPilot.Service.Installation;
 using TreiberPilot.Sources;
 
@@ -43,11 +45,16 @@ public sealed class FolderWindowsUpdateInstaller(MachineFolder machine) : IWindo
 
         public Task<WindowsUpdateStepResult> InstallAsync(CancellationToken cancellationToken)
         {
-            var devices = machine.Read<List<RawDeviceRecord>>(MachineFolder.DevicesFile) ?? [];
-            machine.Write(MachineFolder.DevicesFile, devices.Select(d => d.IsPresent
-                && (d.HardwareIds ?? []).Concat(d.CompatibleIds ?? []).Contains(offer.HardwareId, StringComparer.OrdinalIgnoreCase)
-                    ? d with { DriverVersion = WindowsUpdateDriverSource.VersionFromTitle(offer.Title), DriverProvider = offer.Provider, ProblemCode = 0 }
-                    : d).ToList());
+            var store = machine.Read<List<StoreDriver>>(MachineFolder.DriverStoreFile) ?? [];
+            // The update's INF name is not offered; a package of the store for the same hardware ID gives it.
+            var sibling = store.FirstOrDefault(d => d.HardwareIds.Contains(offer.HardwareId, StringComparer.OrdinalIgnoreCase));
+            var driver = PnpUtilStandIn.Publish(machine, store, new StoreDriver
+            {
+                OriginalName = sibling?.OriginalName ?? "", Provider = offer.Provider ?? "", ClassName = offer.DriverClass ?? "",
+                Version = WindowsUpdateDriverSource.VersionFromTitle(offer.Title) ?? "", Date = offer.DriverDate,
+                SignerName = SecurePackageValidator.WhqlSigner, HardwareIds = [offer.HardwareId],
+            }, folder: null);
+            PnpUtilStandIn.Install(machine, machine.Read<List<RawDeviceRecord>>(MachineFolder.DevicesFile) ?? [], driver);
             return Task.FromResult(new WindowsUpdateStepResult(Succeeded, 0));
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for the Windows machine itself: one folder whose JSON files hold what the stand-ins in
-// stubs/ read in place of Windows (devices, driver store, system and graphics information). Tests
-// and tries fill it with their own data.
+// stubs/ read in place of Windows (devices, driver store, system and graphics information, the
+// registry's MachineGuid, and the Windows folder, see StoreDriver). Tests and tries fill it with
+// their own data.
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -17,6 +18,9 @@ public sealed class MachineFolder
     public const string GamingFile = "gaming.json";
     public const string SignaturesFile = "signatures.json";
     public const string EventsFolder = "events";
+
+    /// <summary>The registry's MachineGuid (HKLM\SOFTWARE\Microsoft\Cryptography), as a JSON string.</summary>
+    public const string MachineGuidFile = "machine-guid.json";
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {

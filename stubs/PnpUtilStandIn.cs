@@ -1,10 +1,10 @@
 // Stand-in for pnputil.exe: acts on the machine folder's driver store (driver-store.json) and
 // devices (devices.json) and prints what pnputil prints. It runs as "pnputil.exe" on PATH (see
 // StandInPrograms). Commands: /enum-drivers, /enum-devices [/drivers], and
-// /export-driver <oemN.inf> <folder>, which copies the package's files from the machine folder's
-// driver-store/<oemN.inf>/ (see StoreDriver) into the folder; /add-driver <inf> [/install], which
-// publishes the INF's folder as the next oemN.inf and, with /install, puts it on every present device
-// whose IDs it names (the stand-in does not rank drivers); /delete-driver <oemN.inf> [/uninstall],
+// /export-driver <oemN.inf> <folder>, which copies the package's files from its driver-store folder
+// (see StoreDriver) into the folder; /add-driver <inf> [/install], which publishes the INF's folder
+// as the next oemN.inf and, with /install, puts it on every present device whose IDs it names (the
+// stand-in does not rank drivers); /delete-driver <oemN.inf> [/uninstall],
 // which refuses a package in use unless told to take it off its devices; and /scan-devices, which
 // gives a device without driver the newest package in the store that names it.
 using System.Globalization;
@@ -105,56 +105,57 @@ public static class PnpUtilStandIn
         if (driver is null)
         {
             var sibling = store.FirstOrDefault(d => d.OriginalName.Equals(original, StringComparison.OrdinalIgnoreCase));
-            var number = store.Select(d => int.TryParse(d.PublishedName[3..^4], out var n) ? n : 0).DefaultIfEmpty(-1).Max() + 1;
-            driver = new StoreDriver
+            driver = Publish(machine, store, new StoreDriver
             {
-                PublishedName = $"oem{number}.inf", OriginalName = original, Provider = sibling?.Provider ?? "", ClassName = inf.ClassName ?? "",
+                OriginalName = original, Provider = sibling?.Provider ?? "", ClassName = inf.ClassName ?? "",
                 Version = inf.Version ?? "", Date = inf.DriverDate, SignerName = sibling?.SignerName, HardwareIds = inf.HardwareIds.ToList(),
-            };
-            var files = driver.FilesPath(machine);
-            foreach (var file in Directory.EnumerateFiles(Path.GetDirectoryName(Path.GetFullPath(infPath))!))
-            {
-                Directory.CreateDirectory(files);
-                File.Copy(file, Path.Combine(files, Path.GetFileName(file)), overwrite: true);
-            }
-
-            store.Add(driver);
-            machine.Write(MachineFolder.DriverStoreFile, store);
+            }, Path.GetDirectoryName(Path.GetFullPath(infPath)));
         }
 
         output.WriteLine("Driver package added successfully.");
         output.WriteLine($"Published Name:         {driver.PublishedName}");
         if (install)
         {
-            machine.Write(MachineFolder.DevicesFile, devices.Select(d => d.IsPresent && Names(driver, d) ? Install(d, driver) : d).ToList());
+            Install(machine, devices, driver);
             output.WriteLine("Driver package installed on matching devices.");
         }
 
         return 0;
     }
 
+    /// <summary>Adds the package to the store as the next oemN.inf, with the files of <paramref name="folder"/> (if given).</summary>
+    internal static StoreDriver Publish(MachineFolder machine, List<StoreDriver> store, StoreDriver package, string? folder)
+    {
+        var number = store.Select(d => int.TryParse(d.PublishedName[3..^4], out var n) ? n : 0).DefaultIfEmpty(-1).Max() + 1;
+        var driver = package with { PublishedName = $"oem{number}.inf" };
+        driver.Publish(machine, folder);
+        store.Add(driver);
+        machine.Write(MachineFolder.DriverStoreFile, store);
+        return driver;
+    }
+
+    /// <summary>Puts the package on every present device whose IDs it names.</summary>
+    internal static void Install(MachineFolder machine, IEnumerable<RawDeviceRecord> devices, StoreDriver driver) =>
+        machine.Write(MachineFolder.DevicesFile, devices.Select(d => d.IsPresent && Names(driver, d) ? Install(d, driver) : d).ToList());
+
     private static int DeleteDriver(MachineFolder machine, List<StoreDriver> store, List<RawDeviceRecord> devices, string publishedName, bool uninstall, TextWriter output)
     {
         bool Uses(RawDeviceRecord d) => string.Equals(d.InfName, publishedName, StringComparison.OrdinalIgnoreCase);
-        var removed = store.RemoveAll(d => d.PublishedName.Equals(publishedName, StringComparison.OrdinalIgnoreCase));
-        if (removed == 0 || (!uninstall && devices.Any(Uses)))
+        var removed = store.FirstOrDefault(d => d.PublishedName.Equals(publishedName, StringComparison.OrdinalIgnoreCase));
+        if (removed is null || (!uninstall && devices.Any(Uses)))
         {
-            output.WriteLine("Failed to delete driver package: " + (removed == 0
+            output.WriteLine("Failed to delete driver package: " + (removed is null
                 ? "The system cannot find the file specified."
                 : "One or more devices are presently installed using the specified INF."));
-            return removed == 0 ? 2 : 1;
+            return removed is null ? 2 : 1;
         }
 
+        store.Remove(removed);
         machine.Write(MachineFolder.DriverStoreFile, store);
         machine.Write(MachineFolder.DevicesFile, devices.Select(d => Uses(d)
             ? d with { InfName = null, DriverVersion = null, DriverProvider = null, DriverDate = null, ProblemCode = 28 }
             : d).ToList());
-        var files = Path.Combine(machine.Path, StoreDriver.FilesFolder, publishedName);
-        if (Directory.Exists(files))
-        {
-            Directory.Delete(files, recursive: true);
-        }
-
+        removed.DeleteFiles(machine);
         output.WriteLine("Driver package deleted successfully.");
         return 0;
     }

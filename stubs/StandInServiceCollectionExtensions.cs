@@ -18,12 +18,25 @@ public static class StandInServiceCollectionExtensions
     public static IServiceCollection AddWindowsStandIns(this IServiceCollection services, MachineFolder machine)
     {
         StandInPrograms.Install(machine);
+        // The machine folder plays the Windows folder too: the driver store's files lie there (see StoreDriver).
+        Environment.SetEnvironmentVariable("SystemRoot", StoreDriver.WindowsPath(machine));
         services.AddSingleton(machine);
         services.Replace(ServiceDescriptor.Singleton<IDeviceDataSource, FolderDeviceDataSource>());
         services.Replace(ServiceDescriptor.Singleton<ISystemInformationService, FolderSystemInformationService>());
         services.Replace(ServiceDescriptor.Singleton<IGamingInfoService, FolderGamingInfoService>());
         services.Replace(ServiceDescriptor.Singleton<IDriverSignatureVerifier, FolderSignatureVerifier>());
         services.Replace(ServiceDescriptor.Singleton<IWindowsUpdateDriverSearcher, FolderWindowsUpdateSearcher>());
+        if (services.Any(d => d.ServiceType == typeof(ILicenseService)))
+        {
+            // The registry's MachineGuid, which DeviceIdentity.Current reads, comes from the machine folder.
+            services.Replace(ServiceDescriptor.Singleton<ILicenseService>(sp => new LicenseService(sp.GetRequiredService<ILicenseApi>(),
+                sp.GetRequiredService<ILicenseStore>(), sp.GetRequiredService<IAppInfo>(), sp.GetRequiredService<TimeProvider>(),
+                sp.GetRequiredService<ILogger<LicenseService>>(),
+                () => DeviceIdentity.ComputeDeviceId(machine.Read<string>(MachineFolder.MachineGuidFile)
+                    ?? throw new InvalidOperationException("Die Maschinenkennung von Windows fehlt.")),
+                TrustedLicenseKeys.Production)));
+        }
+
         services.AddSingleton<LicenseServerStandIn>();
         services.AddOptions<LicenseServerOptions>().Configure<LicenseServerStandIn>((o, server) => o.Address = server.Address);
         services.AddSingleton<NvidiaServerStandIn>();

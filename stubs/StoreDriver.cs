@@ -1,13 +1,17 @@
 // Stand-in data: one driver package in the machine folder's driver store (driver-store.json), the
-// way the Windows driver store knows it. The package's files (INF, catalog, binaries, in their
-// subfolders) lie in the machine folder under driver-store/<PublishedName>/, where Windows keeps them
-// in DriverStore\FileRepository; pnputil /export-driver copies them from there.
+// way the Windows driver store knows it. The package's files lie where Windows keeps them, in the
+// machine folder's Windows folder (SystemRoot of the stand-ins): the package folder under
+// System32\DriverStore\FileRepository\<OriginalName>_amd64_<hash>\ and a copy of its INF as
+// INF\<PublishedName>. Every stand-in that writes, exports or deletes store files goes through here.
+using System.Security.Cryptography;
+using System.Text;
+
 namespace TreiberPilot.Stubs;
 
 public sealed record StoreDriver
 {
-    /// <summary>The machine folder's folder that holds one subfolder of files per published package.</summary>
-    public const string FilesFolder = "driver-store";
+    /// <summary>The machine folder's folder that plays the Windows folder (%SystemRoot%).</summary>
+    public const string WindowsFolder = "Windows";
 
     public string PublishedName { get; init; } = "";
     public string OriginalName { get; init; } = "";
@@ -22,6 +26,42 @@ public sealed record StoreDriver
     /// <summary>The hardware and compatible ids the package's INF names.</summary>
     public IReadOnlyList<string> HardwareIds { get; init; } = [];
 
-    /// <summary>Where the package's files lie in the machine folder.</summary>
-    public string FilesPath(MachineFolder machine) => Path.Combine(machine.Path, FilesFolder, PublishedName);
+    public static string WindowsPath(MachineFolder machine) => Path.Combine(machine.Path, WindowsFolder);
+
+    /// <summary>Where Windows keeps the published copy of the package's INF.</summary>
+    public string InfPath(MachineFolder machine) => Path.Combine(WindowsPath(machine), "INF", PublishedName);
+
+    /// <summary>The package's folder in the driver store; its hash part stands for the one Windows computes.</summary>
+    public string FilesPath(MachineFolder machine) => Path.Combine(WindowsPath(machine), "System32", "DriverStore", "FileRepository",
+        $"{OriginalName}_amd64_{Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(PublishedName)))[..16]}");
+
+    /// <summary>Copies the files of <paramref name="folder"/> (if given) into the package's folder and publishes its INF from there.</summary>
+    public void Publish(MachineFolder machine, string? folder = null)
+    {
+        var files = FilesPath(machine);
+        foreach (var file in folder is null ? [] : Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(files, Path.GetRelativePath(folder!, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy, overwrite: true);
+        }
+
+        var inf = Path.Combine(files, OriginalName);
+        if (File.Exists(inf))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(InfPath(machine))!);
+            File.Copy(inf, InfPath(machine), overwrite: true);
+        }
+    }
+
+    /// <summary>Removes the package's folder and its published INF.</summary>
+    public void DeleteFiles(MachineFolder machine)
+    {
+        if (Directory.Exists(FilesPath(machine)))
+        {
+            Directory.Delete(FilesPath(machine), recursive: true);
+        }
+
+        File.Delete(InfPath(machine));
+    }
 }

@@ -26,6 +26,7 @@ public sealed class BackupTests
             Directory.CreateDirectory(Path.Combine(folder, "x64"));
             File.WriteAllText(Path.Combine(folder, driver.OriginalName), "[Version]");
             File.WriteAllText(Path.Combine(folder, "x64", driver.PublishedName + ".sys"), "Treiber " + driver.Version);
+            driver.Publish(host.Machine);
         }
 
         var inventory = await host.Get<IDriverInventoryService>().RefreshAsync(None);
@@ -75,7 +76,7 @@ public sealed class BackupTests
     {
         using var host = new TestHost(withWindowsStandIns: true);
         var (backup, entries) = await FillAsync(host);
-        Directory.Delete(Path.Combine(host.Machine.Path, StoreDriver.FilesFolder, "oem12.inf"), recursive: true);
+        host.Machine.Read<List<StoreDriver>>(MachineFolder.DriverStoreFile)!.Single(d => d.PublishedName == "oem12.inf").DeleteFiles(host.Machine);
         var target = Path.Combine(host.Root, "Ziel");
 
         var result = await backup.BackupAsync(entries.Take(2).ToList(), target, null, None);

@@ -45,13 +45,15 @@ public sealed class InstallTests
         var store = new List<StoreDriver>();
         foreach (var (published, version) in new[] { ("oem3.inf", "1.0.0.0"), ("oem5.inf", "1.2.0.0") })
         {
-            var files = Directory.CreateDirectory(Path.Combine(machine.Path, StoreDriver.FilesFolder, published)).FullName;
+            var driver = new StoreDriver { PublishedName = published, OriginalName = "e2f.inf", Provider = "Intel", ClassName = "Net", Version = version, HardwareIds = [Nic] };
+            var files = Directory.CreateDirectory(driver.FilesPath(machine)).FullName;
             var catalog = Encoding.UTF8.GetBytes("Katalog " + version);
             File.WriteAllText(Path.Combine(files, "e2f.inf"), Inf(version));
             File.WriteAllBytes(Path.Combine(files, "e2f.cat"), catalog);
             File.WriteAllText(Path.Combine(files, "e2f.sys"), "Treiber " + version);
+            driver.Publish(machine);
             signatures.Add(new FileSignature(SecurityTests.Sha(catalog), SecurePackageValidator.WhqlSigner));
-            store.Add(new StoreDriver { PublishedName = published, OriginalName = "e2f.inf", Provider = "Intel", ClassName = "Net", Version = version, HardwareIds = [Nic] });
+            store.Add(driver);
         }
 
         machine.Write(MachineFolder.SignaturesFile, new SignatureList { Files = signatures });
@@ -106,20 +108,23 @@ public sealed class InstallTests
     {
         using var host = new TestHost();
         FillMachine(host.Machine);
-        var taken = Path.Combine(host.Root, "vor-installation");
-        Assert.Equal(0, PnpUtilStandIn.Run(host.Machine, ["/export-driver", "oem3.inf", taken], TextWriter.Null));
         using var service = ServiceStandInHost.Build(host.Machine);
+        // Behind the licence gate: the Windows Update install as the service's pipeline runs it.
+        var installed = await service.Services.GetRequiredService<IWindowsUpdateInstallPipeline>().RunAsync(new InstallWindowsUpdateRequest(
+            "6f1c2b3a-0000-0000-0000-000000000001", "NIC", "Ethernet", Nic, "1.3.0.0", "Intel - Net - 1.3.0.0"), _ => Task.CompletedTask, CancellationToken.None);
+        Assert.True(installed.Outcome == OperationOutcome.Succeeded, installed.Message);
+        Assert.Equal(("oem6.inf", "1.3.0.0"), (Device(host.Machine).InfName, Device(host.Machine).DriverVersion));
         await service.StartAsync();
         var client = Client();
 
-        var changed = await client.RevertInstallationAsync(new InstallationRevertRequest("NIC", "Ethernet", "1.1.0.0", taken), null, CancellationToken.None);
-        var result = await client.RevertInstallationAsync(new InstallationRevertRequest("NIC", "Ethernet", "1.2.0.0", taken), null, CancellationToken.None);
+        var changed = await client.RevertInstallationAsync(new InstallationRevertRequest("NIC", "Ethernet", "1.1.0.0", installed.BackupPath), null, CancellationToken.None);
+        var result = await client.RevertInstallationAsync(new InstallationRevertRequest("NIC", "Ethernet", "1.3.0.0", installed.BackupPath), null, CancellationToken.None);
         await service.StopAsync();
 
         Assert.StartsWith("Auf dem Gerät ist nicht mehr Version 1.1.0.0 aktiv", changed.Message);
         Assert.True(result.Outcome == OperationOutcome.Succeeded, result.Message);
-        Assert.Equal("1.0.0.0", Device(host.Machine).DriverVersion);
-        Assert.DoesNotContain(host.Machine.Read<List<StoreDriver>>(MachineFolder.DriverStoreFile)!, d => d.PublishedName == "oem5.inf");
+        Assert.Equal(("oem5.inf", "1.2.0.0"), (Device(host.Machine).InfName, Device(host.Machine).DriverVersion));
+        Assert.DoesNotContain(host.Machine.Read<List<StoreDriver>>(MachineFolder.DriverStoreFile)!, d => d.PublishedName == "oem6.inf");
     }
 
     [Fact]

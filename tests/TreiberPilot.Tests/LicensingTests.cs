@@ -10,6 +10,7 @@ using TreiberPilot.Stubs;
 
 namespace TreiberPilot.Tests;
 
+[Collection("Machine")]
 public sealed class LicensingTests
 {
     /// <summary>What DeviceIdentity.Current reads from the Windows registry, for a made-up MachineGuid.</summary>
@@ -31,8 +32,13 @@ public sealed class LicensingTests
     [Fact]
     public async Task WellFormedKeyIsRefusedByTheServerAndNothingIsStored()
     {
-        using var server = new LicenseServerStandIn();
-        using var host = Host(server.Address);
+        // As AppHost composes it, with the stand-ins' licence server and the machine folder's MachineGuid.
+        using var host = new TestHost(services =>
+        {
+            services.AddSingleton<IAppInfo, TestAppInfo>();
+            services.AddTreiberPilotLicensing();
+        }, withWindowsStandIns: true);
+        host.Machine.Write(MachineFolder.MachineGuidFile, "3f2a9c1e-7b4d-4e8a-9c6f-1d2e3f4a5b6c");
         var license = host.Get<ILicenseService>();
 
         var result = await license.ActivateAsync(" tpilot-abcd-1234-efgh-5678-ijkl ", CancellationToken.None);

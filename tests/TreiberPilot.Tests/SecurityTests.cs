@@ -98,6 +98,47 @@ public sealed class SecurityTests
     }
 
     [Fact]
+    public async Task InstalledPackagesAreCheckedAgainstTheirSignedCatalog()
+    {
+        using var host = new TestHost(withWindowsStandIns: true);
+        byte[] cat = "catalog"u8.ToArray(), sys = "driver"u8.ToArray();
+        var infs = new List<byte[]>();
+        StoreDriver Add(string version, bool withCatalog)
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(host.Root, version)).FullName;
+            var inf = Encoding.UTF8.GetBytes(Inf.Replace("32.0.15.6094", version).Replace("CatalogFile=nv.cat", withCatalog ? "CatalogFile=nv.cat" : ""));
+            infs.Add(inf);
+            File.WriteAllBytes(Path.Combine(folder, "nv.inf"), inf);
+            File.WriteAllBytes(Path.Combine(folder, "nvlddmkm.sys"), sys);
+            if (withCatalog)
+            {
+                File.WriteAllBytes(Path.Combine(folder, "nv.cat"), cat);
+            }
+
+            Assert.Equal(0, PnpUtilStandIn.Run(host.Machine, ["/add-driver", Path.Combine(folder, "nv.inf")], TextWriter.Null));
+            return host.Machine.Read<List<StoreDriver>>(MachineFolder.DriverStoreFile)!.Last();
+        }
+
+        var drivers = new[] { Add("32.0.15.6094", true), Add("32.0.15.6636", true), Add("31.0.15.4633", false) };
+        host.Machine.Write(MachineFolder.SignaturesFile, new SignatureList
+        {
+            Files = [new(Sha(cat), SecurePackageValidator.WhqlSigner)],
+            Catalogs = [new(Sha(cat), [.. infs.Select(Sha), Sha(sys)])],
+        });
+        BackupTests.Flip(Path.Combine(drivers[1].FilesPath(host.Machine), "nvlddmkm.sys"));
+        var checker = host.Get<IInstalledDriverSignatureChecker>();
+
+        var results = new List<InstalledSignatureCheck>();
+        foreach (var driver in drivers)
+        {
+            results.Add(await checker.VerifyAsync(driver.PublishedName, driver.OriginalName, CancellationToken.None));
+        }
+
+        Assert.Equal([SignatureStatus.Signed, SignatureStatus.Invalid, SignatureStatus.Unsigned], results.Select(r => r.Status));
+        Assert.Contains("nvlddmkm.sys laut Katalog nv.cat: steht nicht im Katalog", results[1].Details);
+    }
+
+    [Fact]
     public void ExtractorRefusesBrokenEscapingAndOversizedArchives()
     {
         var folder = Directory.CreateTempSubdirectory("treiberpilot-extract").FullName;
