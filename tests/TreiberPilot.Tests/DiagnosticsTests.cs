@@ -63,6 +63,9 @@ public sealed class DiagnosticsTests
         Directory.CreateDirectory(Path.Combine(host.Machine.Path, MachineFolder.EventsFolder));
         File.WriteAllText(Path.Combine(host.Machine.Path, MachineFolder.EventsFolder, "System.xml"), string.Concat(events.Select(e => e.ToString())));
         host.Machine.Write(MachineFolder.DevicesFile, new[] { Device("A", 0), Device("B", 14), Device("C", 22), Device("E", 28) });
+        await host.Get<IInstallationHistoryRepository>().SaveAsync(new InstallationRecord(@"PCI\VEN_8086&DEV_A", "Intel(R) Ethernet",
+            DiagnosticTimelineBuilder.RestoreSource, null, "1.2.0.0", "1.0.0.0", "1.0.0.0", OperationOutcome.Succeeded, RestartRequirement.NotRequired,
+            0, "", null, null, null, null, null, now.AddHours(-22)), CancellationToken.None);
 
         var report = await host.Get<IDiagnosticService>().AnalyzeAsync(new DiagnosticOptions(), null, CancellationToken.None);
 
@@ -73,20 +76,22 @@ public sealed class DiagnosticsTests
             "Datenträger- oder Dateisystemfehler: 1× in den letzten 30 Tagen",
             "Gerät E: Code 28",
             "Grafiktreiber reagierte nicht mehr: 1× in den letzten 30 Tagen",
+            "Zeitlicher Zusammenhang: Sicherung eingespielt: Intel(R) Ethernet",
             "Zeitlicher Zusammenhang: nv_dispi.inf",
             "Mögliche Ursache für 0x0000003B",
             "Gerät B: Code 14",
             "Gerät C: Code 22",
         ], report.Findings.Select(f => f.Title));
-        var correlation = report.Findings[5];
+        var correlation = report.Findings[6];
         Assert.Equal((EvidenceLevel.Indication, DiagnosticCategory.Correlation), (correlation.Evidence, correlation.Category));
         Assert.Contains("Danach (innerhalb von 20 Stunden): Bluescreen 0x0000003B, Ausfall des Grafiktreibers.", correlation.Detail);
         Assert.Equal(
-            [TimelineKind.Error, TimelineKind.Error, TimelineKind.BlueScreen, TimelineKind.DriverChange],
+            [TimelineKind.Error, TimelineKind.Error, TimelineKind.BlueScreen, TimelineKind.Restore, TimelineKind.DriverChange],
             report.Timeline.Select(t => t.Kind));
         var blueScreen = Assert.Single(report.BlueScreens);
         Assert.Equal("SYSTEM_SERVICE_EXCEPTION", blueScreen.CodeName);
-        Assert.Equal("nv_dispi.inf", BlueScreenAnalyzer.DriverLabel(Assert.Single(blueScreen.RecentDriverChanges)));
+        // The Bluescreen page hands the analyzer these events and this timeline too.
+        Assert.Equal(["Sicherung eingespielt: Intel(R) Ethernet", "nv_dispi.inf"], blueScreen.RecentDriverChanges.Select(BlueScreenAnalyzer.DriverLabel));
 
         var generator = host.Get<IDiagnosticReportGenerator>();
         var text = generator.ToText(report);

@@ -87,6 +87,11 @@ public sealed class HardwareTests
         Assert.Null(drivers.Find("E")!.Driver);
         Assert.Equal(["oem4.inf"], drivers.UnassignedPackages.Select(p => p.PublishedName));
 
+        // E gets a driver, then "Neu erkennen": asked again, as the device details do, the inventory names the new package.
+        Assert.Equal(0, PnpUtilStandIn.Run(host.Machine, ["/scan-devices"], TextWriter.Null));
+        await host.Get<IHardwareInventoryService>().RefreshAsync(CancellationToken.None);
+        Assert.Equal("1.5.0.0", (await host.Get<IDriverInventoryService>().GetOrRefreshAsync(CancellationToken.None)).Find("E")!.Driver!.Version);
+
         var matches = await host.Get<IDeviceDriverMatchSource>().ReadAsync(CancellationToken.None);
         var forA = matches.CandidatesByDevice["A"];
         Assert.Equal(["oem3.inf", "oem4.inf"], forA.Select(c => c.PublishedName));

@@ -15,11 +15,13 @@ namespace TreiberPilot.UI.ViewModels;
 public sealed partial class BlueScreenViewModel : PageViewModel
 {
     private readonly ISystemToolsService _tools;
+    private readonly IDiagnosticService _diagnostics;
     private readonly ILogger<BlueScreenViewModel> _logger;
 
-    public BlueScreenViewModel(ISystemToolsService tools, ILogger<BlueScreenViewModel> logger)
+    public BlueScreenViewModel(ISystemToolsService tools, IDiagnosticService diagnostics, ILogger<BlueScreenViewModel> logger)
     {
         _tools = tools;
+        _diagnostics = diagnostics;
         _logger = logger;
     }
 
@@ -42,8 +44,10 @@ public sealed partial class BlueScreenViewModel : PageViewModel
         try
         {
             var dumps = await _tools.ReadMinidumpsAsync(cancellationToken);
+            // The events and driver changes of the longest diagnosis period, as the Diagnose page reads them.
+            var report = await _diagnostics.AnalyzeAsync(new DiagnosticOptions(90), null, cancellationToken);
             Crashes.Clear();
-            foreach (var crash in BlueScreenAnalyzer.Analyze([], dumps.Dumps, []))
+            foreach (var crash in BlueScreenAnalyzer.Analyze(report.Events, dumps.Dumps, report.Timeline))
             {
                 Crashes.Add(crash);
             }

@@ -273,12 +273,12 @@ public sealed partial class DeviceDetailsViewModel : PageViewModel
         ApplyDriver(_drivers.Current);
     }
 
-    /// <summary>Holt die Treiberinformationen einmal nach, sobald die Seite geladen wird.</summary>
+    /// <summary>Holt die Treiberinformationen nach, sobald die Seite geladen wird.</summary>
     protected override async Task OnNavigatedToAsync(CancellationToken cancellationToken)
     {
-        // Show already applied the current inventory. Only a missing one, or one that failed, is
-        // fetched here.
-        if (Item is null || DriverInfoLoaded)
+        // Show already applied the last inventory. It is asked for again here: while the hardware
+        // has not changed the same one comes back, after a change (e.g. "Neu erkennen") a new one.
+        if (Item is null)
             return;
         try
         {

@@ -118,7 +118,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
         }
     }
 
-    /// <summary>Saves the report in the chosen form: HTML, text, JSON or the form for an AI analysis.</summary>
+    /// <summary>Saves the report as HTML, text or JSON; the form for an AI analysis goes to the clipboard.</summary>
     [RelayCommand]
     private async Task ExportAsync(string? format)
     {
@@ -127,17 +127,29 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
             return;
         }
 
+        if (format == "ki")
+        {
+            if (_dialogs.CopyToClipboard(_reports.ToAiText(_report)))
+            {
+                _dialogs.ShowInfo("Text für KI-Analyse", "Der Diagnosetext ist in der Zwischenablage. Füge ihn in den KI-Assistenten oder deinen Forenbeitrag ein.");
+            }
+            else
+            {
+                _dialogs.ShowError("Text für KI-Analyse", "Die Zwischenablage ist gerade belegt. Bitte versuche es gleich noch einmal.");
+            }
+
+            return;
+        }
+
         var (content, extension) = format switch
         {
             "txt" => (_reports.ToText(_report), "txt"),
             "json" => (_reports.ToJson(_report), "json"),
-            "ki" => (_reports.ToAiText(_report), "txt"),
             _ => (_reports.ToHtml(_report), "html"),
         };
         try
         {
-            LastExport = await _exporter.SaveTextAsync(content, extension, format == "ki" ? "Diagnose-KI" : "Diagnose", "Diagnosebericht",
-                _report.CreatedAt);
+            LastExport = await _exporter.SaveTextAsync(content, extension, "Diagnose", "Diagnosebericht", _report.CreatedAt);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or TreiberPilot.Core.Exceptions.ProFeatureLockedException)
         {
