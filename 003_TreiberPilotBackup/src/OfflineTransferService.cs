@@ -567,10 +567,11 @@ public sealed partial class OfflineTransferService : IOfflineTransferService
     private static string SafeName(string name) => DriverBackupService.SafeName(name);
 
     /// <summary>
-    /// 1 to 200 chars from letters, digits, backslash, &amp;, _, ., -, {, } and #. Spaces and other
-    /// characters fail.
+    /// 1 to 200 chars of printable ASCII, as Windows allows them in device instance, hardware and
+    /// compatible IDs (e.g. *PNP0303, _??_USBSTOR, HID_DEVICE_UP:0001_U:0006, Intel(R)). Spaces,
+    /// commas, quotes, control and non-ASCII characters fail.
     /// </summary>
-    [GeneratedRegex(@"^[A-Za-z0-9\\&_.\-{}#]{1,200}$")]
+    [GeneratedRegex(@"^[\x21\x23-\x26\x28-\x2B\x2D-\x7E]{1,200}$")]
     private static partial Regex IdPattern();
 
     [GeneratedRegex(@"^[0-9A-Fa-f]{64}$")]

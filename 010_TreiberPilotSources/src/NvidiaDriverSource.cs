@@ -133,9 +133,9 @@ public sealed partial class NvidiaDriverSource : IDriverSource, IDisposable
 
     /// <summary>
     /// NVIDIA's version 546.33 is the end of the Windows driver version 31.0.15.4633; the first two
-    /// parts are taken from the installed driver (or 32.0 without one), so both compare alike.
+    /// parts follow NVIDIA's release branch: 32.0 from release 555 on, 31.0 from 515, 30.0 before.
     /// </summary>
-    public static string WindowsVersion(string nvidiaVersion, string? installedVersion)
+    public static string WindowsVersion(string nvidiaVersion)
     {
         var digits = nvidiaVersion.Replace(".", "", StringComparison.Ordinal);
         if (digits.Length < 5 || !digits.All(char.IsAsciiDigit))
@@ -144,7 +144,8 @@ public sealed partial class NvidiaDriverSource : IDriverSource, IDisposable
         }
 
         digits = digits[^5..];
-        var prefix = installedVersion?.Split('.') is [var major, var minor, ..] ? $"{major}.{minor}" : "32.0";
+        var release = int.Parse(digits[..3], CultureInfo.InvariantCulture);
+        var prefix = release >= 555 ? "32.0" : release >= 515 ? "31.0" : "30.0";
         return $"{prefix}.{10 + (digits[0] - '0')}.{digits[1..]}";
     }
 
@@ -153,7 +154,7 @@ public sealed partial class NvidiaDriverSource : IDriverSource, IDisposable
         Source = Name,
         Manufacturer = "NVIDIA",
         Title = driver.Name,
-        Version = WindowsVersion(driver.Version, device.DriverVersion),
+        Version = WindowsVersion(driver.Version),
         VendorVersion = driver.Version,
         DriverDate = driver.ReleaseDate,
         HardwareId = device.HardwareIds.First(id => id.StartsWith(hardwareId, StringComparison.OrdinalIgnoreCase)),

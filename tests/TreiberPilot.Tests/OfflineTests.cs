@@ -1,6 +1,7 @@
 using TreiberPilot.Core.Enums;
 using TreiberPilot.Core.Interfaces;
 using TreiberPilot.Core.Models;
+using TreiberPilot.Hardware;
 using TreiberPilot.Stubs;
 
 namespace TreiberPilot.Tests;
@@ -29,6 +30,17 @@ public sealed class OfflineTests
         using var host = new TestHost(withWindowsStandIns: true);
         await host.InitializedAsync();
         SourcesTests.FillMachine(host.Machine);
+        // IDs as Windows gives them: an ACPI compatible ID, a USB stick volume, HID usage pages.
+        var devices = host.Machine.Read<List<RawDeviceRecord>>(MachineFolder.DevicesFile)!;
+        devices.AddRange(
+        [
+            new RawDeviceRecord { InstanceId = @"ACPI\PNP0303\4&1", Description = "PS/2-Tastatur", HardwareIds = [@"ACPI\PNP0303"], CompatibleIds = ["*PNP0303"], IsPresent = true, StatusFlags = 0 },
+            new RawDeviceRecord { InstanceId = @"STORAGE\VOLUME\_??_USBSTOR#DISK&VEN_SANDISK&PROD_ULTRA&REV_1.00#4C53&0#{53F56307-B6BF-11D0-94F2-00A0C91EFB8B}",
+                Description = "Volume", HardwareIds = [@"STORAGE\Volume"], IsPresent = true, StatusFlags = 0 },
+            new RawDeviceRecord { InstanceId = @"HID\VID_046D&PID_C31C&MI_00\7&2", Description = "HID-Tastatur", HardwareIds = [@"HID\VID_046D&PID_C31C&MI_00"],
+                CompatibleIds = ["HID_DEVICE_SYSTEM_KEYBOARD", "HID_DEVICE_UP:0001_U:0006", "HID_DEVICE"], IsPresent = true, StatusFlags = 0 },
+        ]);
+        host.Machine.Write(MachineFolder.DevicesFile, devices);
         host.Machine.Write(MachineFolder.SystemFile, new SystemInformation
         {
             SystemManufacturer = "Contoso", SystemModel = "Tower 7", WindowsEdition = "Windows 11 Pro", Is64BitOperatingSystem = true,
@@ -44,7 +56,8 @@ public sealed class OfflineTests
         Assert.Null(loaded.Error);
         Assert.StartsWith("Contoso_Tower_7-", Path.GetFileName(file));
         Assert.Equal("Windows 11 Pro", loaded.Report!.WindowsVersion);
-        Assert.Equal(["GPU", "NIC", "USB"], offline.ToDevices(loaded.Report).Select(d => d.Id).Order());
+        Assert.Equal(6, offline.ToDevices(loaded.Report).Count);
+        Assert.Contains(offline.ToDevices(loaded.Report), d => d.CompatibleIds.Contains("HID_DEVICE_UP:0001_U:0006"));
 
         var report = loaded.Report;
         var created = await offline.CreateTransferAsync(report, Packages(host.Root, report.Devices.Single(d => d.DeviceInstanceId == "GPU")), stick, null, None);

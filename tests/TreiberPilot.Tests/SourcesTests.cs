@@ -91,12 +91,17 @@ public sealed class SourcesTests
         using var host = new TestHost(withWindowsStandIns: true);
         await host.InitializedAsync();
         FillMachine(host.Machine);
-        byte[] inf = Encoding.UTF8.GetBytes(SecurityTests.Inf.Replace("2684", "2484").Replace("32.0.15.6094", "31.0.15.4633")),
+        // An offer from a newer release branch than the installed 31.0.15.4601 (546.01).
+        host.Machine.Write(NvidiaServerStandIn.DriversFile, new[]
+        {
+            new NvidiaServerStandIn.Offer("2484", "566.36", "GeForce Game Ready Driver", new DateTimeOffset(2024, 12, 5, 0, 0, 0, TimeSpan.Zero), true, "566.36-desktop.exe"),
+        });
+        byte[] inf = Encoding.UTF8.GetBytes(SecurityTests.Inf.Replace("2684", "2484").Replace("32.0.15.6094", "32.0.15.6636")),
             cat = "catalog"u8.ToArray(), sys = "driver"u8.ToArray();
         var files = Path.Combine(host.Machine.Path, NvidiaServerStandIn.FilesFolder);
         var package = File.ReadAllBytes(SecurityTests.Zip(host.Root,
             ("Display.Driver/nv.inf", inf), ("Display.Driver/nv.cat", cat), ("Display.Driver/nvlddmkm.sys", sys)));
-        File.WriteAllBytes(Path.Combine(files, "546.33-desktop.exe"), package);
+        File.WriteAllBytes(Path.Combine(files, "566.36-desktop.exe"), package);
         File.WriteAllBytes(Path.Combine(files, "kaputt.exe"), package[..(package.Length / 2)]);
         host.Machine.Write(MachineFolder.SignaturesFile, new SignatureList
         {
@@ -110,12 +115,13 @@ public sealed class SourcesTests
 
         var result = await downloads.DownloadAsync(gpu.Candidate!, gpu.Device, null, CancellationToken.None);
 
+        Assert.Equal("32.0.15.6636", gpu.Candidate!.Version);
         Assert.True(result.Outcome == OperationOutcome.Succeeded, result.ErrorMessage);
         Assert.StartsWith(host.Paths.DownloadsDirectory, result.PackagePath);
         Assert.Equal(package, File.ReadAllBytes(result.PackagePath!));
         Assert.True(File.Exists(result.Verification!.InfPath));
 
-        var foreign = gpu.Candidate! with { DownloadUri = new Uri("https://nvidia.example.com/546.33-desktop.exe") };
+        var foreign = gpu.Candidate! with { DownloadUri = new Uri("https://nvidia.example.com/566.36-desktop.exe") };
         Assert.Contains("gehört nicht zu NVIDIA", (await downloads.DownloadAsync(foreign, gpu.Device, null, CancellationToken.None)).ErrorMessage);
 
         var truncated = gpu.Candidate! with { VendorVersion = "546.34", DownloadUri = new Uri("https://us.download.nvidia.com/Windows/546.34/kaputt.exe") };
