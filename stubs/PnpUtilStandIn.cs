@@ -75,13 +75,7 @@ public static class PnpUtilStandIn
             return 2;
         }
 
-        foreach (var file in Directory.EnumerateFiles(files, "*", SearchOption.AllDirectories))
-        {
-            var copy = Path.Combine(target, Path.GetRelativePath(files, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy, overwrite: true);
-        }
-
+        StoreDriver.CopyFiles(files, target);
         output.WriteLine("Driver package exported successfully.");
         return 0;
     }

@@ -39,11 +39,9 @@ public sealed record StoreDriver
     public void Publish(MachineFolder machine, string? folder = null)
     {
         var files = FilesPath(machine);
-        foreach (var file in folder is null ? [] : Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
+        if (folder is not null)
         {
-            var copy = Path.Combine(files, Path.GetRelativePath(folder!, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy, overwrite: true);
+            CopyFiles(folder, files);
         }
 
         var inf = Path.Combine(files, OriginalName);
@@ -57,11 +55,23 @@ public sealed record StoreDriver
     /// <summary>Removes the package's folder and its published INF.</summary>
     public void DeleteFiles(MachineFolder machine)
     {
-        if (Directory.Exists(FilesPath(machine)))
+        var files = FilesPath(machine);
+        if (Directory.Exists(files))
         {
-            Directory.Delete(FilesPath(machine), recursive: true);
+            Directory.Delete(files, recursive: true);
         }
 
         File.Delete(InfPath(machine));
+    }
+
+    /// <summary>Copies the files of a folder, with its subfolders, into another, replacing what is there.</summary>
+    internal static void CopyFiles(string from, string to)
+    {
+        foreach (var file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(to, Path.GetRelativePath(from, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy, overwrite: true);
+        }
     }
 }

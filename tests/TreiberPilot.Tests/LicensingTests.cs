@@ -13,8 +13,11 @@ namespace TreiberPilot.Tests;
 [Collection("Machine")]
 public sealed class LicensingTests
 {
-    /// <summary>What DeviceIdentity.Current reads from the Windows registry, for a made-up MachineGuid.</summary>
-    private static readonly string DeviceId = DeviceIdentity.ComputeDeviceId("3f2a9c1e-7b4d-4e8a-9c6f-1d2e3f4a5b6c");
+    /// <summary>A made-up MachineGuid of the Windows registry.</summary>
+    private const string MachineGuid = "3f2a9c1e-7b4d-4e8a-9c6f-1d2e3f4a5b6c";
+
+    /// <summary>What DeviceIdentity.Current gives for it.</summary>
+    private static readonly string DeviceId = DeviceIdentity.ComputeDeviceId(MachineGuid);
 
     [Fact]
     public async Task MalformedKeyIsRefusedBeforeAnyServerCall()
@@ -38,7 +41,7 @@ public sealed class LicensingTests
             services.AddSingleton<IAppInfo, TestAppInfo>();
             services.AddTreiberPilotLicensing();
         }, withWindowsStandIns: true);
-        host.Machine.Write(MachineFolder.MachineGuidFile, "3f2a9c1e-7b4d-4e8a-9c6f-1d2e3f4a5b6c");
+        host.Machine.Write(MachineFolder.MachineGuidFile, MachineGuid);
         var license = host.Get<ILicenseService>();
 
         var result = await license.ActivateAsync(" tpilot-abcd-1234-efgh-5678-ijkl ", CancellationToken.None);
