@@ -8,7 +8,6 @@ namespace TreiberPilot.Stubs;
 public abstract class LoopbackServer : IDisposable
 {
     private readonly HttpListener _listener = new();
-    private readonly Task _loop;
 
     protected LoopbackServer()
     {
@@ -19,17 +18,15 @@ public abstract class LoopbackServer : IDisposable
         probe.Stop();
         _listener.Prefixes.Add(Address.AbsoluteUri);
         _listener.Start();
-        _loop = Task.Run(ServeAsync);
+        _ = Task.Run(ServeAsync);
     }
 
     /// <summary>Base address of the server, ending in a slash.</summary>
     public Uri Address { get; }
 
-    public void Dispose()
-    {
-        _listener.Close();
-        _loop.Wait();
-    }
+    /// <summary>Closes the listener; the loop ends with it. It is not awaited: a GetContext call that
+    /// races the closing may never complete.</summary>
+    public void Dispose() => _listener.Close();
 
     /// <summary>Answers one request; the stand-in decides from the request alone.</summary>
     protected abstract (int Status, string ContentType, byte[] Body) Answer(HttpListenerRequest request);
