@@ -24,8 +24,8 @@ public abstract class LoopbackServer : IDisposable
     /// <summary>Base address of the server, ending in a slash.</summary>
     public Uri Address { get; }
 
-    /// <summary>Closes the listener; the loop ends with it. It is not awaited: a GetContext call that
-    /// races the closing may never complete.</summary>
+    /// <summary>Closes the listener, which ends the loop. The loop is not awaited: a GetContext call
+    /// that races the closing may never complete.</summary>
     public void Dispose() => _listener.Close();
 
     /// <summary>Answers one request; the stand-in decides from the request alone.</summary>
