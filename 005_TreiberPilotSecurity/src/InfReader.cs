@@ -20,10 +20,10 @@ public static class InfReader
     {
         // Only an FF FE byte-order mark selects UTF-16LE. Every other file is read as UTF-8.
         var sections = Parse(File.ReadAllText(path, DetectEncoding(path)));
-        // Keys are upper-cased so %token% lookups ignore case. Without a [Strings] section nothing
-        // resolves.
+        // Keys are upper-cased so %token% lookups ignore case, and a key given twice keeps its first
+        // value. Without a [Strings] section nothing resolves.
         Dictionary<string, string> strings = sections.TryGetValue("strings", out var ss)
-            ? ss.ToDictionary(l => l.Key.ToUpperInvariant(), l => l.Value)
+            ? ss.GroupBy(l => l.Key.ToUpperInvariant()).ToDictionary(g => g.Key, g => g.First().Value)
             : [];
         var version = sections.GetValueOrDefault("version") ?? [];
 

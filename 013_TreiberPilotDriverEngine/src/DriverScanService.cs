@@ -83,7 +83,7 @@ public sealed class DriverScanService : IDriverScanService, IDisposable
             }
 
             problems.AddRange(preparation.Sources
-                .Where(static source => source.State is DriverSourceState.Failed or DriverSourceState.Unavailable)
+                .Where(static source => source.State is DriverSourceState.Failed or DriverSourceState.Unavailable or DriverSourceState.TimedOut)
                 .Select(static source => $"{source.SourceName}: {source.Message}"));
 
             var context = new ScanContext(preparation.OnlineSearched, preparation.OnlineSearchEnabled);
@@ -121,8 +121,8 @@ public sealed class DriverScanService : IDriverScanService, IDisposable
             IReadOnlyList<DriverRecommendation> recommendations =
                 DriverRecommendationService.Create(findings);
 
-            // A local problem or any failed or blocked source downgrades the outcome without
-            // aborting the scan.
+            // A local problem or any failed, blocked or timed-out source downgrades the outcome
+            // without aborting the scan.
             var outcome = problems.Count == 0
                 ? OperationOutcome.Succeeded
                 : OperationOutcome.PartiallySucceeded;

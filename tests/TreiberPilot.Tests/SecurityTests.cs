@@ -30,6 +30,7 @@ public sealed class SecurityTests
         nvlddmkm.sys=1
         [Strings]
         NV="NVIDIA"
+        nv="NVIDIA"
         Gpu="GeForce RTX 4090"
         Disk="Disk"
         """;

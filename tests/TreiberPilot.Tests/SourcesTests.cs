@@ -2,6 +2,9 @@ using TreiberPilot.Core.Enums;
 using TreiberPilot.Core.Interfaces;
 using TreiberPilot.Core.Models;
 using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Logging.Abstractions;
 using TreiberPilot.Hardware;
 using TreiberPilot.Sources;
 using TreiberPilot.Stubs;
@@ -150,6 +153,18 @@ public sealed class SourcesTests
         Assert.Equal(DriverStatus.Missing, refused.Find("USB")!.Status);
         Assert.Null(refused.Find("USB")!.Candidate);
 
+        using (var answer = new ManualResetEventSlim())
+        using (var slow = new TestHost(s => s.Replace(ServiceDescriptor.Singleton<IDriverSource>(_ => new WindowsUpdateDriverSource(
+            new SilentWindowsUpdate(answer), NullLogger<WindowsUpdateDriverSource>.Instance, TimeSpan.FromMilliseconds(1)))), withWindowsStandIns: true))
+        {
+            await slow.InitializedAsync();
+            FillMachine(slow.Machine);
+            var timedOut = await slow.Get<IDriverScanService>().ScanAsync(CancellationToken.None);
+            answer.Set();
+            Assert.Equal(OperationOutcome.PartiallySucceeded, timedOut.Outcome);
+            Assert.Contains(timedOut.Errors, e => e.StartsWith("Windows Update: Windows Update hat nicht rechtzeitig", StringComparison.Ordinal));
+        }
+
         var settings = host.Get<ISettingsService>();
         await settings.SaveAsync(AppSettings.Default with { AllowOnlineDriverSearch = false }, CancellationToken.None);
         var local = await host.Get<IDriverScanService>().ScanAsync(CancellationToken.None);
@@ -158,6 +173,18 @@ public sealed class SourcesTests
         Assert.Empty(local.Errors);
         Assert.Equal(DriverStatus.Current, local.Find("GPU")!.Status);
         Assert.Equal(DriverStatus.UpdateAvailable, local.Find("NIC")!.Status);
+    }
+
+    /// <summary>A Windows Update that answers only when the test lets it, after the source has stopped waiting.</summary>
+    private sealed class SilentWindowsUpdate(ManualResetEventSlim answer) : IWindowsUpdateDriverSearcher
+    {
+        public string? GetPolicyRestriction() => null;
+
+        public IReadOnlyList<WindowsUpdateDriverInfo> SearchDrivers()
+        {
+            answer.Wait();
+            return [];
+        }
     }
 
     [Fact]

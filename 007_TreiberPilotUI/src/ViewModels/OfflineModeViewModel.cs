@@ -474,7 +474,7 @@ public sealed partial class OfflineModeViewModel : PageViewModel
                     var result = await source.SearchAsync(devices, ct);
                     // These states only add a message. Any candidates the source still returned
                     // are used.
-                    if (result.State is DriverSourceState.Failed or DriverSourceState.Unavailable or DriverSourceState.NotApplicable)
+                    if (result.State is DriverSourceState.Failed or DriverSourceState.Unavailable or DriverSourceState.TimedOut or DriverSourceState.NotApplicable)
                         messages.Add($"{source.SourceName}: {result.Message}");
                     foreach (var (id, found) in result.CandidatesByDevice)
                     {
@@ -553,7 +553,7 @@ public sealed partial class OfflineModeViewModel : PageViewModel
             return;
 
         // The item is marked as downloading before the run starts. Expected failures still end in
-        // SetDownloadResult through the error branch.
+        // SetDownloadResult through the error branch, a cancel through the check after the run.
         item.BeginDownload();
         await RunAsync($"Wird heruntergeladen: {item.Name} …", async ct =>
         {
@@ -565,6 +565,9 @@ public sealed partial class OfflineModeViewModel : PageViewModel
             item.SetDownloadResult(result);
         }, ex => item.SetDownloadResult(new DownloadResult(OperationOutcome.Failed, null, 0, null, null,
             "Der Download ist fehlgeschlagen: " + ex.Message)));
+        // A cancel while the download still waits its turn ends the run without a result.
+        if (item.IsDownloading)
+            item.SetDownloadResult(new DownloadResult(OperationOutcome.Cancelled, null, 0, null, null));
         // A new PackagePath changes ReadyPackageCount, which is not raised on its own.
         NotifyTransfer();
     }
