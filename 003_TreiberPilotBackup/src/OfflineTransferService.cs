@@ -385,6 +385,13 @@ public sealed partial class OfflineTransferService : IOfflineTransferService
         // One timestamp per import. Each package gets its own "Offline-<batch>-NN" folder, so a
         // failed item can be removed without touching the others.
         var batch = string.Create(CultureInfo.InvariantCulture, $"{_now():yyyyMMdd-HHmmss}");
+        // As with the transfer folder, a suffix keeps a second import in the same second out of
+        // the first one's folders.
+        for (var suffix = 2; Directory.Exists(_paths.DownloadsDirectory)
+                             && Directory.EnumerateDirectories(_paths.DownloadsDirectory, $"Offline-{batch}-*").Any(); suffix++)
+        {
+            batch = string.Create(CultureInfo.InvariantCulture, $"{_now():yyyyMMdd-HHmmss}-{suffix}");
+        }
         var index = 0;
 
         foreach (var item in transfer.Manifest.Packages)

@@ -83,6 +83,9 @@ public sealed class WindowsUpdateInstallPipeline : IWindowsUpdateInstallPipeline
             return Fail("Die Hardware-ID des Angebots gehört nicht zu diesem Gerät.", device.Status);
         }
 
+        // Declared before the try, so a failure after these steps still reports them.
+        DriverBackupResult? backup = null;
+        string? restoreMessage = null;
         try
         {
             await Step("Windows Update wird erneut nach dem Treiber gefragt … (das kann einige Minuten dauern)")
@@ -114,7 +117,7 @@ public sealed class WindowsUpdateInstallPipeline : IWindowsUpdateInstallPipeline
 
             // The backup runs before the restore point and the install. A failed backup ends the
             // run and carries its exit code.
-            var backup = await DriverBackup.RunAsync(
+            backup = await DriverBackup.RunAsync(
                 pnpUtil: _pnpUtil, paths: _paths, time: _time, device: device,
                 deviceName: request.DeviceName, log: log, step: Step,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
@@ -126,7 +129,7 @@ public sealed class WindowsUpdateInstallPipeline : IWindowsUpdateInstallPipeline
             await Step("Wiederherstellungspunkt wird angefordert …").ConfigureAwait(false);
             // This step never aborts the run: only its sentence is logged and carried into the
             // result.
-            var restoreMessage = _restorePoints.TryCreate(request.DeviceName + " (Windows Update)");
+            restoreMessage = _restorePoints.TryCreate(request.DeviceName + " (Windows Update)");
             log.Write("  " + restoreMessage);
 
             // An offer that is already downloaded goes straight to installation.
@@ -183,7 +186,8 @@ public sealed class WindowsUpdateInstallPipeline : IWindowsUpdateInstallPipeline
             _logger.LogError(ex, "Windows Update meldet einen Fehler für {Device}.", request.DeviceName);
             // A COM error is turned into the German text from WindowsUpdateErrors, and its HRESULT
             // is kept as the exit code.
-            return Fail(WindowsUpdateErrors.Describe(ex.HResult), device.Status, ex.HResult);
+            return Fail(WindowsUpdateErrors.Describe(ex.HResult), device.Status, ex.HResult,
+                backup?.BackupPath, backup?.Message, restoreMessage);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or InvalidOperationException or InvalidCastException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
@@ -192,7 +196,7 @@ public sealed class WindowsUpdateInstallPipeline : IWindowsUpdateInstallPipeline
             // propagates.
             _logger.LogError(ex, "Windows-Update-Installation für {Device} fehlgeschlagen.", request.DeviceName);
             return Fail("Die Installation über Windows Update konnte nicht durchgeführt werden: " + ex.Message,
-                device.Status);
+                device.Status, backup: backup?.BackupPath, backupMessage: backup?.Message, restoreMessage: restoreMessage);
         }
 
         // Every failure reports no restart required and is written to both the install log and the

@@ -26,6 +26,7 @@ public sealed partial class BackupViewModel : PageViewModel
     private readonly IDialogService _dialogs;
     private readonly ILogger<BackupViewModel> _logger;
     private CancellationTokenSource? _backupCts;
+    private bool _visited;
 
     /// <summary>Die ehrliche Begrenzung – im Interface sichtbar.</summary>
     public string LimitationText =>
@@ -126,12 +127,13 @@ public sealed partial class BackupViewModel : PageViewModel
     {
         // Gemerkter Zielordner aus den Einstellungen.
         var settings = await _settings.LoadAsync(cancellationToken);
-        // The saved folder is adopted only on a first visit with nothing loaded and no backup
-        // running. This way, coming back to the page keeps a folder chosen during this session.
-        if (!IsBackingUp && !string.IsNullOrWhiteSpace(settings.CustomBackupDirectory) && Drivers.Count == 0)
+        // The saved folder is adopted only on the first visit with no backup running. This way,
+        // coming back to the page keeps a folder chosen during this session.
+        if (!IsBackingUp && !string.IsNullOrWhiteSpace(settings.CustomBackupDirectory) && !_visited)
         {
             TargetDirectory = settings.CustomBackupDirectory;
         }
+        _visited = true;
 
         await LoadAsync(refresh: false, cancellationToken);
     }

@@ -114,6 +114,10 @@ public sealed partial class DeviceDetailsViewModel : PageViewModel
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
+            // As in LoadWatchedAsync, a failure that arrives after another device has been opened
+            // is dropped, so it does not reset that device's switch.
+            if (!ReferenceEquals(Item?.Device, device))
+                return;
             WatchMessage = "Die Watchlist konnte nicht geändert werden: " + exception.Message;
             // Eigene Zuweisung: das Zurücksetzen darf nicht wieder SetWatchedAsync auslösen.
             ApplyWatched(!watched);
@@ -188,6 +192,9 @@ public sealed partial class DeviceDetailsViewModel : PageViewModel
         {
             // OriginalInfName is null while the driver info is not loaded yet.
             var result = await _signatures.VerifyAsync(inf, Driver?.OriginalInfName, _signatureCts.Token);
+            // A check that finished after Show opened another device takes the cancel path, so its
+            // result is not shown for the new device.
+            _signatureCts.Token.ThrowIfCancellationRequested();
             SignatureCheckText = result.Details;
             SignatureCheckBadge = Badge(result);
         }

@@ -206,12 +206,12 @@ public sealed class SystemToolResultViewModel
         };
         // Only parts that are present are joined. A missing exit code, a duration of zero or less,
         // and a null log hint are left out, so the text is empty when none apply. A run of 125
-        // seconds shows as "Dauer 2:05 min".
+        // seconds shows as "Dauer 2:05 min", one of 65 minutes as "Dauer 65:00 min".
         DetailText = string.Join(" · ", new[]
         {
             result.ExitCode is { } code ? "Exitcode " + code.ToString(CultureInfo.InvariantCulture) : null,
             result.Duration > TimeSpan.Zero
-                ? "Dauer " + result.Duration.ToString("m\\:ss", CultureInfo.InvariantCulture) + " min" : null,
+                ? "Dauer " + string.Create(CultureInfo.InvariantCulture, $"{(int)result.Duration.TotalMinutes}:{result.Duration.Seconds:00}") + " min" : null,
             result.LogHint,
         }.Where(static s => s is not null));
         // Tail lines are joined with line breaks. With no lines this is empty and HasOutput is

@@ -560,8 +560,10 @@ public sealed partial class DriverScanViewModel : PageViewModel, IDisposable, II
 
     public void Dispose()
     {
-        // This undoes the subscription made in the constructor.
+        // This undoes the subscription made in the constructor and disposes the recommendation
+        // items, as Apply does before replacing them.
         _settings.SettingsChanged -= OnSettingsChanged;
+        foreach (ScanFindingItemViewModel item in Recommendations) item.Dispose();
         _scanCts?.Dispose();
     }
 }

@@ -90,8 +90,8 @@ public sealed partial class HistoryViewModel : PageViewModel
 
     partial void OnSelectedPeriodChanged(HistoryPeriod? value)
     {
-        // Fire-and-forget. If a load is already running, LoadAsync returns at once, so this change
-        // does not trigger a second load.
+        // Fire-and-forget. If a load is already running, LoadAsync returns at once; the running
+        // load then loads the new period when it ends.
         if (_ready && value is not null)
             _ = LoadAsync(CancellationToken.None);
     }
@@ -109,6 +109,7 @@ public sealed partial class HistoryViewModel : PageViewModel
 
         IsLoading = true;
         ErrorMessage = null;
+        var period = SelectedPeriod;
 
         try
         {
@@ -133,6 +134,10 @@ public sealed partial class HistoryViewModel : PageViewModel
             // Resetting this re-enables Refresh and Export through NotifyCanExecuteChangedFor.
             IsLoading = false;
         }
+
+        // A period chosen while this load ran is loaded now.
+        if (SelectedPeriod != period)
+            await LoadAsync(cancellationToken);
     }
 
     public void Apply(IReadOnlyList<HistoryEntry> entries)

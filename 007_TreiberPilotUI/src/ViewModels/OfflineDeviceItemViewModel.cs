@@ -32,7 +32,7 @@ public sealed partial class OfflineDeviceItemViewModel : ObservableObject
     {
         // If either version does not parse, this returns "Treiber fehlt" only when no driver is
         // installed at all. For example, offered "10.2" against installed "10.1.5" gives "Neuer".
-        if(!Version.TryParse(Offer?.Version,out var offered)||!Version.TryParse(Device.DriverVersion,out var installed))return Device.DriverVersion is null?"Treiber fehlt":"Version nicht vergleichbar";
+        if(!Version.TryParse(Offer?.Version,out var offered)||!Version.TryParse(Device.DriverVersion,out var installed))return string.IsNullOrEmpty(Device.DriverVersion)?"Treiber fehlt":"Version nicht vergleichbar";
         return offered>installed?"Neuer":offered==installed?"Gleiche Version":"Älter als installiert";
     }
     /// <summary>
