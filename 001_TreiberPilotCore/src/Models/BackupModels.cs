@@ -3,13 +3,13 @@ namespace TreiberPilot.Core.Models;
 using TreiberPilot.Core.Enums;
 
 /// <summary>
-/// Backup manifest <c>treiberpilot-sicherung.json</c> (§9.4). Lives in its own folder;
+/// Backup manifest <c>treiberpilot-sicherung.json</c>. Lives in its own folder;
 /// the file pooling (copy to Driver Hub archive) works only off this manifest,
 /// instead of guessing from the directory content.
 /// </summary>
 public sealed record DriverBackupManifest
 {
-    /// <summary>Manifest file name in the backup folder (§9.4).</summary>
+    /// <summary>Manifest file name in the backup folder.</summary>
     public const string FileName = "treiberpilot-sicherung.json";
 
     /// <summary>Manifest format version (field <c>formatVersion</c>).</summary>
@@ -63,11 +63,11 @@ public sealed record DriverBackupManifest
     /// <summary>How the backup came about (e.g. <c>device-selection</c>).</summary>
     public string Source { get; init; } = "";
 
-    /// <summary>Copied files with SHA256 and source path (§9.4).</summary>
+    /// <summary>Copied files with SHA256 and source path.</summary>
     public IReadOnlyList<BackupFileEntry> Files { get; init; } = [];
 }
 
-/// <summary>Result of backing up one device (§9.2).</summary>
+/// <summary>Result of backing up one device.</summary>
 public sealed record BackupItemResult(
     string DeviceName,
     string? PublishedInfName,

@@ -8,8 +8,8 @@ public sealed record DeviceSnapshotState(string InstanceId, string DeviceName, D
 /// <summary>Ein Ereignis in der Geräte-Vergangenheit (geändert, Problem behoben, Problem aufgetreten).</summary>
 public sealed record DeviceHistoryEntry(DateTimeOffset Date, DeviceHistoryEventType Type, string DeviceInstanceId, string DeviceName, string Description);
 
-/// <summary>Ein einzelner Ereignis-Eintrag im Verlauf (§12.3).</summary>
+/// <summary>Ein einzelner Ereignis-Eintrag im Verlauf.</summary>
 public sealed record HistoryEntry(DateTimeOffset Date, HistoryCategory Category, string Title, string Detail, string Source, bool IsProblem = false, string? DeviceInstanceId = null);
 
-/// <summary>Eintrag im Berichte-Archiv (§7, Reports-Tabelle).</summary>
+/// <summary>Eintrag im Berichte-Archiv.</summary>
 public sealed record ReportRecord(string ReportType, string Path, DateTimeOffset CreatedAt);

@@ -2,7 +2,7 @@ namespace TreiberPilot.Core.Models;
 
 using TreiberPilot.Core.Enums;
 
-/// <summary>Geraete + Treiber + OEM-Paketkatalog. Gemeinsame Abfragen fuer Abschnitt 14.</summary>
+/// <summary>Geraete + Treiber + OEM-Paketkatalog. Gemeinsame Abfragen.</summary>
 public sealed class DriverInventory
 {
     public DriverInventory(DeviceInventory devices, IReadOnlyList<DriverEntry> entries,

@@ -4,7 +4,7 @@ using TreiberPilot.Core.Enums;
 
 /// <summary>
 /// Ergebnis einer einzelnen Treiberquelle: die pro Geraet gefundenen Kandidaten sowie
-/// ein maschinenlesbarer Zustand, der in die Pruefung (Abschnitt 12.4) einfliesst.
+/// ein maschinenlesbarer Zustand, der in die Pruefung einfliesst.
 /// </summary>
 public sealed record DriverSourceResult(
     string SourceName,
@@ -25,7 +25,7 @@ public sealed record DriverSourceResult(
     /// </summary>
     public int CandidateCount => CandidatesByDevice.Values.Sum(c => c.Count);
 
-    /// <summary>Reduzierte Sicht: wird im Protokoll und im Rapport (Abschnitt 16) ausgewiesen.</summary>
+    /// <summary>Reduzierte Sicht: wird im Protokoll und im Rapport ausgewiesen.</summary>
     public DriverSourceStatus ToStatus() =>
         new(SourceName, State, Message, CandidateCount, Duration);
 }

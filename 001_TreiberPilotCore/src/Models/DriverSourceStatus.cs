@@ -2,7 +2,7 @@ namespace TreiberPilot.Core.Models;
 
 using TreiberPilot.Core.Enums;
 
-/// <summary>Statusmeldung einer Quelle (Abschnitt 12.4) fuer Protokoll, Oberflaeche und Rapport.</summary>
+/// <summary>Statusmeldung einer Quelle fuer Protokoll, Oberflaeche und Rapport.</summary>
 public sealed record DriverSourceStatus(
     string SourceName,
     DriverSourceState State,

@@ -2,7 +2,7 @@ using TreiberPilot.Core.Enums;
 
 namespace TreiberPilot.Core.Models;
 
-/// <summary>Ein über Windows Plug and Play erkanntes Gerät (§8.1).</summary>
+/// <summary>Ein über Windows Plug and Play erkanntes Gerät.</summary>
 public sealed class HardwareDevice
 {
     public string Id { get; init; } = "";

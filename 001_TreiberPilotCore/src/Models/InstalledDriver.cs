@@ -2,7 +2,7 @@ using TreiberPilot.Core.Enums;
 
 namespace TreiberPilot.Core.Models;
 
-/// <summary>Ein installierter Treiber aus dem pnputil-Treiberpaket-Inventar (§8.3).</summary>
+/// <summary>Ein installierter Treiber aus dem pnputil-Treiberpaket-Inventar.</summary>
 public sealed class InstalledDriver
 {
     public long Id { get; init; }

@@ -1,7 +1,7 @@
 namespace TreiberPilot.Core.Models;
 
 /// <summary>
-/// Nur Metadaten von Herstellerquellen (Abschnitt 3.2 / 12.7): Supportseite und Lookup-Flag.
+/// Nur Metadaten von Herstellerquellen: Supportseite und Lookup-Flag.
 /// Absichtlich keine Rechner-/Geraetedaten, die ueber das Erforderliche hinausgehen.
 /// </summary>
 public sealed record ManufacturerSourceMetadata(

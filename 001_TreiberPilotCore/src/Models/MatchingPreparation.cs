@@ -3,7 +3,7 @@ namespace TreiberPilot.Core.Models;
 using TreiberPilot.Core.Enums;
 
 /// <summary>
-/// Vorbereitungsergebnis (Abschnitt 12): lokales Problem plus Status aller Treiberquellen.
+/// Vorbereitungsergebnis: lokales Problem plus Status aller Treiberquellen.
 /// </summary>
 public sealed record MatchingPreparation(
     string LocalProblem,

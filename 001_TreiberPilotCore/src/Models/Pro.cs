@@ -1,6 +1,6 @@
 namespace TreiberPilot.Core.Models;
 
-/// <summary>Die Pro-Funktionen, deren Freischaltung die App prüft (Zelle I.5/D.1).</summary>
+/// <summary>Die Pro-Funktionen, deren Freischaltung die App prüft.</summary>
 public enum ProFeature
 {
     /// <summary>
@@ -16,7 +16,7 @@ public enum ProFeature
 
 public static class ProFeatures
 {
-    /// <summary>Öffentliche Produktseite des Lizenzshops, an die der Testzugang verlinkt (Zelle I.3).</summary>
+    /// <summary>Öffentliche Produktseite des Lizenzshops, an die der Testzugang verlinkt.</summary>
     public const string ProductPageUrl = "https://store.example/products/treiberpilot";
 
     /// <summary>Preisübersicht des Lizenzshops.</summary>
@@ -53,10 +53,10 @@ public static class ProFeatures
         _ => throw new ArgumentOutOfRangeException(nameof(feature)),
     };
 
-    /// <summary>Hinweis, der auf einem gesperrten Schalter/Menüeintrag erscheint (I.5).</summary>
+    /// <summary>Hinweis, der auf einem gesperrten Schalter/Menüeintrag erscheint.</summary>
     public static string LockedMessage(ProFeature feature) =>
         $"{Label(feature)} ist eine Pro-Funktion. Aktiviere auf der Seite „Lizenz“ deinen Lizenzschlüssel oder teste TreiberPilot Pro 14 Tage kostenlos.";
 }
 
-/// <summary>Signierter Lease-Blob (Zelle H.4, `ui-prototype/src/license.ts` `LicenseLease`).</summary>
+/// <summary>Signierter Lease-Blob.</summary>
 public sealed record LicenseLease(string Format, string Alg, string Kid, string Payload, string Signature, string? ExpiresAt = null);
