@@ -1,7 +1,7 @@
 namespace TreiberPilot.Core.Interfaces;
 
 /// <summary>
-/// Ergebnis von <see cref="ISqlDatabaseService.InitializeDatabaseAsync"/>: ob die Datei neu angelegt
+/// Ergebnis von <see cref="IDatabaseInitializer.InitializeAsync"/>: ob die Datei neu angelegt
 /// wurde, welche Schema-Version vor/nach dem Lauf galt (0 = frisch oder noch nie protokolliert) und ob
 /// vor der Migration eine Sicherung angelegt wurde.
 /// </summary>

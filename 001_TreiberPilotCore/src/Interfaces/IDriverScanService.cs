@@ -5,7 +5,7 @@ namespace TreiberPilot.Core.Interfaces;
 public interface IDriverScanService
 {
     /// <summary>
-    /// Non-nullable, so an implementation must supply a result even before the first scan.
+    /// Null until the first scan has finished.
     /// </summary>
     ScanResult? Current { get; }
 

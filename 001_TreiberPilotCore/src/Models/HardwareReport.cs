@@ -51,7 +51,7 @@ public sealed record HardwareReport
 /// <summary>
 /// One device of a <see cref="HardwareReport"/> — only the data an offline match
 /// needs (name, hardware/compatible IDs, CM status), not the full
-/// <see cref="Device"/> model. No hardware serial numbers (PII rule).
+/// <see cref="HardwareDevice"/> model. No hardware serial numbers (PII rule).
 /// </summary>
 public sealed record ReportDevice
 {

@@ -2,7 +2,7 @@ namespace TreiberPilot.Core.Models;
 
 /// <summary>
 /// Eine Momentaufnahme von Identität und Umgebung des Geräts, gelesen von
-/// <see cref="TreiberPilot.Core.Interfaces.ISystemInfoProvider"/>. Alle Felder sind best-effort: ist
+/// <see cref="TreiberPilot.Core.Interfaces.ISystemInformationService"/>. Alle Felder sind best-effort: ist
 /// der Wert bei der Ausführung nicht ermittelbar (fehlende OS-API auf der Fremdplattform oder
 /// fehlschlagende Abfrage), bleiben sie leer / <c>null</c> / 0 / <c>false</c> — der Anbieter wirft nie.
 /// </summary>

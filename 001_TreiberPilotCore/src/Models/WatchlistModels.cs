@@ -3,12 +3,10 @@ using TreiberPilot.Core.Enums;
 namespace TreiberPilot.Core.Models;
 
 /// <summary>
-/// Ein beobachteter Treiber-Eintrag (Pro-Feature <see cref="ProFeature.DriverWatchlist"/>). Die
-/// Kennung ist der <see cref="DriverCandidate.PrimaryKey">Primärschlüssel</see> des Treibers — genau
-/// der Schlüssel, unter dem <c>BackupEngine.IsAlreadyInstalled</c> Treiber unterscheidet,
-/// nutzerkonfigurierbare Geräte eingeschlossen.
+/// Ein beobachteter Treiber-Eintrag (Pro-Feature <see cref="ProFeature.Watchlist"/>). Die
+/// Kennung ist die Instanz-ID des Geräts.
 /// </summary>
-/// <param name="DeviceInstanceId">Primärschlüssel des Treibers.</param>
+/// <param name="DeviceInstanceId">Instanz-ID des Geräts.</param>
 /// <param name="DeviceName">Anzeigename zum Zeitpunkt des Hinzufügens.</param>
 /// <param name="AddedAt">Zeitpunkt des Hinzufügens.</param>
 /// <param name="LastCheckedAt">Zeitpunkt des letzten Prüflaufs — <c>null</c> bis zum ersten Lauf.</param>
@@ -30,7 +28,7 @@ public sealed record WatchlistEntry(
     string? NotifiedVersion = null);
 
 /// <summary>
-/// Befund zu einem beobachteten Treiber eines Prüflaufs (<see cref="WatchlistLogic.BuildFinding"/>).
+/// Befund zu einem beobachteten Treiber eines Prüflaufs (<see cref="TreiberPilot.Core.Services.WatchlistService.Evaluate"/>).
 /// </summary>
 /// <param name="Entry">Der beobachtete Treiber.</param>
 /// <param name="IsPresent">
