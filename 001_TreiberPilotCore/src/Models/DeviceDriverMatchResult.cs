@@ -2,13 +2,13 @@ using System.Collections.Generic;
 
 namespace TreiberPilot.Core.Models;
 
-/// <summary>Результат попытки сопоставить драйверы каталога (<see cref="DriverCandidate"/>) с найденными
-/// устройствами: признак доступности, словарь ИД устройства → найденные кандидаты и сообщение.</summary>
+/// <summary>Ergebnis des Versuchs, Katalogtreiber (<see cref="DriverCandidate"/>) den erkannten Geräten
+/// zuzuordnen: Verfügbarkeit, Kandidaten je Geräte-ID und Meldung.</summary>
 public sealed record DeviceDriverMatchResult(
     bool IsAvailable,
     IReadOnlyDictionary<string, IReadOnlyList<DriverCandidate>> CandidatesByDevice,
     string Message)
 {
-    /// <summary>Отказ с сообщением и пустым набором кандидатов.</summary>
+    /// <summary>Nicht verfügbar, mit Meldung und ohne Kandidaten.</summary>
     public static DeviceDriverMatchResult Unavailable(string message) => new(false, new Dictionary<string, IReadOnlyList<DriverCandidate>>(), message);
 }

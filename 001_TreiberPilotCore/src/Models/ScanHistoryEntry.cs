@@ -2,10 +2,10 @@ using TreiberPilot.Core.Enums;
 
 namespace TreiberPilot.Core.Models;
 
-/// <summary>Сводная запись сохранённого сканирования: срез сводки без детальных находок.</summary>
+/// <summary>Zusammenfassung eines gespeicherten Scans, ohne die einzelnen Befunde.</summary>
 public sealed record ScanHistoryEntry
 {
-    /// <summary>Идентификатор записи.</summary>
+    /// <summary>Kennung des Eintrags.</summary>
     public long Id { get; init; }
 
     /// <summary>
@@ -40,13 +40,13 @@ public sealed record ScanHistoryEntry
 
     public OperationOutcome Outcome { get; init; }
 
-    /// <summary>Свод сообщений об ошибках сканирования (или <see langword="null"/>, если их не было).</summary>
+    /// <summary>Die Fehlermeldungen des Scans, oder <see langword="null"/>, wenn es keine gab.</summary>
     public string? Message { get; init; }
 
-    /// <summary>Было ли онлайн-сверение в этом сканировании.</summary>
+    /// <summary>Ob bei diesem Scan online gesucht wurde.</summary>
     public bool OnlineSearched { get; init; }
 
-    /// <summary>Создать сводную запись из результата сканирования.</summary>
+    /// <summary>Erstellt die Zusammenfassung aus einem Scan-Ergebnis.</summary>
     public static ScanHistoryEntry From(ScanResult result)
     {
         ArgumentNullException.ThrowIfNull(result);

@@ -1,4 +1,4 @@
 namespace TreiberPilot.Core.Models;
 
-/// <summary>Промежуточный отчёт о ходе сканирования: текст текущего шага и доля выполнения.</summary>
+/// <summary>Zwischenstand eines Scans: Text des aktuellen Schritts und erledigter Anteil.</summary>
 public sealed record ScanProgress(string Step, double Fraction);

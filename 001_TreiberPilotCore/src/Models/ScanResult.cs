@@ -4,7 +4,7 @@ using TreiberPilot.Core.Enums;
 
 namespace TreiberPilot.Core.Models;
 
-/// <summary>Результат одного сканирования: устройства, найденные новые драйверы и ошибки.</summary>
+/// <summary>Ergebnis eines Scans: Geräte, gefundene neuere Treiber und Fehler.</summary>
 public sealed record ScanResult(
     DateTimeOffset StartedAt,
     TimeSpan Duration,
@@ -15,16 +15,16 @@ public sealed record ScanResult(
     IReadOnlyList<DriverSourceStatus>? Sources = null,
     bool OnlineSearchEnabled = false)
 {
-    /// <summary>Статус каждого проверенного источника для этого сканирования (пустая последовательность, если никакой статус
-    /// не был записан).</summary>
+    /// <summary>Status jeder abgefragten Quelle in diesem Scan (leer, wenn kein Status erfasst
+    /// wurde).</summary>
     public IReadOnlyList<DriverSourceStatus> SourceStatuses => Sources ?? [];
 
-    /// <summary>True, если хотя бы один источник был реально опрошен в этом сканировании.</summary>
+    /// <summary>True, wenn in diesem Scan mindestens eine Quelle tatsächlich abgefragt wurde.</summary>
     public bool OnlineSearched => SourceStatuses.Any(s => s.State == DriverSourceState.Searched);
 
-    /// <summary>Число устройств с данным статусом.</summary>
+    /// <summary>Anzahl der Geräte mit diesem Status.</summary>
     public int Count(DriverStatus status) => Findings.Count(f => f.Status == status);
 
-    /// <summary>Найти находку устройства по его идентификатору или <see langword="null"/>, если такого устройства нет.</summary>
+    /// <summary>Der Befund zum Gerät mit dieser ID, oder <see langword="null"/>, wenn es keinen gibt.</summary>
     public ScanFinding? Find(string deviceId) => Findings.FirstOrDefault(f => string.Equals(f.Device.Id, deviceId, StringComparison.Ordinal));
 }
