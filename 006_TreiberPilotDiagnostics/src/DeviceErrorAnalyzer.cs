@@ -58,7 +58,7 @@ public sealed class DeviceErrorAnalyzer : IDeviceErrorAnalyzer
             return code.Value switch
             {
                 // Deaktiviert ist kein Fehler, sondern gewollt.
-                SetupApiErrorCodes.HardwareDisabled => DiagnosticSeverity.Info,
+                SetupApiErrorCodes.Disabled => DiagnosticSeverity.Info,
                 SetupApiErrorCodes.NeedsRestart or 21 or 47 => DiagnosticSeverity.Notice,
                 _ => DiagnosticSeverity.Warning,
             };
@@ -88,18 +88,18 @@ public sealed class DeviceErrorAnalyzer : IDeviceErrorAnalyzer
             {
                 // Same text as the DriverMissing status fallback below; keep both in step.
                 case SetupApiErrorCodes.NoDriverInstalled:
-                case SetupApiErrorCodes.DeviceMissingDriver:
-                case SetupApiErrorCodes.DeviceGeneralFailure:
+                case SetupApiErrorCodes.NeedsReinstall:
+                case SetupApiErrorCodes.NotConfigured:
                     return "Starte einen Treiber-Scan: TreiberPilot sucht über Windows Update und beim Hersteller nach einem passenden Treiber.";
 
-                case SetupApiErrorCodes.Io:
+                case SetupApiErrorCodes.OutOfMemory:
                     return "Schließe nicht benötigte Programme und starte den PC neu. "
                         + "Bleibt der Fehler, installiere den Treiber neu (Treiber-Scan).";
 
                 case SetupApiErrorCodes.CannotStart:
                 case SetupApiErrorCodes.NotWorkingProperly:
-                case SetupApiErrorCodes.CannotVerifyDriver:
-                case SetupApiErrorCodes.DeviceHung:
+                case SetupApiErrorCodes.DriverLoadFailed:
+                case SetupApiErrorCodes.PreviousInstanceLoaded:
                 case SetupApiErrorCodes.DeviceFailed:
                     return "Starte den PC neu. Bleibt der Fehler, installiere den Treiber neu "
                         + "(Treiber-Scan) oder spiele auf der Seite „Wiederherstellung“ die "
@@ -113,7 +113,7 @@ public sealed class DeviceErrorAnalyzer : IDeviceErrorAnalyzer
 
                 case SetupApiErrorCodes.NoAvailableResource:
                 case SetupApiErrorCodes.ConfigurationError:
-                case SetupApiErrorCodes.LegacyResourceConflict:
+                case SetupApiErrorCodes.ResourcesUnidentified:
                 case SetupApiErrorCodes.BiosResourceConflict:
                 case SetupApiErrorCodes.BiosNotAvailable:
                 case SetupApiErrorCodes.NoInterruptResource:
@@ -133,7 +133,7 @@ public sealed class DeviceErrorAnalyzer : IDeviceErrorAnalyzer
                         + "installiere danach den Treiber neu.";
 
                 // Same text as the Disabled status fallback; SeverityOf rates this code as Info.
-                case SetupApiErrorCodes.HardwareDisabled:
+                case SetupApiErrorCodes.Disabled:
                     return "Das Gerät ist deaktiviert. Aktiviere es im Geräte-Manager, falls du es benötigst.";
 
                 case SetupApiErrorCodes.DriverServiceDisabled:

@@ -72,7 +72,7 @@ public sealed class HardwareDetectionService : IHardwareDetectionService
     private static DeviceStatus StatusOf(RawDeviceRecord record) => record switch
     {
         { IsPresent: false } => DeviceStatus.NotPresent,
-        { ProblemCode: SetupApiErrorCodes.HardwareDisabled } => DeviceStatus.Disabled,
+        { ProblemCode: SetupApiErrorCodes.Disabled } => DeviceStatus.Disabled,
         { ProblemCode: SetupApiErrorCodes.NoDriverInstalled } => DeviceStatus.DriverMissing,
         { ProblemCode: > 0 } => DeviceStatus.Error,
         { StatusFlags: null } => DeviceStatus.Unknown,

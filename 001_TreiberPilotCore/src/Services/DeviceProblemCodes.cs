@@ -8,16 +8,16 @@ namespace TreiberPilot.Core.Services;
 /// </summary>
 public static class SetupApiErrorCodes
 {
-    public const int DeviceGeneralFailure = 1;      // CM_PROB_NOT_CONFIGURED
-    public const int Io = 3;                        // CM_PROB_OUT_OF_MEMORY
+    public const int NotConfigured = 1;             // CM_PROB_NOT_CONFIGURED
+    public const int OutOfMemory = 3;               // CM_PROB_OUT_OF_MEMORY
     public const int BiosResourceConflict = 6;      // CM_PROB_BOOT_CONFIG_CONFLICT
     public const int CannotStart = 10;              // CM_PROB_FAILED_START
     public const int NoAvailableResource = 12;      // CM_PROB_NORMAL_CONFLICT
     public const int NeedsRestart = 14;             // CM_PROB_NEED_RESTART
-    public const int LegacyResourceConflict = 16;   // CM_PROB_PARTIAL_LOG_CONF
-    public const int DeviceMissingDriver = 18;      // CM_PROB_REINSTALL
+    public const int ResourcesUnidentified = 16;    // CM_PROB_PARTIAL_LOG_CONF
+    public const int NeedsReinstall = 18;           // CM_PROB_REINSTALL
     public const int RegistryCorrupt = 19;          // CM_PROB_REGISTRY
-    public const int HardwareDisabled = 22;         // CM_PROB_DISABLED
+    public const int Disabled = 22;                 // CM_PROB_DISABLED
     public const int NoDriverInstalled = 28;        // CM_PROB_FAILED_INSTALL
     public const int FirmwareError = 29;            // CM_PROB_HARDWARE_DISABLED
     public const int NoInterruptResource = 30;      // CM_PROB_CANT_SHARE_IRQ
@@ -26,8 +26,8 @@ public static class SetupApiErrorCodes
     public const int ConfigurationError = 34;       // CM_PROB_NO_SOFTCONFIG
     public const int BiosNotAvailable = 35;         // CM_PROB_BIOS_TABLE
     public const int DeviceFailed = 37;             // CM_PROB_FAILED_DRIVER_ENTRY
-    public const int DeviceHung = 38;               // CM_PROB_DRIVER_FAILED_PRIOR_UNLOAD
-    public const int CannotVerifyDriver = 39;       // CM_PROB_DRIVER_FAILED_LOAD
+    public const int PreviousInstanceLoaded = 38;   // CM_PROB_DRIVER_FAILED_PRIOR_UNLOAD
+    public const int DriverLoadFailed = 39;         // CM_PROB_DRIVER_FAILED_LOAD
     public const int DriverRegistryError = 40;      // CM_PROB_DRIVER_SERVICE_KEY_INVALID
     public const int DeviceReportedProblem = 43;    // CM_PROB_FAILED_POST_START
     public const int DisabledByService = 44;        // CM_PROB_HALTED
@@ -41,17 +41,17 @@ public static class DeviceProblemCodes
 {
     private static readonly IReadOnlyDictionary<int, string> Texts = new Dictionary<int, string>
     {
-        [SetupApiErrorCodes.DeviceGeneralFailure] = "Das Gerät ist nicht richtig konfiguriert.",
-        [SetupApiErrorCodes.Io] = "Der Treiber konnte nicht geladen werden, weil dem System Speicher oder Ressourcen fehlen.",
+        [SetupApiErrorCodes.NotConfigured] = "Das Gerät ist nicht richtig konfiguriert.",
+        [SetupApiErrorCodes.OutOfMemory] = "Der Treiber konnte nicht geladen werden, weil dem System Speicher oder Ressourcen fehlen.",
         [SetupApiErrorCodes.BiosResourceConflict] = "Die Startkonfiguration des Geräts steht im Konflikt mit anderen Geräten.",
         [SetupApiErrorCodes.CannotStart] = "Das Gerät kann nicht gestartet werden.",
         [SetupApiErrorCodes.NoAvailableResource] = "Für das Gerät sind nicht genügend freie Ressourcen vorhanden.",
         [SetupApiErrorCodes.NeedsRestart] = "Das Gerät funktioniert erst nach einem Neustart.",
-        [SetupApiErrorCodes.LegacyResourceConflict] = "Windows kann nicht alle Ressourcen des Geräts bestimmen.",
-        [SetupApiErrorCodes.DeviceMissingDriver] = "Die Treiber des Geräts müssen neu installiert werden.",
+        [SetupApiErrorCodes.ResourcesUnidentified] = "Windows kann nicht alle Ressourcen des Geräts bestimmen.",
+        [SetupApiErrorCodes.NeedsReinstall] = "Die Treiber des Geräts müssen neu installiert werden.",
         [SetupApiErrorCodes.RegistryCorrupt] = "Die Konfigurationsdaten des Geräts in der Registrierung sind unvollständig oder beschädigt.",
         [21] = "Windows entfernt das Gerät gerade.",
-        [SetupApiErrorCodes.HardwareDisabled] = "Das Gerät ist deaktiviert.",
+        [SetupApiErrorCodes.Disabled] = "Das Gerät ist deaktiviert.",
         [SetupApiErrorCodes.NoDriverInstalled] = "Für das Gerät ist kein Treiber installiert.",
         [SetupApiErrorCodes.FirmwareError] = "Die Firmware hat dem Gerät nicht die nötigen Ressourcen zugewiesen.",
         [SetupApiErrorCodes.NoInterruptResource] = "Das Gerät erhält keinen freien Interrupt (IRQ).",
@@ -60,8 +60,8 @@ public static class DeviceProblemCodes
         [SetupApiErrorCodes.ConfigurationError] = "Das Gerät muss manuell konfiguriert werden.",
         [SetupApiErrorCodes.BiosNotAvailable] = "Der Firmware des Systems fehlen Angaben zur Konfiguration des Geräts.",
         [SetupApiErrorCodes.DeviceFailed] = "Der Treiber hat beim Start einen Fehler gemeldet.",
-        [SetupApiErrorCodes.DeviceHung] = "Eine frühere Instanz des Treibers ist noch geladen.",
-        [SetupApiErrorCodes.CannotVerifyDriver] = "Der Treiber ist beschädigt oder fehlt.",
+        [SetupApiErrorCodes.PreviousInstanceLoaded] = "Eine frühere Instanz des Treibers ist noch geladen.",
+        [SetupApiErrorCodes.DriverLoadFailed] = "Der Treiber ist beschädigt oder fehlt.",
         [SetupApiErrorCodes.DriverRegistryError] = "Der Dienstschlüssel des Treibers in der Registrierung fehlt oder ist fehlerhaft.",
         [SetupApiErrorCodes.DeviceReportedProblem] = "Das Gerät hat einen Fehler gemeldet und wurde angehalten.",
         [SetupApiErrorCodes.DisabledByService] = "Ein Programm oder Dienst hat das Gerät abgeschaltet.",
