@@ -79,7 +79,7 @@ public sealed class DriverInstallPipeline : IDriverInstallPipeline
 
         // The request is run through the same validator as an incoming IPC message, wrapped as an
         // "InstallVerifiedPackage" request, so both paths apply the same rules.
-        var invalid = IpcRequestValidator.Validate(new IpcRequest(1, "InstallVerifiedPackage", request));
+        var invalid = IpcRequestValidator.Validate(new IpcRequest(PipeProtocol.CurrentVersion, IpcActions.InstallVerifiedPackage, request));
         if (invalid is not null)
         {
             return Fail("Die Anfrage ist ungültig: " + invalid);

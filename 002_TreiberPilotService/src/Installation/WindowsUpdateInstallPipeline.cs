@@ -62,7 +62,7 @@ public sealed class WindowsUpdateInstallPipeline : IWindowsUpdateInstallPipeline
         // Wraps the request in an IpcRequest of the matching kind, so this path gets the same
         // checks as IpcRequestValidator applies to that request kind.
         var problem = IpcRequestValidator.Validate(new IpcRequest(
-            1, "InstallWindowsUpdateDriver", null, request, null, null, null, null));
+            PipeProtocol.CurrentVersion, IpcActions.InstallWindowsUpdateDriver, null, request, null, null, null, null));
         if (problem is not null)
         {
             return Fail("Die Anfrage ist ungültig: " + problem);
