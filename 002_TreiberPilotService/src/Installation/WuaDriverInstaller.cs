@@ -143,8 +143,7 @@ public sealed class WuaDriverInstaller : IWindowsUpdateDriverInstaller
                         Release(entry);
                     }
 
-                    var resultCode = (int)installResult.ResultCode;
-                    return new WindowsUpdateStepResult(resultCode, hresult, (bool)installResult.RebootRequired);
+                    return new WindowsUpdateStepResult((int)installResult.ResultCode, hresult, (bool)installResult.RebootRequired);
                 }
                 finally
                 {
