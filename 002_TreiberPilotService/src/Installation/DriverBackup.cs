@@ -20,7 +20,7 @@ internal sealed record DriverBackupResult(
 	int? ExitCode = null);
 
 /// <summary>
-/// Sichert den bisherigen Treiber mit <c>pnputil /export-driver</c>, bevor er ersetzt wird (ADR-0014).
+/// Sichert den bisherigen Treiber mit <c>pnputil /export-driver</c>, bevor er ersetzt wird.
 /// Ein Windows-Bordtreiber wird nicht gesichert: Er bleibt im System. Scheitert eine nötige Sicherung,
 /// wird <c>false</c> gemeldet; die Installation wird dann nicht ausgeführt.
 /// </summary>
