@@ -108,7 +108,7 @@ public sealed partial class OfflineTransferService : IOfflineTransferService
         Directory.CreateDirectory(directory);
         // The timestamp has minute resolution. A second save with the same label in the same
         // minute gets the same name, and WriteAllTextAsync overwrites the first file.
-        var name = string.Create(CultureInfo.InvariantCulture, $"{SafeName(report.PcLabel)}-{report.CreatedAt:yyyyMMdd-HHmm}.treiberpilot-bericht.json");
+        var name = string.Create(CultureInfo.InvariantCulture, $"{SafeName(report.PcLabel)}-{report.CreatedAt:yyyyMMdd-HHmm}{HardwareReport.FileSuffix}");
         var path = Path.Combine(directory, name);
         await File.WriteAllTextAsync(path, JsonSerializer.Serialize(report, JsonOptions), cancellationToken).ConfigureAwait(false);
         _logger.LogInformation("Hardwarebericht mit {Count} Geräten gespeichert: {Path}", report.Devices.Count, path);
@@ -319,7 +319,7 @@ public sealed partial class OfflineTransferService : IOfflineTransferService
             // The manifest is written last. FindTransfersAsync only finds folders containing this
             // file name, so an interrupted copy is never offered for import.
             await File.WriteAllTextAsync(
-                Path.Combine(folder, "treiberpilot-uebertragung.json"),
+                Path.Combine(folder, OfflineTransferManifest.FileName),
                 JsonSerializer.Serialize(manifest, JsonOptions),
                 cancellationToken).ConfigureAwait(false);
 
@@ -360,7 +360,7 @@ public sealed partial class OfflineTransferService : IOfflineTransferService
             };
 
             var found = new List<OfflineTransferEntry>();
-            foreach (var file in Directory.EnumerateFiles(directory, "treiberpilot-uebertragung.json", options))
+            foreach (var file in Directory.EnumerateFiles(directory, OfflineTransferManifest.FileName, options))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // Invalid or oversized manifests are dropped silently. Results are ordered newest
