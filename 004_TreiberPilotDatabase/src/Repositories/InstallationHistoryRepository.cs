@@ -78,7 +78,7 @@ public sealed class InstallationHistoryRepository : IInstallationHistoryReposito
             new { Count = count },
             cancellationToken: cancellationToken)).ConfigureAwait(false);
         // NULL text columns become "". An unknown or NULL result maps to Failed and an unknown
-        // restart value to None. ExitCode is read as a 64-bit integer and cast to int.
+        // restart value to NotRequired. ExitCode is read as a 64-bit integer and cast to int.
         return rows.Select(r => new InstallationRecord(
             r.DeviceInstanceId ?? "",
             r.DeviceName ?? "",
