@@ -44,7 +44,7 @@ public sealed class DriverRepository : IDriverRepository
             {
                 driver.SignerName,
                 driver.OriginalInfName,
-                IsInbox = driver.IsInboxDriver != false ? 1 : 0,
+                IsInbox = driver.IsInboxDriver ? 1 : 0,
                 Signature = driver.SignatureStatus.ToString(),
                 driver.DeviceId,
             };
@@ -77,7 +77,7 @@ public sealed class DriverRepository : IDriverRepository
                     package.Version,
                     DriverDate = package.DriverDate?.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture),
                     package.SignerName,
-                    IsExtension = package.IsExtension != false ? 1 : 0,
+                    IsExtension = package.IsExtension ? 1 : 0,
                     Now = now,
                 };
                 await connection.ExecuteAsync(new CommandDefinition(Upsert, parameters, transaction, cancellationToken: cancellationToken)).ConfigureAwait(false);
