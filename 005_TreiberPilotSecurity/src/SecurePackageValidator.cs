@@ -46,15 +46,14 @@ public sealed class SecurePackageValidator : IDriverSecurityService
             _logger.LogInformation("Paketprüfung {Source} {Version} – {Check}: {State} – {Details}",
                 candidate.Source, candidate.Version, name, state, details);
         }
-        // Despite its name, this only bundles the checks with what is known so far. The passing
-        // path returns through it too.
-        PackageVerification Fail(string? sha = null, string? dir = null, string? inf = null) => new(checks, sha, dir, inf);
+        // Bundles the checks with what is known so far. The passing path returns through it too.
+        PackageVerification Outcome(string? sha = null, string? dir = null, string? inf = null) => new(checks, sha, dir, inf);
 
         // (0) Woher die Datei kommt: amtlicher Anbieter, HTTPS.
         if (!DownloadOriginPolicy.IsAllowed(candidate.Source, sourceUri))
         {
             Record("Herkunft", PackageCheckState.Failed, $"Die Adresse {sourceUri.Host} gehört nicht zu {candidate.Source} oder nutzt kein HTTPS.");
-            return Fail();
+            return Outcome();
         }
         Record("Herkunft", PackageCheckState.Passed, $"Geladen über HTTPS von {sourceUri.Host} ({candidate.Source}).");
 
@@ -66,13 +65,13 @@ public sealed class SecurePackageValidator : IDriverSecurityService
         if (signature.Status != SignatureStatus.Signed)
         {
             Record("Signatur des Pakets", PackageCheckState.Failed, signature.Details);
-            return Fail();
+            return Outcome();
         }
         if (expectedSigner is not null && !string.Equals(signature.SignerName, expectedSigner, StringComparison.OrdinalIgnoreCase))
         {
             Record("Signatur des Pakets", PackageCheckState.Failed,
                 $"Signiert von „{signature.SignerName}“, erwartet wird „{expectedSigner}“.");
-            return Fail();
+            return Outcome();
         }
         // A valid signature without a completed revocation check only warns.
         Record("Signatur des Pakets",
@@ -100,7 +99,7 @@ public sealed class SecurePackageValidator : IDriverSecurityService
             if (contents.Files == 0)
             {
                 Record("Entpacken", PackageCheckState.Failed, "Das Paket enthält keine Treiberdateien.");
-                return Fail(sha256);
+                return Outcome(sha256);
             }
             Record("Entpacken", PackageCheckState.Passed, $"{contents.Files} Dateien ({contents.Bytes / 1048576} MB) sicher entpackt – ohne das Paket auszuführen.");
         }
@@ -109,7 +108,7 @@ public sealed class SecurePackageValidator : IDriverSecurityService
             Record("Entpacken", PackageCheckState.Failed,
                 ex is UnsafePackageException ? ex.Message : "Das Paket ist beschädigt oder unvollständig und konnte nicht entpackt werden.");
             _logger.LogWarning(ex, "Paket {Path} konnte nicht entpackt werden.", packagePath);
-            return Fail(sha256);
+            return Outcome(sha256);
         }
 
         // (4) Passt ein Treiber im Paket auf dieses Gerät, und passt seine Version zum Angebot?
@@ -125,7 +124,7 @@ public sealed class SecurePackageValidator : IDriverSecurityService
         {
             Record("Passt zum Gerät", PackageCheckState.Failed,
                 $"Keine INF-Datei im Paket nennt eine Hardware-ID von „{device.DeviceName}“ für Windows x64.");
-            return Fail(sha256, extract);
+            return Outcome(sha256, extract);
         }
         var matchedId = inf.HardwareIds.Intersect(device.HardwareIds.Select(static h => h.ToUpperInvariant())).FirstOrDefault()
                         ?? inf.HardwareIds.Intersect(deviceIds).First();
@@ -136,7 +135,7 @@ public sealed class SecurePackageValidator : IDriverSecurityService
         if (!string.Equals(inf.Version, candidate.Version, StringComparison.OrdinalIgnoreCase))
         {
             Record("Version", PackageCheckState.Failed, $"Die INF-Datei nennt Version {inf.Version ?? "keine"}, angeboten war {candidate.Version}.");
-            return Fail(sha256, extract, inf.Path);
+            return Outcome(sha256, extract, inf.Path);
         }
         Record("Version", PackageCheckState.Passed, $"Version {inf.Version} wie angeboten.");
 
@@ -148,13 +147,13 @@ public sealed class SecurePackageValidator : IDriverSecurityService
         {
             Record("Treiberkatalog", PackageCheckState.Failed,
                 "Das Paket hat keine Katalogdatei (.cat) – unsignierte Treiber werden nicht installiert.");
-            return Fail(sha256, extract, inf.Path);
+            return Outcome(sha256, extract, inf.Path);
         }
         var catalogSignature = await Task.Run(() => _signatures.VerifyFile(catalogPath), cancellationToken).ConfigureAwait(false);
         if (catalogSignature.Status != SignatureStatus.Signed)
         {
             Record("Treiberkatalog", PackageCheckState.Failed, catalogSignature.Details);
-            return Fail(sha256, extract, inf.Path);
+            return Outcome(sha256, extract, inf.Path);
         }
         // Only WHQL with a completed revocation check passes. Any other valid signer warns but
         // does not fail.
@@ -206,7 +205,7 @@ public sealed class SecurePackageValidator : IDriverSecurityService
         {
             Record("Dateien im Katalog", PackageCheckState.Failed,
                 $"{problems.Count} von {checkedFiles + problems.Count(static p => p.EndsWith(" fehlt", StringComparison.Ordinal))} Dateien weichen ab, z. B. {string.Join("; ", problems.Take(3))}.");
-            return Fail(sha256, extract, inf.Path);
+            return Outcome(sha256, extract, inf.Path);
         }
         if (selfSigned.Count > 0)
         {
@@ -215,10 +214,10 @@ public sealed class SecurePackageValidator : IDriverSecurityService
                 $"{selfSigned.Count} weitere ({string.Join(", ", selfSigned.Take(3))}{(selfSigned.Count > 3 ? " …" : "")}) " +
                 $"stehen nicht im Katalog, sind aber einzeln gültig von {expectedSigner} signiert.");
             // Here the INF's own folder is passed rather than the extraction root.
-            return Fail(sha256, infDirectory, inf.Path);
+            return Outcome(sha256, infDirectory, inf.Path);
         }
         Record("Dateien im Katalog", PackageCheckState.Passed, $"Alle {checkedFiles} Dateien laut INF stehen unverändert im signierten Katalog.");
-        return Fail(sha256, infDirectory, inf.Path);
+        return Outcome(sha256, infDirectory, inf.Path);
     }
 
     /// <summary>Bei NVIDIA wird nur der Anzeigetreiber entpackt; bei allen anderen Quellen bleibt alles.</summary>
