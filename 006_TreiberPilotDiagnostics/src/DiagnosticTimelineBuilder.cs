@@ -45,7 +45,7 @@ public static class DiagnosticTimelineBuilder
 
         // Windows meldet eine Treiberzuordnung oft mehrfach; Meldungen zum selben Gerät innerhalb
         // von fünf Minuten ergeben nur einen Eintrag.
-        var sameAsOwn = new List<DiagnosticEvent>();
+        var keptReports = new List<DiagnosticEvent>();
         // Ascending order makes the earliest report of a burst the one that survives. Event kinds
         // not listed below are dropped.
         foreach (var e in events.Where(e => e.Time >= since).OrderBy(e => e.Time))
@@ -67,9 +67,9 @@ public static class DiagnosticTimelineBuilder
                     // the first report and does not slide. For reports at 0, 4 and 8 minutes, the
                     // 4-minute one is dropped and the 8-minute one is kept. Events without a
                     // device id never merge.
-                    var own = sameAsOwn.Any(d => SameDevice(d, e) && (e.Time - d.Time).Duration() <= TimeSpan.FromMinutes(5));
-                    if (own) break;
-                    sameAsOwn.Add(e);
+                    var duplicate = keptReports.Any(d => SameDevice(d, e) && (e.Time - d.Time).Duration() <= TimeSpan.FromMinutes(5));
+                    if (duplicate) break;
+                    keptReports.Add(e);
                     entries.Add(new TimelineEntry(e.Time, TimelineKind.DriverChange,
                         e.DriverName != null ? "Treiber laut Windows zugeordnet: " + e.DriverName : "Treiber laut Windows installiert",
                         e.Detail, e.Source, e.DeviceInstanceId));
