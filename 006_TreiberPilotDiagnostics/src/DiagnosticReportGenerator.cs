@@ -81,7 +81,7 @@ public sealed class DiagnosticReportGenerator : IDiagnosticReportGenerator
             // At most 5 changes per bluescreen, taken in the order the collection already has;
             // nothing is sorted here.
             foreach (var change in bs.RecentDriverChanges.Take(5))
-                sb.AppendLine($"  Treiberänderung davor ({"Zeitlicher Zusammenhang – kein Beweis für die Ursache."}): {Time(change.Time)} {change.Title}");
+                sb.AppendLine($"  Treiberänderung davor ({DiagnosticService.CorrelationDisclaimer}): {Time(change.Time)} {change.Title}");
             sb.AppendLine("  Belege: " + string.Join("; ", bs.Sources));
         }
 
@@ -93,7 +93,7 @@ public sealed class DiagnosticReportGenerator : IDiagnosticReportGenerator
             sb.AppendLine("  Empfehlung: " + device.Recommendation);
         }
 
-        Section(sb, "Zeitleiste (Zeitlicher Zusammenhang – kein Beweis für die Ursache.)");
+        Section(sb, $"Zeitleiste ({DiagnosticService.CorrelationDisclaimer})");
         // Capped at 200 entries, in the order the timeline already has, to keep the report
         // readable. The HTML uses the same cap.
         foreach (var entry in report.Timeline.Take(200))
@@ -165,7 +165,7 @@ public sealed class DiagnosticReportGenerator : IDiagnosticReportGenerator
             sb.Append("</table>");
         }
 
-        sb.Append($"<h2>Zeitleiste</h2><p class=\"muted\">{E("Zeitlicher Zusammenhang – kein Beweis für die Ursache.")}</p><table><tr><th>Zeitpunkt</th><th>Eintrag</th><th>Quelle</th></tr>");
+        sb.Append($"<h2>Zeitleiste</h2><p class=\"muted\">{E(DiagnosticService.CorrelationDisclaimer)}</p><table><tr><th>Zeitpunkt</th><th>Eintrag</th><th>Quelle</th></tr>");
         foreach (var entry in report.Timeline.Take(200))
             sb.Append($"<tr><td>{E(Time(entry.Time))}</td><td><b>{E(entry.Title)}</b><br>{E(entry.Detail)}</td><td class=\"muted\">{E(entry.Source)}</td></tr>");
 
