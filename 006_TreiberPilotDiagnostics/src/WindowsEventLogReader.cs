@@ -43,15 +43,15 @@ public sealed class WindowsEventLogReader : IWindowsEventLogReader
 		// log newest first
 		return
 		[
-			("System",
+			(EventClassifier.SystemLog,
 				$"*[System[{time} and (Level=1 or Level=2 or Level=3 or EventID=20001 or EventID=6008)]]",
 				false),
 			// device configuration log, absent or disabled on some systems
-			("Microsoft-Windows-Kernel-PnP/Configuration",
+			(EventClassifier.KernelPnpLog,
 				$"*[System[{time} and (EventID=400 or EventID=411 or EventID=430)]]",
 				true),
 			// user mode driver framework, absent or disabled on some systems
-			("Microsoft-Windows-DriverFrameworks-UserMode/Operational",
+			(EventClassifier.DriverFrameworksLog,
 				$"*[System[{time} and (Level=1 or Level=2)]]",
 				true)
 		];
