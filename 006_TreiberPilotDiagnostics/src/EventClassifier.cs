@@ -152,7 +152,7 @@ public static partial class EventClassifier
             }
         }
 
-        // Operators other than the disk and NTFS providers count on any warning or error. For
+        // Storage providers other than disk and NTFS count on any warning or error. For
         // "disk", "Ntfs" and "Microsoft-Windows-Ntfs", only the listed event ids count. Level 3 is
         // reported as a notice and levels 1–2 as a warning.
         var storageFault = StorageProviders.Contains(record.ProviderName)
