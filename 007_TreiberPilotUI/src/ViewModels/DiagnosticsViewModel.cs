@@ -1,237 +1,230 @@
+using System.Collections.ObjectModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TreiberPilot.Core.Enums;
+using Microsoft.Extensions.Logging;
+using TreiberPilot.Core.Interfaces;
 using TreiberPilot.Core.Models;
-using TreiberPilot.Core.Services;
 using TreiberPilot.Diagnostics;
+using TreiberPilot.UI.Services;
 
 namespace TreiberPilot.UI.ViewModels;
 
-/// <summary>Anzeigedaten für eine Systemangabe.</summary>
-public sealed record DiagnosticTileViewModel(string Label, string Value, string ScanKind, string Glyph);
-
-/// <summary>Anzeigedaten für einen Befund.</summary>
-public sealed class DiagnosticFindingItemViewModel
+/// <summary>
+/// Die Seite „Diagnose“: wertet Ereignisprotokolle, Gerätefehler, Bluescreens und Treiberwechsel
+/// eines Zeitraums aus, speichert den Bericht und startet SFC und DISM über den Dienst.
+/// </summary>
+public sealed partial class DiagnosticsViewModel : PageViewModel
 {
-    public DiagnosticFindingItemViewModel(
-        DiagnosticFinding finding,
-        IAsyncRelayCommand<string>? openDevice)
+    private readonly IDiagnosticService _diagnostics;
+    private readonly IDiagnosticReportGenerator _reports;
+    private readonly ISystemToolsService _tools;
+    private readonly IReportExporter _exporter;
+    private readonly IDialogService _dialogs;
+    private readonly INavigationService _navigation;
+    private readonly IHardwareInventoryService _inventory;
+    private readonly DeviceDetailsViewModel _details;
+    private readonly ILogger<DiagnosticsViewModel> _logger;
+    private DiagnosticReport? _report;
+
+    public DiagnosticsViewModel(IDiagnosticService diagnostics, IDiagnosticReportGenerator reports, ISystemToolsService tools,
+        IReportExporter exporter, IDialogService dialogs, INavigationService navigation, IHardwareInventoryService inventory,
+        DeviceDetailsViewModel details, ILogger<DiagnosticsViewModel> logger)
     {
-        Finding = finding;
-        EvidenceBadge = DiagnosticsViewModel.EvidenceBadge(finding.Evidence);
-        SeverityBadge = DiagnosticsViewModel.SeverityBadge(finding.Severity);
-        // A null command means the finding has no device to open. HasDevice depends only on this,
-        // not on the finding itself.
-        OpenDeviceCommand = openDevice;
+        _diagnostics = diagnostics;
+        _reports = reports;
+        _tools = tools;
+        _exporter = exporter;
+        _dialogs = dialogs;
+        _navigation = navigation;
+        _inventory = inventory;
+        _details = details;
+        _logger = logger;
+        SelectedPeriod = Periods[1];
+        SystemTools =
+        [
+            new(SystemTool.SfcVerify, "Prüft die geschützten Windows-Systemdateien, ohne etwas zu ändern.", RunToolCommand),
+            new(SystemTool.DismCheckHealth, "Fragt ab, ob Windows im Komponentenspeicher bereits Schäden vermerkt hat.", RunToolCommand),
+            new(SystemTool.DismScanHealth, "Durchsucht den Komponentenspeicher gründlich nach Schäden.", RunToolCommand),
+            new(SystemTool.SfcRepair, "Ersetzt beschädigte Systemdateien durch intakte Kopien.", RunToolCommand),
+            new(SystemTool.DismRestoreHealth, "Repariert den Komponentenspeicher, bei Bedarf über Windows Update.", RunToolCommand),
+        ];
     }
 
-    public DiagnosticFinding Finding { get; }
+    public override string Title => "Diagnose";
 
-    /// <summary>Belegqualität als Chip.</summary>
-    public StatusBadgeViewModel EvidenceBadge { get; }
+    public IReadOnlyList<DiagnosticPeriod> Periods { get; } =
+    [
+        new(7, "Letzte 7 Tage"),
+        new(30, "Letzte 30 Tage"),
+        new(90, "Letzte 90 Tage"),
+    ];
 
-    /// <summary>Schwerebadge in gelber‑roter Farbe.</summary>
-    public StatusBadgeViewModel SeverityBadge { get; }
+    public ObservableCollection<DiagnosticTileViewModel> Tiles { get; } = [];
+    public ObservableCollection<DiagnosticFindingItemViewModel> Findings { get; } = [];
+    public ObservableCollection<DeviceErrorItemViewModel> DeviceErrors { get; } = [];
+    public ObservableCollection<DiagnosticEventItemViewModel> Events { get; } = [];
+    public ObservableCollection<TimelineItemViewModel> Timeline { get; } = [];
+    public IReadOnlyList<SystemToolItemViewModel> SystemTools { get; }
 
-    /// <summary>Quellenangabe für die Erkennung.</summary>
-    public string SourceText => "Quelle: " + Finding.Source;
+    [ObservableProperty] private DiagnosticPeriod _selectedPeriod;
+    [ObservableProperty] private bool _isBusy;
+    [ObservableProperty] private string? _progressText;
+    [ObservableProperty] private string? _errorMessage;
+    [ObservableProperty] private bool _hasReport;
+    [ObservableProperty] private string? _limitationsText;
+    [ObservableProperty] private string? _lastExport;
+    [ObservableProperty] private SystemToolResultViewModel? _toolResult;
+    [ObservableProperty] private string? _toolProgress;
 
-    /// <summary>Befehl zum Öffnen des Geräts.</summary>
-    public IAsyncRelayCommand<string>? OpenDeviceCommand { get; }
+    public static string Format(DateTimeOffset time) => time.ToLocalTime().ToString("g", CultureInfo.CurrentCulture);
 
-    /// <summary>Ob der Befund ein Gerät nennt, auf das man zeigen kann.</summary>
-    public bool HasDevice => OpenDeviceCommand is not null;
-}
-
-/// <summary>Anzeigedaten für ein Ereignis der Treiberchronologie.</summary>
-public sealed class DiagnosticEventItemViewModel
-{
-    public DiagnosticEventItemViewModel(DiagnosticEvent e)
+    public static StatusBadgeViewModel SeverityBadge(DiagnosticSeverity severity) => severity switch
     {
-        Event = e;
+        DiagnosticSeverity.Critical => new StatusBadgeViewModel("Problem", "Kritisch"),
+        DiagnosticSeverity.Error => new StatusBadgeViewModel("Problem", "Fehler"),
+        DiagnosticSeverity.Warning => new StatusBadgeViewModel("Check", "Warnung"),
+        DiagnosticSeverity.Notice => new StatusBadgeViewModel("Check", "Hinweis"),
+        _ => new StatusBadgeViewModel("Neutral", "Info"),
+    };
 
-        // Text and badges are fixed when the item is built, so a later change to the event is not
-        // reflected.
-        TimeText = DiagnosticsViewModel.Format(e.Time);
-        SeverityBadge = DiagnosticsViewModel.SeverityBadge(e.Severity);
-
-        // A bug check wins over the driver name. The version is appended only when known, and the
-        // text stays null when neither is present.
-        AffectedText = e.BugCheck is { } bugCheck
-            ? "Code " + bugCheck.CodeText
-            : e.DriverName is null
-                ? null
-                : "Betroffen: " + e.DriverName + (e.DriverVersion is null ? "" : " " + e.DriverVersion);
-
-        // The prefix is added only when Windows supplied a message. Otherwise the text stays null.
-        MessageText = e.Message is null ? null : "Meldung von Windows: " + e.Message;
-    }
-
-    public DiagnosticEvent Event { get; }
-    public string TimeText { get; }
-
-    /// <summary>Schwerebadge in gelber‑roter Farbe.</summary>
-    public StatusBadgeViewModel SeverityBadge { get; }
-
-    /// <summary>Betroffener Treiber, falls Text vorhanden.</summary>
-    public string? AffectedText { get; }
-
-    /// <summary>Schilderung des Ereignisses.</summary>
-    public string? MessageText { get; }
-}
-
-/// <summary>Anzeigedaten für ein Gerät mit gemeldeten Fehlern.</summary>
-public sealed class DeviceErrorItemViewModel
-{
-    public DeviceErrorItemViewModel(DeviceErrorFinding device, IAsyncRelayCommand<string>? openDevice)
+    public static StatusBadgeViewModel EvidenceBadge(EvidenceLevel evidence) => evidence switch
     {
-        Device = device;
-        // A reported error code is preferred. Without one, the text falls back to the device
-        // status.
-        CodeText = device.ErrorCode is { } code
-            ? "Code " + code.ToString(CultureInfo.InvariantCulture)
-            : DeviceProblemCodesText(device.Status);
-        SeverityBadge = DiagnosticsViewModel.SeverityBadge(device.Severity);
-        OpenDeviceCommand = openDevice;
-    }
+        EvidenceLevel.Fact => new StatusBadgeViewModel("Ok", "Fakt"),
+        EvidenceLevel.Indication => new StatusBadgeViewModel("Check", "Indiz"),
+        _ => new StatusBadgeViewModel("Neutral", "Annahme"),
+    };
 
-    public DeviceErrorFinding Device { get; }
-
-    /// <summary>Fehlercode als Text.</summary>
-    public string CodeText { get; }
-
-    /// <summary>Schwerebadge in gelber‑roter Farbe.</summary>
-    public StatusBadgeViewModel SeverityBadge { get; }
-
-    /// <summary>Befehl zum Öffnen des Geräts.</summary>
-    public IAsyncRelayCommand<string>? OpenDeviceCommand { get; }
-
-    private static string DeviceProblemCodesText(DeviceStatus status) => DeviceProblemCodes.StatusText(status);
-}
-
-/// <summary>Anzeigedaten für eine Ereignisart der Zeitleiste.</summary>
-public sealed class TimelineItemViewModel
-{
-    public TimelineItemViewModel(TimelineEntry entry)
+    [RelayCommand]
+    private async Task AnalyzeAsync(CancellationToken cancellationToken)
     {
-        Entry = entry;
-        TimeText = DiagnosticsViewModel.Format(entry.Time);
-        // Any kind not listed, including ones added later, is shown as a neutral "Treiberwechsel"
-        // badge.
-        KindBadge = entry.Kind switch
+        IsBusy = true;
+        ErrorMessage = null;
+        try
         {
-            TimelineKind.BlueScreen => new StatusBadgeViewModel("Problem", "Bluescreen"),
-            TimelineKind.UnexpectedShutdown => new StatusBadgeViewModel("Problem", "Neustart"),
-            TimelineKind.Error => new StatusBadgeViewModel("Check", "Problem"),
-            TimelineKind.Installation => new StatusBadgeViewModel("Update", "TreiberPilot"),
-            TimelineKind.Revert => new StatusBadgeViewModel("Update", "Rückgängig"),
-            TimelineKind.Restore => new StatusBadgeViewModel("Update", "Sicherung"),
-            _ => new StatusBadgeViewModel("Neutral", "Treiberwechsel"),
+            var report = await _diagnostics.AnalyzeAsync(new DiagnosticOptions(SelectedPeriod.Days, IncludeMinidumps: true),
+                new Progress<string>(text => ProgressText = text), cancellationToken);
+            Show(report);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            _logger.LogError(exception, "Diagnose fehlgeschlagen.");
+            ErrorMessage = "Die Diagnose konnte nicht erstellt werden. Details stehen im Protokoll.";
+        }
+        finally
+        {
+            IsBusy = false;
+            ProgressText = null;
+        }
+    }
+
+    /// <summary>Saves the report as HTML, text or JSON; the form for an AI analysis goes to the clipboard.</summary>
+    [RelayCommand]
+    private async Task ExportAsync(string? format)
+    {
+        if (_report is null)
+        {
+            return;
+        }
+
+        if (format == "ki")
+        {
+            if (_dialogs.CopyToClipboard(_reports.ToAiText(_report)))
+            {
+                _dialogs.ShowInfo("Text für KI-Analyse", "Der Diagnosetext ist in der Zwischenablage. Füge ihn in den KI-Assistenten oder deinen Forenbeitrag ein.");
+            }
+            else
+            {
+                _dialogs.ShowError("Text für KI-Analyse", "Die Zwischenablage ist gerade belegt. Bitte versuche es gleich noch einmal.");
+            }
+
+            return;
+        }
+
+        var (content, extension) = format switch
+        {
+            "txt" => (_reports.ToText(_report), "txt"),
+            "json" => (_reports.ToJson(_report), "json"),
+            _ => (_reports.ToHtml(_report), "html"),
         };
-        // Bug checks and device errors share one warning glyph. Every kind not listed gets the
-        // default glyph.
-        Glyph = entry.Kind switch
+        try
         {
-            TimelineKind.BlueScreen or TimelineKind.Error => "\uE7BA",
-            TimelineKind.UnexpectedShutdown => "\uE7E8",
-            _ => "\uE8FD",
-        };
+            LastExport = await _exporter.SaveTextAsync(content, extension, "Diagnose", "Diagnosebericht", _report.CreatedAt);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or TreiberPilot.Core.Exceptions.ProFeatureLockedException)
+        {
+            _dialogs.ShowError("Bericht nicht gespeichert", exception.Message);
+        }
     }
 
-    public TimelineEntry Entry { get; }
-    public string TimeText { get; }
-
-    /// <summary>Badge je Ereignisart.</summary>
-    public StatusBadgeViewModel KindBadge { get; }
-
-    /// <summary>Symbol je Ereignisart.</summary>
-    public string Glyph { get; }
-}
-
-/// <summary>Ein Windows-Prüfprogramm der Oberfläche.</summary>
-public sealed partial class SystemToolItemViewModel : ObservableObject
-{
-    public SystemToolItemViewModel(
-        SystemTool tool, string description, IAsyncRelayCommand<SystemTool> run)
+    [RelayCommand]
+    private Task OpenDeviceAsync(string instanceId)
     {
-        Tool = tool;
-        Name = SystemToolDefinitions.DisplayName(tool);
-        Description = description;
-        // Combines the command line with the expected duration for display, for example "<command>
-        // · Dauer <duration>".
-        CommandText = SystemToolDefinitions.CommandLine(tool) + " · Dauer " +
-            SystemToolDefinitions.ExpectedDuration(tool);
-        IsRepair = SystemToolDefinitions.IsRepair(tool);
-        // Repair tools are marked as needing double confirmation, and check-only tools as
-        // harmless. The button text below follows the same split.
-        Badge = SystemToolDefinitions.IsRepair(tool)
-            ? new StatusBadgeViewModel("Check", "Repariert – doppelte Bestätigung")
-            : new StatusBadgeViewModel("Ok", "Nur prüfen");
-        ButtonText = SystemToolDefinitions.IsRepair(tool) ? "Reparieren …" : "Prüfen";
-        RunCommand = run;
+        var device = _inventory.Current.Devices.FirstOrDefault(d => string.Equals(d.DeviceInstanceId, instanceId, StringComparison.OrdinalIgnoreCase));
+        if (device is null)
+        {
+            return Task.CompletedTask;
+        }
+
+        _details.Show(device, typeof(DiagnosticsViewModel));
+        return _navigation.NavigateToAsync<DeviceDetailsViewModel>();
     }
 
-    public SystemTool Tool { get; }
-    public string Name { get; }
-    public string Description { get; }
-    public string CommandText { get; }
-    public bool IsRepair { get; }
-    public StatusBadgeViewModel Badge { get; }
-    public string ButtonText { get; }
-    public IAsyncRelayCommand<SystemTool> RunCommand { get; }
-
-    /// <summary>Ob der Dienst erreichbar ist.</summary>
-    [ObservableProperty]
-    private bool serviceAvailable = true;
-}
-
-/// <summary>Anzeigedaten für ein Ergebnis eines Prüfprogrammlaufs.</summary>
-public sealed class SystemToolResultViewModel
-{
-    public SystemToolResultViewModel(SystemToolResult result)
+    /// <summary>A repairing tool changes system files, so it runs only after two confirmations.</summary>
+    [RelayCommand]
+    private async Task RunToolAsync(SystemTool tool, CancellationToken cancellationToken)
     {
-        Result = result;
-        Title = SystemToolDefinitions.DisplayName(result.Tool);
-        // Verdicts not listed are shown as neutral "Nicht eindeutig" rather than as success or
-        // failure.
-        Badge = result.Verdict switch
+        var name = SystemToolDefinitions.DisplayName(tool);
+        var repair = SystemToolDefinitions.IsRepair(tool);
+        if (repair && !(_dialogs.Confirm(name, $"{name} verändert Windows-Systemdateien. Dauer: {SystemToolDefinitions.ExpectedDuration(tool)}. Fortfahren?")
+                        && _dialogs.Confirm(name, "Bitte bestätige die Reparatur ein zweites Mal. Schließe vorher andere Programme.")))
         {
-            SystemToolVerdict.Healthy => new StatusBadgeViewModel("Ok", "In Ordnung"),
-            SystemToolVerdict.Repaired => new StatusBadgeViewModel("Ok", "Repariert"),
-            SystemToolVerdict.ProblemsFound => new StatusBadgeViewModel("Check", "Probleme gefunden"),
-            SystemToolVerdict.NotRepairable => new StatusBadgeViewModel("Problem", "Nicht reparierbar"),
-            SystemToolVerdict.Failed => new StatusBadgeViewModel("Problem", "Fehlgeschlagen"),
-            _ => new StatusBadgeViewModel("Neutral", "Nicht eindeutig"),
-        };
-        // Only parts that are present are joined. A missing exit code, a duration of zero or less,
-        // and a null log hint are left out, so the text is empty when none apply. A run of 125
-        // seconds shows as "Dauer 2:05 min", one of 65 minutes as "Dauer 65:00 min".
-        DetailText = string.Join(" · ", new[]
+            return;
+        }
+
+        ToolResult = null;
+        try
         {
-            result.ExitCode is { } code ? "Exitcode " + code.ToString(CultureInfo.InvariantCulture) : null,
-            result.Duration > TimeSpan.Zero
-                ? "Dauer " + string.Create(CultureInfo.InvariantCulture, $"{(int)result.Duration.TotalMinutes}:{result.Duration.Seconds:00}") + " min" : null,
-            result.LogHint,
-        }.Where(static s => s is not null));
-        // Tail lines are joined with line breaks. With no lines this is empty and HasOutput is
-        // false.
-        OutputText = string.Join("\n", result.OutputTail);
+            var result = await _tools.RunToolAsync(tool, repair, new Progress<string>(text => ToolProgress = text), cancellationToken);
+            ToolResult = new SystemToolResultViewModel(result);
+        }
+        finally
+        {
+            ToolProgress = null;
+        }
     }
 
-    public SystemToolResult Result { get; }
-    public string Title { get; }
-    public StatusBadgeViewModel Badge { get; }
-    public string DetailText { get; }
-    public string OutputText { get; }
-    public bool HasOutput => Result.OutputTail.Count > 0;
-}
+    protected override async Task OnNavigatedToAsync(CancellationToken cancellationToken)
+    {
+        var state = await _tools.GetServiceStateAsync(cancellationToken);
+        foreach (var tool in SystemTools)
+        {
+            tool.ServiceAvailable = state == InstallationServiceState.Running;
+        }
+    }
 
-/// <summary>Eintrag im Auswahlfeld für eine Filtergruppe.</summary>
-public sealed record DriverFilterOption(DriverFilter Value, string Label)
-{
-    /// <summary>
-    /// Returning the label lets a combo box without an item template show readable text.
-    /// </summary>
-    public override string ToString() => Label;
+    private void Show(DiagnosticReport report)
+    {
+        _report = report;
+        HasReport = true;
+        Tiles.Clear();
+        Tiles.Add(new("Befunde", report.Findings.Count.ToString(CultureInfo.CurrentCulture), report.Findings.Count == 0 ? "Ok" : "Check", "\uE9D9"));
+        Tiles.Add(new("Gerätefehler", report.DeviceErrors.Count.ToString(CultureInfo.CurrentCulture), report.DeviceErrors.Count == 0 ? "Ok" : "Problem", "\uE7BA"));
+        Tiles.Add(new("Bluescreens", report.BlueScreens.Count.ToString(CultureInfo.CurrentCulture), report.BlueScreens.Count == 0 ? "Ok" : "Problem", "\uE783"));
+        Tiles.Add(new("Ereignisse", report.Events.Count.ToString(CultureInfo.CurrentCulture), "Neutral", "\uE81C"));
+        Replace(Findings, report.Findings.Select(f => new DiagnosticFindingItemViewModel(f, f.DeviceInstanceId is null ? null : OpenDeviceCommand)));
+        Replace(DeviceErrors, report.DeviceErrors.Select(d => new DeviceErrorItemViewModel(d, OpenDeviceCommand)));
+        Replace(Events, report.Events.Select(e => new DiagnosticEventItemViewModel(e)));
+        Replace(Timeline, report.Timeline.Select(t => new TimelineItemViewModel(t)));
+        LimitationsText = report.Limitations.Count == 0 ? null : string.Join(" ", report.Limitations);
+    }
+
+    private static void Replace<T>(ObservableCollection<T> target, IEnumerable<T> items)
+    {
+        target.Clear();
+        foreach (var item in items)
+        {
+            target.Add(item);
+        }
+    }
 }
