@@ -377,9 +377,9 @@ public sealed partial class DeviceDetailsViewModel : PageViewModel
             var source = string.Equals(candidate.Source, candidate.Manufacturer, StringComparison.OrdinalIgnoreCase) ? null : candidate.Source;
             // Local candidates are named by INF file, preferring the original name over the
             // published one. Others use their title.
-            var version = candidate.IsLocal ? candidate.OriginalInfName ?? candidate.PublishedName : candidate.Title;
+            var name = candidate.IsLocal ? candidate.OriginalInfName ?? candidate.PublishedName : candidate.Title;
             // Blank parts are dropped. If none remain, the parentheses are omitted.
-            var detail = string.Join(", ", new[] { source, version }.Where(s => !string.IsNullOrWhiteSpace(s)));
+            var detail = string.Join(", ", new[] { source, name }.Where(s => !string.IsNullOrWhiteSpace(s)));
             yield return new DeviceProperty("Verfügbarer Treiber", ScanStatusText.Offer(candidate) + " von " + candidate.Manufacturer + (detail.Length > 0 ? $" ({detail})" : ""));
             yield return new DeviceProperty("Kompatibilität", candidate.CompatibilityReason);
         }

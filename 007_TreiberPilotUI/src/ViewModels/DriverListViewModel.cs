@@ -522,7 +522,7 @@ public sealed partial class DriverListViewModel : PageViewModel
         PackageMessage = inventory.PackageResult.IsAvailable ? null : inventory.PackageResult.Message;
 
         // Pakete, die keinem ermittelten Gerät als Haupttreiber zugeordnet sind.
-        var referenced = new HashSet<string>(
+        var unassigned = new HashSet<string>(
             inventory.UnassignedPackages.Select(p => p.PublishedName),
             StringComparer.OrdinalIgnoreCase);
         Packages.Clear();
@@ -530,13 +530,13 @@ public sealed partial class DriverListViewModel : PageViewModel
                      .OrderBy(p => p.Provider ?? "", StringComparer.CurrentCultureIgnoreCase)
                      .ThenBy(p => p.OriginalName ?? p.PublishedName, StringComparer.CurrentCultureIgnoreCase))
         {
-            Packages.Add(new DriverPackageItemViewModel(package, referenced.Contains(package.PublishedName)));
+            Packages.Add(new DriverPackageItemViewModel(package, unassigned.Contains(package.PublishedName)));
         }
 
         // Example: "12 Pakete von Drittanbietern · 3 keinem bekannten Gerät als Haupttreiber
         // zugeordnet · 2 Erweiterungen".
         PackageSummaryText = inventory.PackageResult.IsAvailable
-            ? $"{Packages.Count} Pakete von Drittanbietern · {referenced.Count} keinem bekannten Gerät " +
+            ? $"{Packages.Count} Pakete von Drittanbietern · {unassigned.Count} keinem bekannten Gerät " +
               $"als Haupttreiber zugeordnet · {Packages.Count(p => p.Package.IsExtension)} Erweiterungen"
             : "Nicht verfügbar";
     }
