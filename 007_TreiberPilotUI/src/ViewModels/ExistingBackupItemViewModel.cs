@@ -79,7 +79,7 @@ public sealed partial class ExistingBackupItemViewModel : ObservableObject
             foreach (var check in result.Checks)
                 Checks.Add(new PackageCheckItemViewModel(check));
 
-            // Damage outranks hints. Only an intact package with at least one Attention check gets
+            // Damage outranks hints. Only an intact package with at least one Warning check gets
             // "Unversehrt, mit Hinweis".
             VerificationBadge = !result.IsIntact
                 ? new StatusBadgeViewModel("Problem", "Beschädigt")

@@ -11,8 +11,8 @@ using TreiberPilot.Core.Models;
 namespace TreiberPilot.UI.ViewModels;
 
 /// <summary>
-/// Gemeinsamer Kern der Seiten, die Hardware anzeigen — Übersicht,
-/// Treiber-Inspektor, Kompatibilität. Sie alle laden den aktuellen
+/// Gemeinsamer Kern der Seiten, die Hardware anzeigen — Hardware,
+/// Geräte-Manager, Gaming. Sie alle laden den aktuellen
 /// Bestand und zeigen ihn auf je eigene Art; das Laden, die
 /// Fehlermeldung und das Nachladen liegen aber an einer Stelle statt
 /// dreimal.
