@@ -32,7 +32,7 @@ public sealed partial class RevertItemViewModel : ObservableObject
         get
         {
             // Exact, case-sensitive match on the source name marks backup restores.
-            var source = Record.SourceName == "Sicherung" ? "Aus Sicherung eingespielt" : "Installiert";
+            var source = Record.SourceName == RestoreViewModel.RestoreSource ? "Aus Sicherung eingespielt" : "Installiert";
             return $"{source}: Version {Record.InstalledVersion} · vorher {Record.OldVersion ?? "kein Treiber"} · {Record.Date.ToLocalTime():g}";
         }
     }
