@@ -170,12 +170,11 @@ public static class PdfTableReportWriter
                 Math.Max(table.Columns[index].Length, samples.Average(s => s.Length) * 1.2), 6, 60);
 
             // Mindestbreite: das breiteste Wort (bis 20 Zeichen) oder die Überschrift.
-            var longestWord = samples.SelectMany(s => s.Split(' '))
+            minimum[index] = samples.SelectMany(s => s.Split(' '))
                 .Where(w => w.Length is > 0 and <= 20)
                 .Select(w => measure.MeasureString(w, font).Width)
                 .Append(measure.MeasureString(table.Columns[index], headerFont).Width)
                 .Max() + CellPadding * 2 + 1;
-            minimum[index] = longestWord;
         }
 
         var sum = weights.Sum();
