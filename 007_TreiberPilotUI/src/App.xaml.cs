@@ -11,6 +11,7 @@ using TreiberPilot.Core.Services;
 using TreiberPilot.UI.Services;
 using TreiberPilot.UI.ViewModels;
 using TreiberPilot.UI.Views;
+using TreiberPilot.Worker;
 
 namespace TreiberPilot.UI;
 
@@ -89,7 +90,7 @@ public partial class App : System.Windows.Application
             await Task.Run(() => license.LoadAsync(CancellationToken.None));
             _logger.LogInformation("Lizenz: {Status} ({Headline}).", license.Current.Status, license.Current.Headline);
 
-            if (e.Args.Any(a => string.Equals(a, "--background", StringComparison.OrdinalIgnoreCase)))
+            if (e.Args.Any(a => string.Equals(a, SchtasksMaintenanceScheduler.BackgroundArgument, StringComparison.OrdinalIgnoreCase)))
             {
                 // In background mode the refresh is awaited before the run. In window mode it is
                 // fire-and-forget after the window shows, and these helpers catch every exception
