@@ -3,7 +3,7 @@ namespace TreiberPilot.Hardware;
 /// <summary>
 /// Native Daten eines Geräts – vollständig <em>vor</em> jeder Bewertung.
 /// Felder, die Windows nicht liefert, bleiben <c>null</c>.
-/// „Nicht geliefert" und „geliefert" sind strikt zu unterscheiden (Produktregel 10). Problemcode/Statusflags werden
+/// „Nicht geliefert" und „geliefert" sind strikt zu unterscheiden. Problemcode/Statusflags werden
 /// bewusst roh durchgereicht, nicht geraten.
 /// </summary>
 public sealed record RawDeviceRecord
@@ -63,7 +63,7 @@ public sealed record RawDeviceRecord
     /// <summary>
     /// Status-Bits des Geräts, gesetzt nur, wenn Windows sie lesen konnte (sonst <c>null</c>).
     /// Eine erfolgreiche Abfrage, die <em>keine</em> Bits meldet, ergibt <c>0</c>, nicht <c>null</c> –
-    /// Produktregel 10: „nicht geliefert“ und „kein Bit gesetzt“ sind verschiedene Aussagen.
+    /// „nicht geliefert“ und „kein Bit gesetzt“ sind verschiedene Aussagen.
     /// </summary>
     public uint? StatusFlags { get; init; }
 

@@ -15,7 +15,7 @@ public sealed class SetupApiDeviceSource : IDeviceDataSource
 {
     private readonly ILogger<SetupApiDeviceSource> _logger;
 
-    /// <summary>Protokolliert übersprungene Geräte (nie stillschweigend, Produktregel 10).</summary>
+    /// <summary>Protokolliert übersprungene Geräte (nie stillschweigend).</summary>
     public SetupApiDeviceSource(ILogger<SetupApiDeviceSource> logger) => _logger = logger;
 
     /// <inheritdoc />
@@ -132,7 +132,7 @@ public sealed class SetupApiDeviceSource : IDeviceDataSource
             InfName = ReadString(set, ref data, DevPropKeys.DriverInfPath, ref buffer),
             IsPresent = isPresent,
 
-            // Regel 10: Diese Werte gelten nur dann als "gelesen", wenn CM_Get_DevNode_Status erfolgreich war.
+            // Diese Werte gelten nur dann als "gelesen", wenn CM_Get_DevNode_Status erfolgreich war.
             // Sonst sind StatusFlags = null und ProblemCode = 0.
             StatusFlags = status == 0 ? statusFlags : null,
             ProblemCode = status == 0 ? problem : 0,
