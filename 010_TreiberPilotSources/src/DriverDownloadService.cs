@@ -86,7 +86,7 @@ public sealed class DriverDownloadService : IDriverDownloadService, IDisposable
         }
 
         // Windows Update lädt sein Paket selbst – Adresse oder nicht.
-        if (candidate.Source.Equals("Windows Update", StringComparison.OrdinalIgnoreCase))
+        if (candidate.Source.Equals(DriverCandidate.WindowsUpdateSource, StringComparison.OrdinalIgnoreCase))
         {
             return candidate.InstallsViaWindowsUpdate
                 ? "Kein Download nötig – Windows Update lädt und prüft den Treiber bei der Installation selbst."
