@@ -1,5 +1,5 @@
 // Stands in for the licence server (aktivierung.example) that the ILicenseApi HTTP client of
-// 011_TreiberPilotLicensing (LicenseApiClient) calls. A loopback HTTP server on 127.0.0.1 with a
+// src/TreiberPilot.Licensing (LicenseApiClient) calls. A loopback HTTP server on 127.0.0.1 with a
 // free port; point the client at it with the setting LicenseServerOptions.Address = Address.
 // It has issued no licence key and no activation token, so it refuses every request: an
 // activation with invalid_license_key, a refresh or deactivation with invalid_activation_token.
