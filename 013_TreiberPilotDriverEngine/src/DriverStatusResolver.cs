@@ -230,7 +230,7 @@ public static class DriverStatusResolver
 
         // The source text is compared ordinally and must match exactly. Outside the driver store,
         // family means same vendor plus a match on a hardware or compatible ID.
-        if (candidate.Source != "Windows-Treiberspeicher")
+        if (candidate.Source != DriverCandidate.LocalDriverStoreSource)
             return candidate.MatchLevel >= IdMatchLevel.CompatibleId;
 
         // Store candidates belong to the family by the same published INF name or the same
