@@ -116,7 +116,7 @@ public static class DriverCompatibilityAnalyzer
         }
 
         // Only the candidate ID is trimmed; device IDs are compared as stored. An ID found in both
-        // lists counts as Exact because this test runs first.
+        // lists counts as HardwareId because this test runs first.
         string value = id.Trim();
         if (device.HardwareIds.Contains(value, StringComparer.OrdinalIgnoreCase))
         {

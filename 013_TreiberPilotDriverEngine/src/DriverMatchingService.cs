@@ -8,7 +8,7 @@ namespace TreiberPilot.DriverEngine;
 /// Merges every <see cref="IDriverSource"/> into one ranked candidate list per device.
 /// Local drivers are always present; each online source is asked independently so that
 /// one failing provider never takes the others down. Results are cached until
-/// <see cref="PrepareAsync"/> is called again, so a Secure scan does not query twice.
+/// <see cref="PrepareAsync"/> is called again, so a scan does not query twice.
 /// </summary>
 /// <remarks>Adding another source means registering one more <see cref="IDriverSource"/>;
 /// nothing here, in the application layer or in the UI has to change.</remarks>
@@ -69,7 +69,7 @@ public sealed class DriverMatchingService : IDriverMatchingService
         }
 
         var settings = await _settings.LoadAsync(cancellationToken).ConfigureAwait(false);
-        // With the switch off or no sources registered, every source is reported as Skipped; with
+        // With the switch off or no sources registered, every source is reported as Disabled; with
         // zero sources that list is empty.
         if (!settings.AllowOnlineDriverSearch || _sources.Count == 0)
         {

@@ -163,7 +163,7 @@ public static class DriverStatusResolver
     private static ScanFinding ResolveNewerVersion(HardwareDevice device, InstalledDriver installed,
         DriverCandidate? installedCandidate, DriverCandidate best, IReadOnlyList<DriverCandidate> candidates)
     {
-        // Either a signer name or a Trusted status is enough. Only a candidate lacking both is
+        // Either a signer name or a Signed status is enough. Only a candidate lacking both is
         // held for review.
         if (best.SignerName is null && best.SignatureStatus != SignatureStatus.Signed)
         {
